@@ -1,0 +1,75 @@
+using System;
+using System.Threading;
+using System.Windows;
+
+namespace TechClient {
+    public class ClearingClipboard {
+        PasswordControlInterface HostControl;
+
+        Timer ClipboardClear;
+        DateTime ClearAtTime;
+        public ClearingClipboard(PasswordControlInterface hostControl) {
+            HostControl = hostControl;
+        }
+
+        void ClearClipboardFinally(object newContents) {
+            if(ClipboardClear != null) {
+                ClipboardClear.Change(-1, -1);
+                ClipboardClear.Dispose();
+                ClipboardClear = null;
+            }
+            try {
+                // The clipboard is cleared only if it still holds the copied text, so text the
+                // user copied since then is left alone.
+                if(Clipboard.ContainsText() && (Clipboard.GetText() == (string)newContents)) {
+                    Clipboard.Clear();
+                }
+            } catch(Exception e) {
+                MainWindow.LogMessage("Exception encountered in ClearClipboardFinally: '" + e.Message + "'.");
+            }
+        }
+
+        public void CancelTimer() {
+            // A zero due time fires the callback at once, but ClearAtTime is unchanged, so the
+            // countdown simply continues.
+            ClipboardClear?.Change(0, -1);
+        }
+
+        /// <summary>
+        /// This runs once a second on a timer thread, refreshing the countdown until ClearAtTime
+        /// has passed.
+        /// </summary>
+        void ClearClipboardWithAccess(object newContents) {
+            if(ClearAtTime < DateTime.Now) {
+                PasswordControlInterface.CallDispatched(HostControl.Dispatcher, () => ClearClipboardFinally(newContents));
+                HostControl.SetMessage("");
+                return;
+            }
+
+            var waitTime = ClearAtTime.Subtract(DateTime.Now);
+            HostControl.SetMessage("Password Copied\n(Cleared in " + waitTime.TotalSeconds.ToString("0") + "s)");
+            if(ClipboardClear == null) {
+                ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
+            } else {
+                ClipboardClear.Change(1000, -1);
+            }
+        }
+
+        public void SetClipboardWithAutoclear(string newContents, bool autoclear = true) {
+            if(ClipboardClear != null) {
+                ClipboardClear.Change(-1, -1);
+                ClipboardClear.Dispose();
+                ClipboardClear = null;
+                // A pending earlier copy is cleared straight away before the new contents replace
+                // it.
+                Clipboard.Clear();
+            }
+            if(autoclear) {
+                ClearAtTime = DateTime.Now.AddSeconds(Telreria.Consts.ClipboardClearSeconds);
+                ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
+            }
+            // The timer starts before the text is set, so its first tick comes after the copy.
+            Clipboard.SetDataObject(newContents);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Telreria
+{
+    /// <summary>
+    /// An empty class, with no members shown, whose name suggests a local data store.
+    /// </summary>
+    public class LocalDataStore 
+    {
+    }
+
+}

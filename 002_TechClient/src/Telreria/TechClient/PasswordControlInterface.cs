@@ -1,0 +1,315 @@
+using Microsoft.Windows.Themes;
+using Natro;
+using Telreria.Unencrypted;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
+using static Telreria.TechClient.RESTData;
+using static Telreria.TechClient.RESTServicesClient;
+
+
+namespace Telreria.TechClient
+{
+  /// <summary>
+  /// Base for the account views: saves and restores column layout and sort, runs typing and
+  /// clipboard copying, and shows status messages.
+  /// </summary>
+  public abstract class PasswordControlInterface : UserControl
+  {
+    protected readonly MainWindow MainWindow;
+    protected readonly KeySender keySender;
+    protected readonly ClearingClipboard clearingClipboard;
+
+    protected bool rendered = false;
+
+    private System.Threading.Timer? MessageClear;
+
+    protected abstract string OptionPrefix { get; }
+
+    protected override void OnRender(DrawingContext drawingContext)
+    {
+      // Records that the control has been drawn, so layout is only saved once real column widths
+      // exist.
+      rendered = true;
+      base.OnRender(drawingContext);
+    }
+
+    public abstract void RefreshAccountInfo(bool alwaysRefresh = false);
+
+    public abstract void SaveSpecialOptions();
+    public abstract void SaveBeforeExit();
+
+    protected abstract void LoadColumnIndexOption(DataGridColumn column, string name);
+    protected abstract void LoadSortColumn();
+    protected abstract void LoadSpecialOptions();
+    protected abstract void LoadOptionsFromPreviousExit();
+
+    public abstract void SetMessage(string message = "");
+
+    protected List<string> WindowTitles = new();
+
+    protected abstract void ClearSearch(bool andApplyFilters = false);
+
+    protected abstract void ApplySearchFilters(bool clearWindowTitles = true);
+
+    protected abstract void ResetAllButtonLabels();
+
+    public PasswordControlInterface()
+    {
+      MainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
+      keySender = new KeySender(this);
+      clearingClipboard = new ClearingClipboard(this);
+    }
+
+    public void CancelClipboardTimer()
+    {
+      clearingClipboard.CancelTimer();
+    }
+
+    /// <summary>
+    /// Runs the action on the dispatcher's thread, calling it directly when already there so it
+    /// cannot deadlock waiting on itself.
+    /// </summary>
+    public static void CallDispatched(Dispatcher CallDispatch, Action CallMe)
+    {
+      if (!CallDispatch.CheckAccess())
+      {
+        CallDispatch.Invoke(() => { CallMe.Invoke(); });
+      }
+      else
+      {
+        CallMe.Invoke();
+      }
+    }
+
+    protected double GetColumnWidth(DataGridColumn column) { return column.ActualWidth; }
+
+    protected void SetColumnWidthOption(DataGridColumn column, string name)
+    {
+      MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_ColumnWidth", GetColumnWidth(column));
+    }
+    protected void SetColumnIndexOption(DataGridColumn column, string name)
+    {
+      MainWindow.Options.SetOption(OptionPrefix + "_" + name + "_DisplayIndex", column.DisplayIndex);
+    }
+
+    public void SaveBeforeExit<T>(List<AccountInfoColumn<T>> accountInfoColumns)
+    {
+      // Columns that have never been drawn report a width of 0, which would overwrite the saved
+      // layout.
+      if (!rendered) return;
+
+      foreach (var column in accountInfoColumns)
+      {
+        SetColumnWidthOption(column.column, column.name);
+        SetColumnIndexOption(column.column, column.name);
+      }
+      SaveSpecialOptions();
+      MainWindow.Options.Save();
+    }
+
+    protected void LoadColumnWidthOption(DataGridColumn column, string columnName)
+    {
+      double width = MainWindow.Options.GetOptionDouble(OptionPrefix + "_" + columnName + "_ColumnWidth");
+      // A missing option reads as 0 and keeps the default width.
+      if (width > 0.0)
+        column.Width = width;
+    }
+
+    protected void LoadColumnIndexOption(DataGrid DataGridUsernamesPasswords, DataGridColumn column, string name)
+    {
+      int index = MainWindow.Options.GetOptionInt(OptionPrefix + "_" + name + "_DisplayIndex");
+      // Index 0 and out-of-range values are ignored, so a missing option or a changed column count
+      // leaves the default order.
+      if (index > 0 && index < DataGridUsernamesPasswords.Columns.Count)
+        column.DisplayIndex = index;
+    }
+
+    protected void LoadSortColumn<T>(ref List<AccountInfoColumn<T>> columnList, ref AccountInfoColumn<T> DefaultSortColumn, ref AccountInfoColumn<T> SortedColumn, ref ListSortDirection SortedDirection)
+    {
+      string sortColumnName = MainWindow.Options.GetOptionString(OptionPrefix + "_SortColumn");
+      // An unknown or empty saved name falls back to the default sort column.
+      SortedColumn = columnList.DefaultIfEmpty(DefaultSortColumn).FirstOrDefault((AccountInfoColumn<T> c) => { return c.name == sortColumnName; }) ?? DefaultSortColumn;
+      if (SortedColumn != null)
+      {
+        string direction = MainWindow.Options.GetOptionString(OptionPrefix + "_SortDirection");
+        SortedDirection = (direction == "Descending") ? ListSortDirection.Descending : ListSortDirection.Ascending;
+        SortedColumn.column.SortDirection = SortedDirection;
+      }
+    }
+
+    protected void LoadOptionsFromPreviousExit<T>(ref List<AccountInfoColumn<T>> accountInfoColumns)
+    {
+      foreach (var column in accountInfoColumns)
+      {
+        LoadColumnWidthOption(column.column, column.name);
+        LoadColumnIndexOption(column.column, column.name);
+      }
+      LoadSpecialOptions();
+      LoadSortColumn();
+    }
+
+    protected static System.Collections.ObjectModel.ObservableCollection<T> 
+      RESTDataToSortedObservableCollection<T>(
+      IEnumerable<T> source, AccountInfoColumn<T> SortedColumn, ref ListSortDirection SortedDirection,
+      ref AccountInfoColumn<T> DefaultSortColumn)
+    {
+      try
+      {
+        List<T> list = source.ToList();
+        // Always sorts ascending and then reverses for descending; if a comparator throws, the
+        // unsorted source is returned.
+        list.Sort((x, y) => { return SortedColumn.comparator(x, y); });
+        if (SortedDirection == ListSortDirection.Descending) list.Reverse();
+        return new System.Collections.ObjectModel.ObservableCollection<T>(list);
+      }
+      catch (Exception)
+      {
+      }
+      return new System.Collections.ObjectModel.ObservableCollection<T>(source);
+    }
+
+    protected string LoadTextFile(string path)
+    {
+      return File.ReadAllText(path);
+    }
+
+    protected List<T>? LoadCacheList<T>(string path)
+    {
+      if (File.Exists(path))
+        return (JSON.Deserialize<List<T>>(MainWindow.Keys.TryDecryptS(LoadTextFile(path)))) ?? new List<T>();
+      else
+        return new List<T>();
+    }
+    protected void SaveCacheList<T>(string path, List<T> srcList)
+    {
+      // An empty list is never written, so an existing cache file is kept as it is.
+      if (srcList.Count > 0)
+      {
+        if (!Directory.Exists(Consts.PathForCache)) Directory.CreateDirectory(Consts.PathForCache);
+        File.WriteAllText(path, MainWindow.Keys.EncryptS(JSON.Serialize(srcList),"Tech"));
+      }
+    }
+
+    protected void SendCredential<T>(T? selectedItem, TextBlock buttonTB, TextBlock specialWarning, 
+      string cancelText, Consts.GetWhat getWhat, string sendWhat) where T : UnencryptedAccount
+    {
+      if (selectedItem == null)
+        return;
+
+      string button = buttonTB.Text.ToString();
+      // The button shows the cancel text while a send is pending, so clicking it again cancels
+      // that send instead of starting a new one.
+      if (button.Contains(cancelText))
+      {
+        keySender.CancelSend();
+        ResetAllButtonTexts();
+        return;
+      }
+
+      if (selectedItem != null)
+      {
+        T account = selectedItem;
+        ResetAllButtonTexts();
+        keySender.ResetSend();
+        if (MainWindow.CheckInputMapping())
+          specialWarning.Text = Consts.NonDefaultLanguageWithoutMappingUsedWarning;
+        buttonTB.Text = cancelText;
+        account.PostUsage(sendWhat);
+        keySender.SetSendKeys(account.GetCredential(getWhat));
+        if (MainWindow.MinimizeOnSend)
+          MainWindow.Minimize();
+      }
+    }
+
+    protected void CopyCredential<T>(T? selectedItem, Consts.GetWhat getWhat, string sendWhat, string msg) where T : UnencryptedAccount
+    {
+      if (selectedItem == null)
+        return;
+
+      try
+      {
+        if (selectedItem != null)
+        {
+          T account = selectedItem;
+          keySender.CancelSend();
+          ResetAllButtonTexts();
+          account.PostUsage(sendWhat);
+          clearingClipboard.SetClipboardWithAutoclear(
+            string.Join("", account.GetCredential(getWhat)),
+            (getWhat == Consts.GetWhat.OTP) ? account.OTPRemainingSeconds : ((getWhat == Consts.GetWhat.Password) ? Consts.ClipboardClearSeconds : 0),
+            getWhat);
+          if (getWhat == Consts.GetWhat.OTP)
+            msg += $"\n(Valid for {account.OTPRemainingSeconds}s)";
+          SetMessageWithClear(msg);
+        }
+      }
+      catch (Exception e)
+      {
+        MessageBox.Show("Error trying to copy: " + e.Message);
+      }
+    }
+
+
+    protected void ClearMessage(object? newContents)
+    {
+      this.MessageClear?.Dispose();
+      this.MessageClear = null;
+      this.SetMessage("");
+    }
+
+    protected void SetMessageWithClear(string message)
+    {
+      // Stops any earlier clear timer so it cannot wipe the new message too soon.
+      if (MessageClear != null)
+      {
+        MessageClear?.Change(Timeout.Infinite, Timeout.Infinite);
+        this.MessageClear?.Dispose();
+        this.MessageClear = null;
+      }
+      SetMessage(message);
+      // An empty message needs nothing cleared later, so no timer is started.
+      if (message != string.Empty) MessageClear = new System.Threading.Timer(this.ClearMessage, "", Consts.MessageClearTimeout, Timeout.Infinite);
+    }
+
+    protected void SearchWindows()
+    {
+      ClearSearch(andApplyFilters: false);
+
+      WindowEnumerator enumerator = new WindowEnumerator(logWindowTitles: false);
+      WindowTitles = enumerator.CanonTitles;
+
+      // Holding only Shift writes the window list to a file as well; the modifier text must be
+      // exactly "Shift".
+      if (Keyboard.Modifiers.ToString() == "Shift") // secret log of window titles
+      {
+        File.WriteAllText(Consts.PathForWindowListLog, enumerator.ToString());
+        SetMessageWithClear("Window list saved to " + Consts.PathForWindowListLog);
+      }
+
+      ApplySearchFilters(clearWindowTitles: false);
+    }
+
+    protected void ApplySearchFiltersDispatched()
+    {
+      PasswordControlInterface.CallDispatched(MainWindow.Dispatcher, () => { ApplySearchFilters(clearWindowTitles: true); });
+    }
+
+
+    public void ResetAllButtonTexts()
+    {
+      PasswordControlInterface.CallDispatched(this.Dispatcher, () => { this.ResetAllButtonLabels(); });
+    }
+
+  }
+}

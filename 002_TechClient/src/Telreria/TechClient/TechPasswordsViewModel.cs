@@ -1,0 +1,14 @@
+namespace Telreria.TechClient {
+
+    /// <summary>
+    /// Fixes the shared password-list behaviour to unencrypted technician accounts.
+    /// </summary>
+    public class TechPasswordsViewModel : PasswordsViewModel<Unencrypted.UnencryptedTechAccount> {
+
+        public TechPasswordsViewModel() {
+            
+        }
+
+    }
+
+}

@@ -1,0 +1,9 @@
+using Telreria.Unencrypted;
+using TelreriaBasicData;
+
+namespace Telreria.TechClient
+{
+	public class VaultPasswordHistoryViewModel: PasswordsViewModel<UnencryptedArchiveVaultPassword>
+	{
+	}
+}
