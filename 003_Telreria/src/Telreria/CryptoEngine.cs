@@ -2,10 +2,24 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace TechClient
+namespace Telreria
 {
+    /// <summary>
+    /// The older passphrase cipher (3DES). Key files and exports are written with
+    /// CryptoEngineAES256 now; this one still reads what older versions wrote.
+    /// </summary>
     public class CryptoEngine
     {
+        public enum CryptoAlg { Default }
+
+        /// <summary>
+        /// Whether a password is strong enough for the given algorithm; Default is AES-256.
+        /// </summary>
+        public static bool KeyCheck(string password, out string reason, CryptoAlg alg = CryptoAlg.Default)
+        {
+            return CryptoEngineAES256.KeyCheck(password, out reason);
+        }
+
         public static string MakeKeyTheRightSize(string key, int size = 24)
         {
             //if no key is given by the user, set a default key

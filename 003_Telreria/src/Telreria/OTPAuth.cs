@@ -1,15 +1,11 @@
 using OtpNet;
-using QRCoder;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web;
-using VelcroManager;
-using ZXing;
 
-namespace TechClient.Classes
+namespace Telreria
 {
-    class OTPAuth
+    public class OTPAuth
     {
         public static string OTPHeader = "otpauth://";
         public enum OTPType
@@ -36,38 +32,6 @@ namespace TechClient.Classes
         private const int DefaultDigits = 6;
         private const OTPAlg DefaultAlg = OTPAlg.SHA1;
         private const int DefaultPeriod = 30;
-        public static string GrabQR()
-        {
-            // VirtualScreen covers all monitors. Top and Left can be negative when a monitor sits
-            // left of or above the primary one, so they are passed as the copy origin.
-            int screenHeight = System.Windows.Forms.SystemInformation.VirtualScreen.Height;
-            int screenWidth = System.Windows.Forms.SystemInformation.VirtualScreen.Width;
-            int screenTop = System.Windows.Forms.SystemInformation.VirtualScreen.Top;
-            int screenLeft = System.Windows.Forms.SystemInformation.VirtualScreen.Left;
-            // Create a bitmap of the appropriate size to receive the screenshot.  
-            using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(screenWidth, screenHeight))
-            {
-                // Draw the screenshot into our bitmap.
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp))
-                {
-                    g.CopyFromScreen(screenLeft, screenTop, 0, 0, bmp.Size);
-                }
-                Result res = new ZXing.BarcodeReader().Decode(bmp);
-                if (res != null)
-                {
-                    if (res.Text.StartsWith(OTPHeader))
-                    {
-                        return res.Text;
-                    }
-                    else
-                    {
-                        MainWindow.LogMessage($"QR data doesn't start with recognized otp header: '{res.Text}'.", BasicLogger.LogLevels.Error);
-                    }
-                }
-            }
-            return "";
-        }
-
         OTPValues OTPSrc;
         Totp Totp;
         Hotp Hotp;
@@ -90,6 +54,45 @@ namespace TechClient.Classes
                 };
             }
 
+        }
+        /// <summary>
+        /// Null when the text is neither an otpauth URI nor a secret that gives a code.
+        /// </summary>
+        public static OTPAuth? TryCreateAuth(string? uriOrSecret)
+        {
+            if (string.IsNullOrWhiteSpace(uriOrSecret))
+            {
+                return null;
+            }
+            try
+            {
+                var auth = new OTPAuth(uriOrSecret.Trim());
+                auth.ComputeCode();
+                return auth;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+        public static bool ValidateOTPUri(string? uriOrSecret)
+        {
+            return TryCreateAuth(uriOrSecret) != null;
+        }
+        public bool IsTOTP
+        {
+            get { return OTPSrc.Type == OTPType.TOTP; }
+        }
+        /// <summary>
+        /// Seconds until the current TOTP code changes; 0 for HOTP.
+        /// </summary>
+        public int RemainingSeconds
+        {
+            get
+            {
+                Init();
+                return IsTOTP ? Totp.RemainingSeconds() : 0;
+            }
         }
         public static OTPValues ParseOTPURI(string uri)
         {

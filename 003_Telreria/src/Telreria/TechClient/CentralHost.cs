@@ -7,9 +7,8 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Plugin.Fingerprint;
-using Telreria.TechClient.RESTData;
-using static Telreria.TechClient.KeyChain;
+using RESTData;
+using Telreria.Unencrypted;
 
 namespace Telreria.TechClient;
 
@@ -271,7 +270,16 @@ public class CentralHost : RESTClient
     ThrowIfLastException();
     List<VaultData> vaults = vlTemp.Select
       ( v=> new VaultData(){Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(techKeys, v.EncryptedPrivateKey) }  ).ToList();
+    RefreshVaultKeysFromData(vaults, techKeys, vaultKeys);
+    return vaults;
+  }
 
+  /// <summary>
+  /// Rebuilds the vault key ring from vaults already listed, such as the cached ones, without
+  /// asking the server.
+  /// </summary>
+  public void RefreshVaultKeysFromData(List<VaultData> vaults, KeysAES techKeys, KeysAES vaultKeys)
+  {
     // Cleared before reloading so keys of vaults no longer listed or shared drop out of the ring.
     vaultKeys.ClearKeyRing();
 
@@ -305,7 +313,6 @@ public class CentralHost : RESTClient
         }
       }
     }
-    return vaults;
   }
 
   /// <summary>
@@ -318,9 +325,9 @@ public class CentralHost : RESTClient
     List<RESTData.Vault> temp = await vault.GetVaultListAllAsync(keys);
     ThrowIfLastException();
     List<VaultData> vaults = temp.Select
-      (v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(Mobile.App.AppViewModel.Keys, v.EncryptedPrivateKey) }).ToList();
+      (v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(UnencryptedAccount.MainKeys, v.EncryptedPrivateKey) }).ToList();
 
-    Mobile.App.AppViewModel.VaultKeys.ClearKeyRing();
+    UnencryptedAccount.VaultKeys.ClearKeyRing();
     
     foreach (VaultData v in vaults)
     {
@@ -328,9 +335,9 @@ public class CentralHost : RESTClient
       {
         try
         {
-          RSA vaultKey = new RSA() { PrivateKey = Mobile.App.AppViewModel.Keys.DecryptS(v.Vault.EncryptedPrivateKey, "Tech", "") };
+          RSA vaultKey = new RSA() { PrivateKey = UnencryptedAccount.MainKeys.DecryptS(v.Vault.EncryptedPrivateKey, "Tech", "") };
           vaultKey.PublicKey = vaultKey.PublicKeyFromPrivateKey();
-          Mobile.App.AppViewModel.VaultKeys.AddKey(vaultKey, $"Vault{v.Vault.VaultId}", $"{v.Vault.VaultId}");
+          UnencryptedAccount.VaultKeys.AddKey(vaultKey, $"Vault{v.Vault.VaultId}", $"{v.Vault.VaultId}");
         }
         catch (Exception ex)
         {
@@ -354,13 +361,28 @@ public class CentralHost : RESTClient
 
   public async Task<List<VaultPassword>> GetVaultPasswordListAsync(SimpleRSAWrapper keys)
   {
-    TechPublicKey = Mobile.App.AppViewModel.Keys.PublicKey;
+    TechPublicKey = UnencryptedAccount.MainKeys.PublicKey;
     ClearLastException();
     List<VaultPassword> vaultCreds = await vault.GetAllClientCredentialsAsync(keys);
     ThrowIfLastException();
     return vaultCreds;
   }
 
+
+  /// <summary>
+  /// Throws when the server can't be reached. Without force, a client already known to be
+  /// on-line does not ask again.
+  /// </summary>
+  public void CheckConnection(bool force = false)
+  {
+    if (connected && !force)
+    {
+      return;
+    }
+    ClearLastException();
+    Get("/management/time");
+    ThrowIfLastException();
+  }
 
   public byte[] GetBrandingImage(String path)
   {

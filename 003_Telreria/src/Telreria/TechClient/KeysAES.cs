@@ -3,14 +3,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
 
 namespace Telreria.TechClient
 {
-    public class Keys
+    /// <summary>
+    /// The tech's key ring and identity, kept in files encrypted with the passphrase (PP). A ring
+    /// made with IsVault holds vault keys in memory only and never touches those files.
+    /// </summary>
+    public class KeysAES
     {
         public string PP { get; set; } = "";
         public string TOTP = "";
@@ -20,8 +22,16 @@ namespace Telreria.TechClient
         public string TechName = "";
         public string FirstName = "";
         public string LastName = "";
+        public string Email = "";
+        public string Phone = "";
+        public bool IsVault { get; init; } = false;
 
-        public Keys()
+        /// <summary>
+        /// Shows a message to the user; the program that owns the keys sets it.
+        /// </summary>
+        public static Action<string> AlertUser = (msg) => { };
+
+        public KeysAES()
         {
         }
 
@@ -34,7 +44,7 @@ namespace Telreria.TechClient
         /// JSON shape of one key ring entry. Only the key strings, Name, Id, KeyType and
         /// AcquiredDateTime are serialized; the RSA object itself is rebuilt from the strings.
         /// </summary>
-        class KeyStorage
+        public class KeyStorage
         {
             [JsonIgnore]
             public RSA Key;
@@ -108,11 +118,14 @@ namespace Telreria.TechClient
             }
         }
 
+        /// <summary>
+        /// The newest Tech key's strings; "" while no key is loaded or the ring can't be read.
+        /// </summary>
         public string PrivateKey
         {
             get
             {
-                return GetKey("Tech", "").PrivateKey;
+                return RSA?.PrivateKey ?? "";
             }
         }
 
@@ -120,8 +133,36 @@ namespace Telreria.TechClient
         {
             get
             {
-                return GetKey("Tech", "").PublicKey;
+                return RSA?.PublicKey ?? "";
             }
+        }
+
+        public RSA? RSA
+        {
+            get
+            {
+                try
+                {
+                    return GetKey("Tech", "")?.Key;
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
+            }
+        }
+
+        public SimpleRSAWrapper RSAWrapper
+        {
+            get
+            {
+                return new SimpleRSAWrapper(RSA ?? new RSA());
+            }
+        }
+
+        public bool HasPrivateKey()
+        {
+            return PrivateKey != "";
         }
 
         /// <summary>
@@ -150,8 +191,7 @@ namespace Telreria.TechClient
         }
         /// <summary>
         /// Tries every matching key in order and returns the first decryption that does not throw.
-        /// The fixed text "Error Decrypting" is returned when none succeed, so callers cannot tell
-        /// it apart from a real plaintext with that value.
+        /// Throws when none succeed.
         /// </summary>
         public string DecryptS(string enc_text, string Name = "Tech", string Id = "")
         {
@@ -165,7 +205,29 @@ namespace Telreria.TechClient
                 {
                 }
             }
-            return "Error Decrypting";
+            throw new System.Security.Cryptography.CryptographicException($"No key '{Name}' or '{Id}' decrypts the text.");
+        }
+        /// <summary>
+        /// As DecryptS, but gives defaultReturn instead of throwing.
+        /// </summary>
+        public string TryDecryptS(string enc_text, string Name = "Tech", string Id = "", string defaultReturn = "Error Decrypting")
+        {
+            try
+            {
+                return DecryptS(enc_text, Name, Id);
+            }
+            catch (Exception)
+            {
+                return defaultReturn;
+            }
+        }
+        /// <summary>
+        /// Encrypts to the newest matching key.
+        /// </summary>
+        public string EncryptS(string plain_text, string Name = "Tech", string Id = "")
+        {
+            RSA key = GetKey(Name, Id)?.Key ?? throw new InvalidOperationException($"No key '{Name}' or '{Id}' to encrypt with.");
+            return key.EncryptS(plain_text);
         }
         /// <summary>
         /// An entry matches on Name or on Id. A call with Id "" therefore also returns every entry
@@ -189,17 +251,28 @@ namespace Telreria.TechClient
             return keys;
         }
         /// <summary>
-        /// First() throws InvalidOperationException when no key matches. PrivateKey, PublicKey and
-        /// Verify all depend on a "Tech" key existing.
+        /// The newest entry matching on Name or Id, or null when none does.
         /// </summary>
-        public RSA GetKey(string Name, string Id)
+        public KeyStorage? GetKey(string Name, string Id)
         {
-            return GetKeys(Name, Id).First();
+            if (KeyStore == null) LoadKeyFile();
+
+            return KeyStore.FirstOrDefault(rsa => rsa.Name == Name || rsa.Id == Id);
+        }
+        public bool HasKey(string Name, string Id)
+        {
+            return GetKey(Name, Id) != null;
+        }
+        public void ClearKeyRing()
+        {
+            KeyStore = new List<KeyStorage>();
+            SaveKeyFile();
         }
 
         #region key file storage
         private void SaveKeyFile()
         {
+            if (IsVault) return;
             var encKeys = JsonConvert.SerializeObject(KeyStore, Formatting.Indented);
 
             SaveValue(encKeys, "KeyRing");
@@ -211,6 +284,11 @@ namespace Telreria.TechClient
         /// </summary>
         public void LoadKeyFile()
         {
+            if (IsVault)
+            {
+                KeyStore = new List<KeyStorage>();
+                return;
+            }
             var encKeys = LoadValue("KeyRing", false);
 
             KeyStore = JsonConvert.DeserializeObject<List<KeyStorage>>(encKeys);
@@ -223,7 +301,7 @@ namespace Telreria.TechClient
         /// Appends the other instance's entries without a duplicate check. The list elements are
         /// references, so both instances then share the same KeyStorage objects.
         /// </summary>
-        public void CopyKeyStore(Keys keys)
+        public void CopyKeyStore(KeysAES keys)
         {
             if (KeyStore == null) KeyStore = new List<KeyStorage>();
             KeyStore.AddRange(keys.KeyStore);
@@ -232,127 +310,14 @@ namespace Telreria.TechClient
 
         #endregion
 
-        #region options
-        class OptionsAll
-        {
-            public Dictionary<string , string> OptionString = new Dictionary<string, string>();
-            public Dictionary<string, int> OptionInt = new Dictionary<string, int>();
-            public Dictionary<string, double> OptionDouble = new Dictionary<string, double>();
-        }
-
-        OptionsAll Options = null;
-
-        /// <summary>
-        /// Loads once per instance. A missing file or one that deserializes to null leaves an empty
-        /// set of options.
-        /// </summary>
-        private void LoadOptions()
-        {
-            if(Options == null)
-            {
-                var optionfilepath = TelreriaSoftwarePath + @"\options.json";
-                if(File.Exists(optionfilepath))
-                {
-                    var content = File.ReadAllText(optionfilepath);
-
-                    Options= JsonConvert.DeserializeObject<OptionsAll>(content);
-                }
-            }
-            if (Options == null) Options = new OptionsAll();
-        }
-
-        public void SaveOptions()
-        {
-            File.WriteAllText(TelreriaSoftwarePath + @"\options.json", JsonConvert.SerializeObject(Options, Formatting.Indented));
-        }
-
-        /// <summary>
-        /// Missing names return "", and the numeric getters return 0, so a stored empty or zero
-        /// value cannot be told apart from an absent one.
-        /// </summary>
-        public string GetOptionString(string name)
-        {
-            LoadOptions();
-            if(Options.OptionString.ContainsKey(name))
-            {
-                return Options.OptionString[name];
-            }
-            return "";
-            
-        }
-        public int GetOptionInt(string name)
-        {
-            LoadOptions();
-            if (Options.OptionInt.ContainsKey(name))
-            {
-                return Options.OptionInt[name];
-            }
-            return 0;
-        }
-
-        public double GetOptionDouble(string name)
-        {
-            LoadOptions();
-            if (Options.OptionDouble.ContainsKey(name))
-            {
-                return Options.OptionDouble[name];
-            }
-            return 0;
-        }
-
-        /// <summary>
-        /// Changes stay in memory until save_now is true or SaveOptions is called.
-        /// </summary>
-        public void SetOptionString(string name, string value, bool save_now = false )
-        {
-            LoadOptions();
-            if (Options.OptionString.ContainsKey(name))
-            {
-                Options.OptionString[name] = value;
-            }
-            else
-            {
-                Options.OptionString.Add(name, value);
-            }
-            if(save_now) SaveOptions();
-        }
-        public void SetOptionInt(string name, int value, bool save_now = false)
-        {
-            LoadOptions();
-            if (Options.OptionInt.ContainsKey(name))
-            {
-
-                Options.OptionInt[name] = value;
-            }
-            else
-            {
-                Options.OptionInt.Add(name, value);
-            }
-            if (save_now) SaveOptions();
-        }
-
-        public void SetOptionDouble(string name, double value, bool save_now = false)
-        {
-            LoadOptions();
-            if (Options.OptionDouble.ContainsKey(name))
-            {
-                Options.OptionDouble[name] = value;
-            }
-            else
-            {
-                Options.OptionDouble.Add(name, value);
-            }
-            if (save_now) SaveOptions();
-        }
-        #endregion
 
         #region verify
         /// <summary>
-        /// Call this on a Keys instance holding the entered PP and TOTP. RealKeys is the instance
-        /// whose record gets rewritten when the removal code is used. Any exception, including one
-        /// from reading the record, counts as a failed check.
+        /// Checks the entered PP and TOTP. The removal code passes too; with applyRemovalCode the
+        /// record is then rewritten without the one-time code. Any exception, including one from
+        /// reading the record, counts as a failed check.
         /// </summary>
-        public bool VerifyPP(Keys RealKeys)
+        public bool VerifyPP(bool applyRemovalCode)
         {
             var retOk = false;
 
@@ -374,7 +339,7 @@ namespace Telreria.TechClient
                     // then on.
                     if(!string.IsNullOrEmpty(removalcode) && TOTP.ToLower() == removalcode.ToLower())
                     {
-                        RealKeys.SavePP(false, "");
+                        if (applyRemovalCode) SavePP(false, "");
                         return true;
                     }
 
@@ -393,7 +358,7 @@ namespace Telreria.TechClient
 
             return retOk;
         }
-        public bool TOPTRequired
+        public bool TOTPRequired
         {
             get
             {
@@ -437,6 +402,70 @@ namespace Telreria.TechClient
         }
         #endregion
 
+        #region sign-in
+        public static KeysAES CreateTempKeys(string pp, string totp)
+        {
+            return new KeysAES() { PP = pp, TOTP = totp };
+        }
+
+        /// <summary>
+        /// Whether the passphrase opens the passphrase record, without the one-time code.
+        /// </summary>
+        public bool TempAuthPassOnly(string pp)
+        {
+            PP = pp;
+            try
+            {
+                var cs = LoadValue("CompanyName", false);
+                return cs != "" && cs.StartsWith(pp);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        public bool PPHasTOTP(string pp)
+        {
+            PP = pp;
+            return TOTPRequired;
+        }
+
+        /// <summary>
+        /// Checks a one-time code, or the removal code, against the record PP opens.
+        /// </summary>
+        public bool VerifyTOTPOnly(string code)
+        {
+            TOTP = code;
+            return VerifyPP(false);
+        }
+
+        public static bool CheckAuth(string password, string secondFactorCode)
+        {
+            return CreateTempKeys(password, secondFactorCode).VerifyPP(false);
+        }
+
+        public static bool CheckAuth(AuthResult authResult)
+        {
+            return CheckAuth(authResult.Password ?? "", authResult.SecondFactorCode ?? "");
+        }
+
+        public static bool VerifyPPIsUsable(string pp)
+        {
+            return CreateTempKeys(pp, "").VerifyPPIsUsable(false);
+        }
+
+        public void RemoveTOTP()
+        {
+            SavePP(false, "");
+        }
+
+        public static void CreateTelreriaDirectory()
+        {
+            Directory.CreateDirectory(TelreriaSoftwarePath);
+        }
+        #endregion
+
         #region files
 
         /// <summary>
@@ -444,7 +473,7 @@ namespace Telreria.TechClient
         /// </summary>
         public bool KeysExist()
         {
-            var RoamingPath = Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) + "/TelreriaSoftware";
+            var RoamingPath = TelreriaSoftwarePath;
 
             var full_path = RoamingPath + "/TechIdentityClient." + "PrivateKey" + ".pp";
             var ring_path = RoamingPath + "/TechIdentityClient." + "KeyRing" + ".pp";
@@ -453,14 +482,14 @@ namespace Telreria.TechClient
         }
         public bool KeysExistOld()
         {
-            var RoamingPath = Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) + "/TelreriaSoftware";
+            var RoamingPath = TelreriaSoftwarePath;
             var full_path = RoamingPath + "/TechIdentityClient." + "PrivateKey";
             return File.Exists(full_path);
         }
 
         public void DeleteOld()
         {
-            var RoamingPath = Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) + "/TelreriaSoftware";
+            var RoamingPath = TelreriaSoftwarePath;
             
             File.Delete(RoamingPath + "/TechIdentityClient." + "PrivateKey");
             File.Delete(RoamingPath + "/TechIdentityClient." + "PublicKey");
@@ -491,6 +520,8 @@ namespace Telreria.TechClient
             SaveValue(FirstName, "FirstName");
             SaveValue(LastName, "LastName");
             SaveValue(LastName, "Host");
+            SaveValue(Email, "Email");
+            SaveValue(Phone, "Phone");
 
             SaveKeyFile();
 
@@ -500,8 +531,7 @@ namespace Telreria.TechClient
         { 
             get
             {
-                var RoamingPath = Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) + "/TelreriaSoftware";
-                return RoamingPath;
+                return Consts.TelreriaSoftwarePath;
             }
         }
         /// <summary>
@@ -515,17 +545,17 @@ namespace Telreria.TechClient
             var full_path = RoamingPath + "/TechIdentityClient." + Name + ".pp";
             if (!Directory.Exists(RoamingPath))
             {
-                if (ShowMessages) MessageBox.Show("Directory missing : " + RoamingPath);
+                if (ShowMessages) AlertUser("Directory missing : " + RoamingPath);
                 return "";
             }
             if (!File.Exists(full_path))
             {
-                if (ShowMessages) MessageBox.Show(Name + " file missing : " + full_path);
+                if (ShowMessages) AlertUser(Name + " file missing : " + full_path);
                 return "";
             }
 
             StreamReader sr = new StreamReader(full_path);
-            var Value = CryptoEngine.Decrypt(sr.ReadToEnd(), PP);
+            var Value = CryptoEngineAES256.Decrypt(sr.ReadToEnd(), PP);
             sr.Close();
             return Value;
         }
@@ -536,12 +566,12 @@ namespace Telreria.TechClient
             var full_path = RoamingPath + "/TechIdentityClient." + Name;
             if (!Directory.Exists(RoamingPath))
             {
-                if (ShowMessages) MessageBox.Show("Directory missing : " + RoamingPath);
+                if (ShowMessages) AlertUser("Directory missing : " + RoamingPath);
                 return "";
             }
             if (!File.Exists(full_path))
             {
-                if (ShowMessages) MessageBox.Show(Name + " file missing : " + full_path);
+                if (ShowMessages) AlertUser(Name + " file missing : " + full_path);
                 return "";
             }
 
@@ -566,7 +596,7 @@ namespace Telreria.TechClient
             }
 
             StreamWriter sr = new StreamWriter(full_path, false);
-            sr.Write(CryptoEngine.Encrypt(Value, PP));
+            sr.Write(CryptoEngineAES256.Encrypt(Value, PP));
             sr.Flush();
             sr.Close();
         }
@@ -574,7 +604,7 @@ namespace Telreria.TechClient
         /// Besides checking, this normalizes ClientGuid in place, so a successful call can change
         /// the field.
         /// </summary>
-        public bool Verify(bool ShowMessages)
+        public bool Verify(bool ShowMessages = true)
         {
             var keys = new RSA();
             keys.PrivateKey = PrivateKey;
@@ -582,7 +612,7 @@ namespace Telreria.TechClient
 
             if (keys.PrivateKey == "" || keys.PublicKey == "")
             {
-                if (ShowMessages) MessageBox.Show("Private/public key pair not loaded or they are blank.");
+                if (ShowMessages) AlertUser("Private/public key pair not loaded or they are blank.");
                 return false;
             }
             // A round trip proves the public and private halves belong together.
@@ -591,7 +621,7 @@ namespace Telreria.TechClient
 
             if (keys.DecryptS(encTest, false ) != test)
             {
-                if (ShowMessages) MessageBox.Show("Private/public key pair do not match. Generating new keys should fix this.");
+                if (ShowMessages) AlertUser("Private/public key pair do not match. Generating new keys should fix this.");
                 return false;
             }
 
@@ -601,24 +631,24 @@ namespace Telreria.TechClient
             ClientGuid = Regex.Replace(ClientGuid, "[^A-Fa-f0-9]", string.Empty);
             if (!Guid.TryParse(ClientGuid, out var clientguid))
             {
-                if (ShowMessages) MessageBox.Show("ClientGuid is not valid. Please put in a valid ClientGuid.");
+                if (ShowMessages) AlertUser("ClientGuid is not valid. Please put in a valid ClientGuid.");
                 return false;
             }
             ClientGuid = new Guid(ClientGuid).ToString(); //force proper format
 
             if (TechName == "")
             {
-                if (ShowMessages) MessageBox.Show("TechName can not be blank. Please put in a valid TechName.");
+                if (ShowMessages) AlertUser("TechName can not be blank. Please put in a valid TechName.");
                 return false;
             }
             if (LastName == "")
             {
-                if (ShowMessages) MessageBox.Show("LastName can not be blank. Please put in a valid LastName.");
+                if (ShowMessages) AlertUser("LastName can not be blank. Please put in a valid LastName.");
                 return false;
             }
             if (FirstName == "")
             {
-                if (ShowMessages) MessageBox.Show("FirstName can not be blank. Please put in a valid FirstName.");
+                if (ShowMessages) AlertUser("FirstName can not be blank. Please put in a valid FirstName.");
                 return false;
             }
 
@@ -630,22 +660,30 @@ namespace Telreria.TechClient
             return true;
         }
 
+        /// <summary>
+        /// A passphrase is usable when it is long enough and survives a round trip.
+        /// </summary>
         public bool VerifyPPIsUsable(bool ShowMessages)
         {
+            if (!CryptoEngineAES256.KeyCheck(PP, out string reason))
+            {
+                if (ShowMessages) AlertUser("PassPhrase " + reason);
+                return false;
+            }
             try
             {
                 var testString = "this is a test string";
-                var enc = CryptoEngine.Encrypt(testString, PP);
-                var decstring = CryptoEngine.Decrypt(enc, PP);
+                var enc = CryptoEngineAES256.Encrypt(testString, PP);
+                var decstring = CryptoEngineAES256.Decrypt(enc, PP);
                 if(testString != decstring)
                 {
-                    if (ShowMessages) MessageBox.Show("PassPhrase failure.");
+                    if (ShowMessages) AlertUser("PassPhrase failure.");
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                if (ShowMessages) MessageBox.Show("PassPhrase failure." + ex.Message);
+                if (ShowMessages) AlertUser("PassPhrase failure." + ex.Message);
                 return false;
             }
 
@@ -656,7 +694,7 @@ namespace Telreria.TechClient
         /// The saved ring is loaded first, so the separately stored Tech pair is merged into it
         /// rather than replacing it. AddKey then saves the ring again.
         /// </summary>
-        public bool Load(bool ShowMessages)
+        public bool Load(bool ShowMessages = false)
         {
             LoadKeyFile();
 
@@ -674,6 +712,8 @@ namespace Telreria.TechClient
             TechName = LoadValue("TechName", ShowMessages);
             FirstName = LoadValue("FirstName", ShowMessages);
             LastName = LoadValue("LastName", ShowMessages);
+            Email = LoadValue("Email", false);
+            Phone = LoadValue("Phone", false);
 
             return Verify(ShowMessages);
         }
@@ -719,6 +759,10 @@ namespace Telreria.TechClient
             sb.AppendLine(FirstName);
             sb.AppendLine("LastName");
             sb.AppendLine(LastName);
+            sb.AppendLine("Email");
+            sb.AppendLine(Email);
+            sb.AppendLine("Phone");
+            sb.AppendLine(Phone);
             sb.AppendLine("PrivateKey");
             sb.AppendLine(PrivateKey);
             sb.AppendLine("PublicKey");
@@ -726,20 +770,30 @@ namespace Telreria.TechClient
             sb.AppendLine("KeyStore");
             sb.AppendLine(JsonConvert.SerializeObject(KeyStore));
 
-            string enc = CryptoEngine.Encrypt(sb.ToString(), password);
+            string enc = CryptoEngineAES256.Encrypt(sb.ToString(), password);
             File.WriteAllText(path, enc);
         }
 
         /// <summary>
         /// Splitting on "\n" and "\r" with empty entries removed handles both line-ending styles.
         /// It also drops blank lines, so each label must be followed by a non-empty value or the
-        /// next label is read as its value.
+        /// next label is read as its value. With allowOldHash a file from an older version,
+        /// encrypted with CryptoEngine, is read too.
         /// </summary>
-        public bool Import(string path, string password)
+        public bool Import(string path, string password, bool allowOldHash = false)
         {
             try
             {
-                var content = CryptoEngine.Decrypt(File.ReadAllText(path), password).
+                string decrypted;
+                try
+                {
+                    decrypted = CryptoEngineAES256.Decrypt(File.ReadAllText(path), password);
+                }
+                catch (Exception) when (allowOldHash)
+                {
+                    decrypted = CryptoEngine.Decrypt(File.ReadAllText(path), password);
+                }
+                var content = decrypted.
                     Split(new string[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
 
                 var pri = "";
@@ -760,6 +814,12 @@ namespace Telreria.TechClient
                             break;
                         case "LastName":
                             if (++i < content.Length) LastName = content[i];
+                            break;
+                        case "Email":
+                            if (++i < content.Length) Email = content[i];
+                            break;
+                        case "Phone":
+                            if (++i < content.Length) Phone = content[i];
                             break;
                         case "PrivateKey":
                             if (++i < content.Length) pri = content[i];

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using static Telreria.TechClient.Mobile.App;
 
 namespace Telreria.Unencrypted
 {
@@ -23,11 +22,10 @@ namespace Telreria.Unencrypted
         protected UnencryptedAccount() { }
         public static Action<string> AlertUser = (msg) => { };
         /// <summary>
-        /// Captured once when the type is first touched. If AppViewModel.Keys is replaced later,
-        /// these fields keep the earlier object unless reassigned.
+        /// Set by the program that owns the keys, and again whenever it replaces them.
         /// </summary>
-        public static Telreria.TechClient.KeysAES MainKeys = AppViewModel.Keys;
-        public static Telreria.TechClient.KeysAES VaultKeys = AppViewModel.VaultKeys;
+        public static Telreria.TechClient.KeysAES MainKeys = new Telreria.TechClient.KeysAES();
+        public static Telreria.TechClient.KeysAES VaultKeys = new Telreria.TechClient.KeysAES { IsVault = true };
         public string EncryptS(string enc_text, string Name = "Tech", string Id = "")
         {
             return MainKeys.EncryptS(enc_text, Name, Id);
@@ -36,10 +34,7 @@ namespace Telreria.Unencrypted
         {
             return MainKeys.TryDecryptS(enc_text, Name, Id, defaultReturn);
         }
-        public static Telreria.TechClient.CentralHost CentralHost
-        {
-            get { return AppViewModel.CentralHost; }
-        }
+        public static Telreria.TechClient.CentralHost? CentralHost { get; set; }
         public DateTime LastChanged { get; set; }
 
         /// <summary>

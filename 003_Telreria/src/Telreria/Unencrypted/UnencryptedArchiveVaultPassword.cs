@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using static Telreria.Consts;
-using static RESTData.AccountInformationChange;
 
 namespace Telreria.Unencrypted;
 
