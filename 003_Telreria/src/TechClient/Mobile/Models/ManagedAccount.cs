@@ -14,7 +14,7 @@ namespace TechClient.Mobile.Models
         public string MachineName { get; set; }
         public string RMMName { get; set; }
         public DateTime LastChanged { get; set; }
-        public string DomainGuid { get; set; }
+        public Guid DomainGuid { get; set; }
         public int DomainId { get; set; }
         public string ManagedAccountId { get; set; }
         public string AccountType { get; set; }

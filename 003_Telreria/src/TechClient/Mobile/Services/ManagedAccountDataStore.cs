@@ -49,7 +49,7 @@ namespace TechClient.Mobile.Services
                     return false;
                 }
 
-                var AI = await ch.tech.GetAccountInfoAsync(m.DomainId);
+                var AI = await ch.tech.GetAccountInfoAsync(m.DomainId, new SimpleRSAWrapper(RSA));
 
                 foreach (var a in AI)
                 {
@@ -113,7 +113,7 @@ namespace TechClient.Mobile.Services
 
                     ch.TechPublicKey = RSA.PublicKeyFromPrivateKey();
 
-                    var d = await ch.tech.GetAccountInfoListAsync();
+                    var d = await ch.tech.GetAccountInfoListAsync(new SimpleRSAWrapper(RSA));
                     foreach (var a in d)
                     {
                         // Hidden accounts are left out of the cached list completely.

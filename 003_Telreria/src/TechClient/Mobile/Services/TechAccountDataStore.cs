@@ -45,7 +45,7 @@ namespace TechClient.Mobile.Services
 
                     ch.TechPublicKey = RSA.PublicKeyFromPrivateKey();
 
-                    foreach (var a in await ch.tech.GetTechPasswordListAsync())
+                    foreach (var a in await ch.tech.GetTechPasswordListAsync(new SimpleRSAWrapper(RSA)))
                     {
                         var it = new TechAccount()
                         {

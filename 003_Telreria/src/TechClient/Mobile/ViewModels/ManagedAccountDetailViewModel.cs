@@ -120,7 +120,7 @@ namespace TechClient.Mobile.ViewModels
 
         private void PostUsage(int domainID, String usageType = "view mobile")
         {
-            new CentralHost(DataStore.ClientGuid).tech.PostAccountUsage(domainID, usageType, new SimpleRSAWrapper() { PrivateKey = DataStore.PrivateKey });
+            new CentralHost(DataStore.ClientGuid).tech.PostAccountUsageSigned(domainID, usageType, new SimpleRSAWrapper() { PrivateKey = DataStore.PrivateKey });
         }
 
         private bool hasTOTP;

@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 
 using Xamarin.Forms;
 
-using TechClient.Mobile.Helpers;
 using TechClient.Mobile.Models;
 using TechClient.Mobile.Views;
 using TechClient.Mobile.Services;

@@ -3,7 +3,6 @@ using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using TechClient.Mobile.Helpers;
 using TechClient.Mobile.Models;
 using TechClient.Mobile.Services;
 using TechClient.Mobile.Views;
@@ -90,7 +89,7 @@ namespace TechClient.Mobile.ViewModels {
             var rsaWrapper = new Telreria.SimpleRSAWrapper {
                 PrivateKey = DataStore.PrivateKey
             };
-            centralHost.tech.PostTechPasswordUsage(passwordID, usageType, rsaWrapper);
+            centralHost.tech.PostTechPasswordUsageSigned(passwordID, usageType, rsaWrapper);
         }
 
         public bool HasTOTP {
