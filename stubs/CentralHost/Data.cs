@@ -91,6 +91,11 @@ public class Company
     /// Names of the techs whose MFA reset is approved.
     /// </summary>
     public List<string> MFAResets { get; set; } = new();
+    /// <summary>
+    /// Names of the techs a manager has put in the "Allow Key Change" state: they may change
+    /// their key without signing with the old one.
+    /// </summary>
+    public List<string> KeyChanges { get; set; } = new();
 
     public List<TechAccount> Techs { get; set; } = new();
     public List<MobileShareRequest> MobileShareRequests { get; set; } = new();

@@ -140,6 +140,9 @@ public class Routes(WebApplication app, Seed seed)
             Tech t = c.Read<Tech>();
             TechAccount? tech = c.Tech ?? c.Company.Tech(t.Name);
             if (tech == null) return Fail("unknown tech");
+            // The answer proves only that the caller holds the key in the body: a new key needs
+            // a manager's "Allow Key Change".
+            if (tech.PublicKey != t.PublicKey && !c.Company.KeyChanges.Any(n => Seed.Same(n, tech.Name))) return Fail("key change not allowed");
             if (c.Company.Tech(t.Name) is TechAccount other && other != tech) return Fail("name already in use");
             var h = new Holding { Id = seed.NextId(), TechName = tech.Name, NewInfo = t, Challenge = PasswordGenerator.SuggestRandomPassword(32) };
             c.Company.Holdings.Add(h);
@@ -154,6 +157,7 @@ public class Routes(WebApplication app, Seed seed)
             c.Company.Holdings.Remove(h);
             if (h.Challenge != answer.TechChallenge) return Fail("challenge not answered");
             JsonConvert.PopulateObject(JSON.Serialize(h.NewInfo), tech);
+            c.Company.KeyChanges.RemoveAll(n => Seed.Same(n, tech.Name));
             return Ok();
         }, signed: false);
         Map("GET", "/tech/mfareset", c => Ok(c.Company.MFAResets.Any(n => Seed.Same(n, c.Me.Name)) ? "true" : "false"));

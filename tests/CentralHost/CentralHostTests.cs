@@ -57,6 +57,10 @@ public class CentralHostTests : IDisposable
         var (host, keys) = Register("alice");
         Assert.StartsWith("name already in use", host.tech.PostKeyInfo(NewKeys().PublicKey, "Alice", "", "", "", "").Message);
 
+        var (bobsHost, _) = Register("bob");
+        KeysAES bobsNewKeys = NewKeys();
+        Assert.ThrowsAny<Exception>(() => bobsHost.tech.PostKeyInfo2(bobsNewKeys.RSAWrapper, bobsNewKeys.PublicKey, "bob", "", "", "", ""));
+
         KeysAES newKeys = NewKeys();
         Assert.True(host.tech.PostKeyInfo2(newKeys.RSAWrapper, newKeys.PublicKey, "alice", "First", "Last", "alice@example.com", "").Success);
 
