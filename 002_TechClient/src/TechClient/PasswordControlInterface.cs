@@ -193,9 +193,4 @@ namespace TechClient {
         #endregion
     }
 
-    public class AccountInfoColumn<T> {
-        public DataGridColumn column;
-        public string name;
-        public Func<T, T, int> comparator;
-    }
 }

@@ -4,12 +4,14 @@ using System.Linq;
 using System.Resources;
 using System.Threading;
 using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
 
 using Telreria;
-using TechClient.Unencrypted;
+using Telreria.Unencrypted;
 
-namespace TechClient
+namespace Telreria.TechClient
 {
     public partial class App : Application
     {
@@ -46,6 +48,33 @@ namespace TechClient
 
         public bool IsUnique { get; private set; } = true;
 
+        public ImageSource BannerImage { get; set; }
+        public ImageSource IconImage { get; set; }
+
+        /// <summary>
+        /// Reads the whole file at once and closes it, so the file can be replaced later.
+        /// </summary>
+        public static ImageSource LoadImageFromFile(string path)
+        {
+            var image = new BitmapImage();
+            using (var stream = System.IO.File.OpenRead(path))
+            {
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = stream;
+                image.EndInit();
+            }
+            return image;
+        }
+
+        /// <summary>
+        /// A path inside the program's resources, such as "Resources/icon.png".
+        /// </summary>
+        public static ImageSource LoadImageFromResource(string res)
+        {
+            return new BitmapImage(new Uri("pack://application:,,,/" + res));
+        }
+
         private static void TopLevelExceptionHandler(object sender, UnhandledExceptionEventArgs args)
         {
             // The cast gives null if a non-Exception object was thrown, and the message lines
@@ -74,6 +103,7 @@ namespace TechClient
             // Something within the app is very volatile, with symptoms predominantly manifesting in my home work environment. First attempt to track it down...
             AppDomain.CurrentDomain.UnhandledException
                 += new UnhandledExceptionEventHandler(TopLevelExceptionHandler);
+            KeysAES.AlertUser = (msg) => MessageBox.Show(msg);
 
             // createdNew is false when another copy already holds the mutex.
             mutex = new Mutex(true, UniqueMutexName, out bool createdNew);

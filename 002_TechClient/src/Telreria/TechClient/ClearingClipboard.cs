@@ -2,12 +2,13 @@ using System;
 using System.Threading;
 using System.Windows;
 
-namespace TechClient {
+namespace Telreria.TechClient {
     public class ClearingClipboard {
         PasswordControlInterface HostControl;
 
         Timer ClipboardClear;
         DateTime ClearAtTime;
+        Telreria.Consts.GetWhat CopiedWhat;
         public ClearingClipboard(PasswordControlInterface hostControl) {
             HostControl = hostControl;
         }
@@ -47,7 +48,7 @@ namespace TechClient {
             }
 
             var waitTime = ClearAtTime.Subtract(DateTime.Now);
-            HostControl.SetMessage("Password Copied\n(Cleared in " + waitTime.TotalSeconds.ToString("0") + "s)");
+            HostControl.SetMessage((CopiedWhat == Telreria.Consts.GetWhat.OTP ? "OTP" : "Password") + " Copied\n(Cleared in " + waitTime.TotalSeconds.ToString("0") + "s)");
             if(ClipboardClear == null) {
                 ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
             } else {
@@ -55,7 +56,10 @@ namespace TechClient {
             }
         }
 
-        public void SetClipboardWithAutoclear(string newContents, bool autoclear = true) {
+        /// <summary>
+        /// Seconds of 0 or less leave the text on the clipboard.
+        /// </summary>
+        public void SetClipboardWithAutoclear(string newContents, int seconds = 0, Telreria.Consts.GetWhat what = Telreria.Consts.GetWhat.Password) {
             if(ClipboardClear != null) {
                 ClipboardClear.Change(-1, -1);
                 ClipboardClear.Dispose();
@@ -64,8 +68,9 @@ namespace TechClient {
                 // it.
                 Clipboard.Clear();
             }
-            if(autoclear) {
-                ClearAtTime = DateTime.Now.AddSeconds(Telreria.Consts.ClipboardClearSeconds);
+            if(seconds > 0) {
+                CopiedWhat = what;
+                ClearAtTime = DateTime.Now.AddSeconds(seconds);
                 ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
             }
             // The timer starts before the text is set, so its first tick comes after the copy.

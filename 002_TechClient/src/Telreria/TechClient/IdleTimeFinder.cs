@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace TechClient
+namespace Telreria.TechClient
 {
     public class IdleTimeFinder
     {

@@ -6,7 +6,7 @@ using System.Windows;
 using WindowsInput;
 using WindowsInput.Native;
 
-namespace TechClient
+namespace Telreria.TechClient
 {
     /// <summary>
     /// This is a modal dialog that presents the user with start/stop buttons and a progress bar while presenting

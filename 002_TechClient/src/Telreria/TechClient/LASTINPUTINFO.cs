@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace TechClient
+namespace Telreria.TechClient
 {
     /// <summary>
     /// Field order and uint sizes must stay as they are to match the native input-time structure;

@@ -13,7 +13,7 @@ using Brushes = System.Windows.Media.Brushes;
 using OtpNet; // Import OtpNet library for TOTP
 using QRCoder; // Import QRCoder library for QR code generation
 
-namespace TechClient
+namespace Telreria.TechClient
 {
     public partial class MFASettingsControl : UserControl
     {
@@ -186,7 +186,7 @@ namespace TechClient
             ShowDisable = false;
 
             MessageBox.Show("OTP Disabled for this instance of TechIDManager.");
-            MainWindow.IsMFAForced(false, forceDisable: false);
+            MainWindow.IsMFAForced(false, isReturningFromSetup: false);
         }
 
         private void Button_Click_Confirm(object sender, RoutedEventArgs e)
@@ -199,7 +199,7 @@ namespace TechClient
                 var verificationWindow = new VerificationWindow(previous: 1, future: 1);
                 if (totp.VerifyTotp(ConfirmTextBox.Text, out matchedTimeStepTime, verificationWindow))
                 {
-                    Telreria.PasswordGenerator generator = new Telreria.PasswordGenerator(new Telreria.RESTData.PasswordCriteria()
+                    Telreria.PasswordGenerator generator = new Telreria.PasswordGenerator(new RESTData.PasswordCriteria()
                     {
                         Length = 12,
                         IncludeDashes = false,
@@ -230,7 +230,7 @@ namespace TechClient
 
                 // This runs on both success and failure, so the forced-MFA state is re-evaluated
                 // either way.
-                MainWindow.IsMFAForced(false, forceDisable: true);
+                MainWindow.IsMFAForced(false, isReturningFromSetup: true);
             }
         }
 

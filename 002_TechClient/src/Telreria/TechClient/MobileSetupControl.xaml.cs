@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using QRCoder;
 using Telreria;
 
-namespace TechClient
+namespace Telreria.TechClient
 {
     /// <summary>
     /// The Mobile Setup Control will show keys as QR codes for the user to scan with their Android phone

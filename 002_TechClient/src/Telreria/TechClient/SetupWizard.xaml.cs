@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using InputLanguage = System.Windows.Forms.InputLanguage;
 
-namespace TechClient;
+namespace Telreria.TechClient;
 
 public partial class SetupWizard : Window
 {
@@ -83,7 +83,7 @@ public partial class SetupWizard : Window
 			SetupKeys.PP = PassPhrase;
 			// SetupKeys.PP is set before the check because VerifyPPIsUsable reads it from the keys
 			// object.
-			if (!SetupKeys.VerifyPPIsUsable(complainOnNonHex: true))
+			if (!SetupKeys.VerifyPPIsUsable(ShowMessages: true))
 			{
 				ErrorText.Text = $"Bad PassPhrase. Try something else. (Minimum length: {8})";
 				return false;

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 
-namespace TechClient {
+namespace Telreria.TechClient {
     // This class lets a second instance of SDDL connect to the application already running.
     class WindowMessager {
         //found https://stackoverflow.com/questions/3100221/c-sharp-getting-windows-handles-of-all-windows-that-have-a-certain-title
