@@ -1,7 +1,6 @@
 using Telreria.Unencrypted;
 using System.Windows;
 using System.Windows.Controls;
-using TecDLLConsts;
 
 namespace Telreria.TechClient
 {

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Telreria.Unencrypted;
-using static Telreria.TechClient.Consts.UsageType;
+using static Telreria.Consts.UsageType;
 
 namespace Telreria.TechClient
 {

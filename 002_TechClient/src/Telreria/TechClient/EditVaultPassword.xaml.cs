@@ -5,7 +5,7 @@ using System.Linq;
 
 using Telreria.Unencrypted;
 
-using Consts;
+using static Telreria.Consts;
 
 
 namespace Telreria.TechClient

@@ -1,4 +1,3 @@
-using Natro;
 using System;
 using System.Threading;
 using WindowsInput;

@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Telreria.TechIDProtocol.Wrapper;
 
 #nullable enable
 
@@ -266,7 +265,7 @@ namespace Telreria.TechClient {
 		public static bool IsMFAResetApproved(string clientGuid, KeysAES tempKeys) {
 			MainWindow mw = (MainWindow)Application.Current.MainWindow;
 			mw.CreateCentralHost(clientGuid, tempKeys.PublicKey);
-			Telreria.TechIDProtocol.Wrapper.RESTData.SimpleReturn sr = mw.CentralHost.tech.GetAllowMFAReset(tempKeys.RSAWrapper);
+			RESTData.SimpleReturn sr = mw.CentralHost.tech.GetAllowMFAReset(tempKeys.RSAWrapper);
 			return sr.Success && sr.Data == "true";
 		}
 		public static void SetupCentralHost(string clientGuid, string techPublicKey) {
@@ -776,7 +775,7 @@ namespace Telreria.TechClient {
 
 		public void UpdateTheme() {
 			UpdateBranding();
-			if (this.ThemeWatcher.GetWindowsTheme() == WindowsTheme.Light) {
+			if (this.ThemeWatcher.GetWindowsTheme() == ThemeWatcher.WindowsTheme.Light) {
 				Application.Current.Resources.MergedDictionaries[styleModeIndex].Source = new Uri("/Themes/Light.xaml", UriKind.Relative);
 				if (LockScreenImage != null) {
 					this.LockScreenImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"/Resources/icon_password_black.png", UriKind.Relative));

@@ -7,8 +7,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using BasicLogger;
-using DataEncryption.JsonTools;
+using static BasicLogger;
 using Telreria.Unencrypted;
 using RESTData;
 

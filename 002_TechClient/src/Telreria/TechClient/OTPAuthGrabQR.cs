@@ -1,5 +1,4 @@
 using ZXing;
-using ZXing.Windows.Compatibility;
 
 namespace Telreria.TechClient
 {
@@ -26,7 +25,13 @@ namespace Telreria.TechClient
                     {
                         g.CopyFromScreen(screenLeft, screenTop, 0, 0, bmp.Size);
                     }
-                    Result res = new ZXing.BarcodeReader().Decode(bmp);
+                    // ZXing.Net reads raw pixels: 32 bits a pixel are blue, green, red, alpha in memory.
+                    var rect = new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height);
+                    var data = bmp.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    byte[] pixels = new byte[data.Stride * bmp.Height];
+                    System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                    bmp.UnlockBits(data);
+                    Result res = new BarcodeReaderGeneric().Decode(new RGBLuminanceSource(pixels, bmp.Width, bmp.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
                     if (res != null)
                     {
                         if (res.Text.StartsWith(OTPAuth.OTPHeader))

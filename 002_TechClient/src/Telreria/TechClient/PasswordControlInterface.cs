@@ -1,5 +1,4 @@
 using Microsoft.Windows.Themes;
-using Natro;
 using Telreria.Unencrypted;
 using System;
 using System.Collections.Generic;
@@ -14,8 +13,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using static Telreria.TechClient.RESTData;
-using static Telreria.TechClient.RESTServicesClient;
+using RESTData;
 
 
 namespace Telreria.TechClient
@@ -23,8 +21,9 @@ namespace Telreria.TechClient
   /// <summary>
   /// Base for the account views: saves and restores column layout and sort, runs typing and
   /// clipboard copying, and shows status messages.
+  /// Not abstract: the markup compiler refuses a name on a root element of an abstract type.
   /// </summary>
-  public abstract class PasswordControlInterface : UserControl
+  public class PasswordControlInterface : UserControl
   {
     protected readonly MainWindow MainWindow;
     protected readonly KeySender keySender;
@@ -34,7 +33,7 @@ namespace Telreria.TechClient
 
     private System.Threading.Timer? MessageClear;
 
-    protected abstract string OptionPrefix { get; }
+    protected virtual string OptionPrefix => "";
 
     protected override void OnRender(DrawingContext drawingContext)
     {
@@ -44,25 +43,25 @@ namespace Telreria.TechClient
       base.OnRender(drawingContext);
     }
 
-    public abstract void RefreshAccountInfo(bool alwaysRefresh = false);
+    public virtual void RefreshAccountInfo(bool alwaysRefresh = false) { }
 
-    public abstract void SaveSpecialOptions();
-    public abstract void SaveBeforeExit();
+    public virtual void SaveSpecialOptions() { }
+    public virtual void SaveBeforeExit() { }
 
-    protected abstract void LoadColumnIndexOption(DataGridColumn column, string name);
-    protected abstract void LoadSortColumn();
-    protected abstract void LoadSpecialOptions();
-    protected abstract void LoadOptionsFromPreviousExit();
+    protected virtual void LoadColumnIndexOption(DataGridColumn column, string name) { }
+    protected virtual void LoadSortColumn() { }
+    protected virtual void LoadSpecialOptions() { }
+    protected virtual void LoadOptionsFromPreviousExit() { }
 
-    public abstract void SetMessage(string message = "");
+    public virtual void SetMessage(string message = "") { }
 
     protected List<string> WindowTitles = new();
 
-    protected abstract void ClearSearch(bool andApplyFilters = false);
+    protected virtual void ClearSearch(bool andApplyFilters = false) { }
 
-    protected abstract void ApplySearchFilters(bool clearWindowTitles = true);
+    protected virtual void ApplySearchFilters(bool clearWindowTitles = true) { }
 
-    protected abstract void ResetAllButtonLabels();
+    protected virtual void ResetAllButtonLabels() { }
 
     public PasswordControlInterface()
     {
@@ -201,57 +200,57 @@ namespace Telreria.TechClient
       }
     }
 
-    protected void SendCredential<T>(T? selectedItem, TextBlock buttonTB, TextBlock specialWarning, 
-      string cancelText, Consts.GetWhat getWhat, string sendWhat) where T : UnencryptedAccount
+    protected void SendCredential<T>(T? credential, TextBlock buttonLabel, TextBlock specialMessage, 
+      string buttonMessage, Consts.GetWhat getWhat, string usageType) where T : UnencryptedAccount
     {
-      if (selectedItem == null)
+      if (credential == null)
         return;
 
-      string button = buttonTB.Text.ToString();
+      string button = buttonLabel.Text.ToString();
       // The button shows the cancel text while a send is pending, so clicking it again cancels
       // that send instead of starting a new one.
-      if (button.Contains(cancelText))
+      if (button.Contains(buttonMessage))
       {
         keySender.CancelSend();
         ResetAllButtonTexts();
         return;
       }
 
-      if (selectedItem != null)
+      if (credential != null)
       {
-        T account = selectedItem;
+        T account = credential;
         ResetAllButtonTexts();
         keySender.ResetSend();
         if (MainWindow.CheckInputMapping())
-          specialWarning.Text = Consts.NonDefaultLanguageWithoutMappingUsedWarning;
-        buttonTB.Text = cancelText;
-        account.PostUsage(sendWhat);
+          specialMessage.Text = Consts.NonDefaultLanguageWithoutMappingUsedWarning;
+        buttonLabel.Text = buttonMessage;
+        account.PostUsage(usageType);
         keySender.SetSendKeys(account.GetCredential(getWhat));
         if (MainWindow.MinimizeOnSend)
           MainWindow.Minimize();
       }
     }
 
-    protected void CopyCredential<T>(T? selectedItem, Consts.GetWhat getWhat, string sendWhat, string msg) where T : UnencryptedAccount
+    protected void CopyCredential<T>(T? credential, Consts.GetWhat getWhat, string usageType, string message) where T : UnencryptedAccount
     {
-      if (selectedItem == null)
+      if (credential == null)
         return;
 
       try
       {
-        if (selectedItem != null)
+        if (credential != null)
         {
-          T account = selectedItem;
+          T account = credential;
           keySender.CancelSend();
           ResetAllButtonTexts();
-          account.PostUsage(sendWhat);
+          account.PostUsage(usageType);
           clearingClipboard.SetClipboardWithAutoclear(
             string.Join("", account.GetCredential(getWhat)),
             (getWhat == Consts.GetWhat.OTP) ? account.OTPRemainingSeconds : ((getWhat == Consts.GetWhat.Password) ? Consts.ClipboardClearSeconds : 0),
             getWhat);
           if (getWhat == Consts.GetWhat.OTP)
-            msg += $"\n(Valid for {account.OTPRemainingSeconds}s)";
-          SetMessageWithClear(msg);
+            message += $"\n(Valid for {account.OTPRemainingSeconds}s)";
+          SetMessageWithClear(message);
         }
       }
       catch (Exception e)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Controls;
-using static Telreria.TechClient.RESTData;
+using RESTData;
 
 namespace Telreria.TechClient
 {

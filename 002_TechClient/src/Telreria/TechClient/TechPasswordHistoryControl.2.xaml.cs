@@ -111,7 +111,7 @@ namespace Telreria.TechClient
 			}
 			catch (Exception ex)
 			{
-				MainWindow.LogMessage($"Failed loading Tech Password History for {TechPasswordId}: {ex.Message}.", level: BasicLogger.LogLevels.Info);
+				MainWindow.LogMessage($"Failed loading Tech Password History for {TechPasswordId}: {ex.Message}.", logLevel: BasicLogger.LogLevels.Info);
 				VM.IsOnline = false;
 				VM.InfoIsCached = true;
 			}

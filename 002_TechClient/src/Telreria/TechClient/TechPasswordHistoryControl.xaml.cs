@@ -1,9 +1,7 @@
 #region Using Directives
 
-using BasicLogger;
 using System.Windows;
 using System.Windows.Controls;
-using DataEncryption.JsonTools;
 using Telreria.Unencrypted;
 
 #endregion Using Directives

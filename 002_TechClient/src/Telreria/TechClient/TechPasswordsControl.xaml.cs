@@ -415,7 +415,7 @@ namespace Telreria.TechClient
         }
         void EditPassword(Unencrypted.UnencryptedTechAccount uai)
         {
-            var edit = new EditTechPassword(uai, isEdit: true, isCached: VM.InfoIsCached);
+            var edit = new EditTechPassword(uai, isEditing: true, isReadOnly: VM.InfoIsCached);
             var result = edit.ShowDialog();
             // With cached data the edit dialog still opens, but its result is discarded and
             // nothing is uploaded.
@@ -500,19 +500,19 @@ namespace Telreria.TechClient
         }
         private void ButtonSendBoth_Click(object sender, RoutedEventArgs e)
         {
-            SendCredential(VM.SelectedAccount, TextBlockSendBoth, LabelSpecialWarning, cancelWord: Consts.ButtonText.CancelBoth, what: Consts.GetWhat.Both, usageType: Consts.UsageType.SendBoth);
+            SendCredential(VM.SelectedAccount, TextBlockSendBoth, LabelSpecialWarning, Consts.ButtonText.CancelBoth, Consts.GetWhat.Both, Consts.UsageType.SendBoth);
         }
         private void ButtonSendUsername_Click(object sender, RoutedEventArgs e)
         {
-            SendCredential(VM.SelectedAccount, TextBlockSendUsername, LabelSpecialWarning, cancelWord: Consts.ButtonText.CancelUserName, what: Consts.GetWhat.UserName, usageType: Consts.UsageType.SendUser);
+            SendCredential(VM.SelectedAccount, TextBlockSendUsername, LabelSpecialWarning, Consts.ButtonText.CancelUserName, Consts.GetWhat.UserName, Consts.UsageType.SendUser);
         }
         private void ButtonSendPassword_Click(object sender, RoutedEventArgs e)
         {
-            SendCredential(VM.SelectedAccount, TextBlockSendPassword, LabelSpecialWarning, cancelWord: Consts.ButtonText.CancelPassword, what: Consts.GetWhat.Password, usageType: Consts.UsageType.SendPass);
+            SendCredential(VM.SelectedAccount, TextBlockSendPassword, LabelSpecialWarning, Consts.ButtonText.CancelPassword, Consts.GetWhat.Password, Consts.UsageType.SendPass);
         }
         private void ButtonSendOTP_Click(object sender, RoutedEventArgs e)
         {
-            SendCredential(VM.SelectedAccount, TextBlockSendOTP, LabelSpecialWarning, cancelWord: Consts.ButtonText.CancelOTP, what: Consts.GetWhat.OTP, usageType: Consts.UsageType.SendOTP);
+            SendCredential(VM.SelectedAccount, TextBlockSendOTP, LabelSpecialWarning, Consts.ButtonText.CancelOTP, Consts.GetWhat.OTP, Consts.UsageType.SendOTP);
         }
 
         private void ButtonCopyUsername_Click(object sender, RoutedEventArgs e)

@@ -1,5 +1,4 @@
 using Telreria.Unencrypted;
-using TelreriaBasicData;
 
 namespace Telreria.TechClient
 {

@@ -1,5 +1,4 @@
 using RESTData;
-using Telreria.TechClient.local;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -446,7 +445,7 @@ namespace Telreria.TechClient
             {
                 return;
             }
-            var dialog = new EditVaultPassword(uai, add: true, VM.InfoIsCached);
+            var dialog = new EditVaultPassword(uai, isEditing: true, VM.InfoIsCached);
             var result = dialog.ShowDialog();
             // With cached data the dialog still opens, but its result is never uploaded.
             if (VM.InfoIsCached)
