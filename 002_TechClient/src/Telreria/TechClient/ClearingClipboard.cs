@@ -4,13 +4,17 @@ using System.Windows;
 
 namespace Telreria.TechClient {
     public class ClearingClipboard {
-        PasswordControlInterface HostControl;
+        System.Windows.Controls.UserControl HostControl;
+        Action<string> SetMessage;
 
         Timer ClipboardClear;
         DateTime ClearAtTime;
         Telreria.Consts.GetWhat CopiedWhat;
-        public ClearingClipboard(PasswordControlInterface hostControl) {
+        public ClearingClipboard(PasswordControlInterface hostControl) : this(hostControl, hostControl.SetMessage) { }
+        /// <summary> For a host that is no PasswordControlInterface, such as the older generation's controls. </summary>
+        public ClearingClipboard(System.Windows.Controls.UserControl hostControl, Action<string> setMessage) {
             HostControl = hostControl;
+            SetMessage = setMessage;
         }
 
         void ClearClipboardFinally(object newContents) {
@@ -43,12 +47,12 @@ namespace Telreria.TechClient {
         void ClearClipboardWithAccess(object newContents) {
             if(ClearAtTime < DateTime.Now) {
                 PasswordControlInterface.CallDispatched(HostControl.Dispatcher, () => ClearClipboardFinally(newContents));
-                HostControl.SetMessage("");
+                SetMessage("");
                 return;
             }
 
             var waitTime = ClearAtTime.Subtract(DateTime.Now);
-            HostControl.SetMessage((CopiedWhat == Telreria.Consts.GetWhat.OTP ? "OTP" : "Password") + " Copied\n(Cleared in " + waitTime.TotalSeconds.ToString("0") + "s)");
+            SetMessage((CopiedWhat == Telreria.Consts.GetWhat.OTP ? "OTP" : "Password") + " Copied\n(Cleared in " + waitTime.TotalSeconds.ToString("0") + "s)");
             if(ClipboardClear == null) {
                 ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
             } else {
