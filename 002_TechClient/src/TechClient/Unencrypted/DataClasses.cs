@@ -1,11 +1,11 @@
-using Telreria.RESTData;
+using RESTData;
 using Telreria.TechClient;
-using Telreria.Consts;
+using static Telreria.Consts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Documents;
-using AOF;
+using Telreria.Unencrypted;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.ComponentModel;
@@ -68,7 +68,7 @@ namespace TechClient.Unencrypted
         /// <param name="getWhat"></param>
         /// <returns></returns>
         /// <exception cref="Exception"></exception>
-        public string[] GetCredential(GetWhat getWhat)
+        public override string[] GetCredential(GetWhat getWhat)
         {
             // Every branch returns a two-element array of user name then password (or OTP code in
             // the first slot); callers can index 0 and 1 without checking length.
@@ -256,6 +256,7 @@ namespace TechClient.Unencrypted
         }
         public bool IsPolling { get; set; }
         public int TimesPolled { get; set; }
+        public override void PostUsage(string usageType) { } // the older screens post usage through CentralHost themselves
     }
 
     /// <summary>
@@ -272,6 +273,8 @@ namespace TechClient.Unencrypted
         public string Site { get; set; } = "";
         /// <summary> Decrypted Guid.  Not persisted locally and thus not reset on load. </summary>
         public string Guid { get; set; } = "";
+        /// <summary> Set by the edit dialog when OK finds a field changed. </summary>
+        public bool Changed;
 
         /// <summary>
         /// Null means the value is not yet computed. The cached result is not reset when Site
@@ -366,9 +369,9 @@ namespace TechClient.Unencrypted
                 CreatedDateTime = this.LastChanged,
                 Description = this.Description,
                 Name = this.Name,
-                EncryptedPassword = MainWindow.Keys.EncryptS(this.Password, "Tech",""),
-                EncryptedUserName = MainWindow.Keys.EncryptS(this.UserName, "Tech", ""),
-                EncryptedSecondFactor = MainWindow.Keys.EncryptS(this.SecondFactor, "Tech", ""),
+                EncryptedPassword = MainKeys.EncryptS(this.Password, "Tech",""),
+                EncryptedUserName = MainKeys.EncryptS(this.UserName, "Tech", ""),
+                EncryptedSecondFactor = MainKeys.EncryptS(this.SecondFactor, "Tech", ""),
                 Site = this.Site,
                 TechPasswordId = this.TechPasswordId
             };
@@ -382,6 +385,9 @@ namespace TechClient.Unencrypted
         {
             return ais.Select(ai => new UnencryptedTechAccount(ai));
         }
+
+        public override void PostUsage(string usageType) { } // the older screens post usage through CentralHost themselves
+        public override string[] GetCredential(GetWhat getWhat) => GetCredential(getWhat.ToString());
 
         /// <summary>
         /// Return selected data for one credential type.
@@ -451,7 +457,7 @@ namespace TechClient.Unencrypted
             }
             else
             {
-                return MainWindow?.VaultKeys.TryDecryptS(value, VaultKeyName, VaultKeyId, "Error Decrypting");
+                return VaultKeys.TryDecryptS(value, VaultKeyName, VaultKeyId, "Error Decrypting");
             }
         }
 
@@ -463,11 +469,11 @@ namespace TechClient.Unencrypted
         {
             if (IsShared)
             {
-                return MainWindow.VaultKeys.EncryptS(value, VaultKeyName, VaultKeyId);
+                return VaultKeys.EncryptS(value, VaultKeyName, VaultKeyId);
             }
             else
             {
-                MainWindow?.ShowMessageBox($"Can't encrypt with Vault {VaultId}; the key for that vault is not shared.");
+                MainWindow.ShowMessageBox($"Can't encrypt with Vault {VaultId}; the key for that vault is not shared.");
                 return "";
             }
         }
@@ -511,6 +517,9 @@ namespace TechClient.Unencrypted
 
             SearchHash = sih.ToList();
         }
+
+        public override void PostUsage(string usageType) { } // the older screens post usage through CentralHost themselves
+        public override string[] GetCredential(GetWhat getWhat) => GetCredential(getWhat.ToString());
 
         /// <summary>
         /// Returns a credential of the desired type.
@@ -578,7 +587,7 @@ namespace TechClient.Unencrypted
             VaultName = ai.VaultName;
             // IsShared reflects the key store at the time of this call. It must run after VaultId
             // is assigned above, because the key name and id are derived from it.
-            IsShared = MainWindow.VaultKeys.HasKey(VaultKeyName, VaultKeyId);
+            IsShared = VaultKeys.HasKey(VaultKeyName, VaultKeyId);
         }
 
         /// <summary>
@@ -695,6 +704,9 @@ namespace TechClient.Unencrypted
 
         /// <summary> Decrypted DateTimeArchived. </summary>
         public DateTime DateArchived { get; set; }
+
+        public override void PostUsage(string usageType) { } // the older screens post usage through CentralHost themselves
+        public override string[] GetCredential(GetWhat getWhat) => GetCredential(getWhat.ToString());
 
         /// <summary>
         /// Returns a credential of the desired type.
@@ -870,7 +882,7 @@ namespace TechClient.Unencrypted
             }
             else
             {
-                return MainWindow?.VaultKeys.TryDecryptS(value, VaultKeyName, VaultKeyId, "Error Decrypting");
+                return VaultKeys.TryDecryptS(value, VaultKeyName, VaultKeyId, "Error Decrypting");
             }
         }
 
@@ -882,11 +894,11 @@ namespace TechClient.Unencrypted
         {
             if (IsShared)
             {
-                return MainWindow.VaultKeys.EncryptS(value, VaultKeyName, VaultKeyId);
+                return VaultKeys.EncryptS(value, VaultKeyName, VaultKeyId);
             }
             else
             {
-                MainWindow?.ShowMessageBox($"Can't encrypt with Vault {VaultId}; the key for that vault is not shared.");
+                MainWindow.ShowMessageBox($"Can't encrypt with Vault {VaultId}; the key for that vault is not shared.");
                 return "";
             }
         }
@@ -941,6 +953,9 @@ namespace TechClient.Unencrypted
             SearchHash = sih.ToList();
         }
 
+        public override void PostUsage(string usageType) { } // the older screens post usage through CentralHost themselves
+        public override string[] GetCredential(GetWhat getWhat) => GetCredential(getWhat.ToString());
+
         /// <summary>
         /// Returns a credential of the desired type.
         /// </summary>
@@ -991,7 +1006,7 @@ namespace TechClient.Unencrypted
 
             // Must follow the VaultId assignment because the key lookup uses the derived name and
             // id.
-            if (MainWindow.VaultKeys.HasKey(VaultKeyName, VaultKeyId))
+            if (VaultKeys.HasKey(VaultKeyName, VaultKeyId))
             {
                 IsShared = true;
             }
@@ -1019,7 +1034,7 @@ namespace TechClient.Unencrypted
         }
     }
 
-    public class VaultCredentialData : AOF.DataRow
+    public class VaultCredentialData : Telreria.DataRow
     {
         public string Name { get; set; }
         public string Site { get; set; }
@@ -1036,7 +1051,7 @@ namespace TechClient.Unencrypted
         }
     }
 
-    public class VaultShareMessageRow : AOF.DataRow
+    public class VaultShareMessageRow : Telreria.DataRow
     {
         public VaultShareRequestMessage Original;
         public string ShareByManagerEmail { get; set; }
