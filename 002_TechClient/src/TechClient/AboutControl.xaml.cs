@@ -1,3 +1,4 @@
+using Telreria.TechClient;
 using System;
 using Telreria;
 using System.Windows;

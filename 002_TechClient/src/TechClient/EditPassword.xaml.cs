@@ -145,12 +145,12 @@ namespace TechClient
 
         private void ButtonSuggest_Click(object sender, RoutedEventArgs e)
         {
-            PasswordValue = PasswordGenerator.SuggestPassword(16);
+            PasswordValue = PasswordGenerator.SuggestRandomPassword(16);
         }
         private void ButtonPlus8_Click(object sender, RoutedEventArgs e)
         {
             // Appends 8 more characters, e.g. a 16 character suggestion becomes 24.
-            PasswordValue += PasswordGenerator.SuggestPassword(8);
+            PasswordValue += PasswordGenerator.SuggestRandomPassword(8);
         }
         /// <summary>
         /// Captures an mfa qr code shown on the screen.
@@ -173,8 +173,12 @@ namespace TechClient
                     memoryGraphics.CopyFromScreen(screenLeft, screenTop, 0, 0, memoryImage.Size);
                 }
 
-                IBarcodeReader reader = new BarcodeReader();
-                var result = reader.Decode(memoryImage);
+                // ZXing.Net reads raw pixels: 32 bits a pixel are blue, green, red, alpha in memory.
+                var data = memoryImage.LockBits(new Rectangle(0, 0, memoryImage.Width, memoryImage.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                byte[] pixels = new byte[data.Stride * data.Height];
+                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                memoryImage.UnlockBits(data);
+                var result = new BarcodeReaderGeneric().Decode(new RGBLuminanceSource(pixels, data.Width, data.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
 
                 // Nothing decoded on screen leaves every field as it was.
                 if (result == null) return;

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using BasicLogger;
+using Telreria.TechClient;
 using Telreria;
 using TechClient.Unencrypted;
 
@@ -112,7 +112,7 @@ namespace TechClient
         /// Filled only for new entries. While editing they stay null, and the NewOnly combo boxes
         /// are collapsed.
         /// </summary>
-        public List<VaultData> Vaults { get; private set; }
+        public List<Telreria.Unencrypted.VaultData> Vaults { get; private set; }
         public List<string> Leafs { get; private set; }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace TechClient
         {
             if (!originalAccount.IsShared)
             {
-                MainWindow.LogMessage($"{nameof(EditVaultPassword)}: Somehow managed to get into a forbidden state.", LogLevels.Unspecified);
+                MainWindow.LogMessage($"{nameof(EditVaultPassword)}: Somehow managed to get into a forbidden state.", BasicLogger.LogLevels.Unspecified);
                 Loaded += EditVaultPassword_Loaded;
                 return;
             }
@@ -161,7 +161,7 @@ namespace TechClient
                 // Only vaults whose key can be decrypted are offered, and OK refuses a new entry
                 // without a vault.
                 Vaults = [.. mw.VaultsData.Where((vault) => vault.IsKeyDecryptable)];
-                Leafs = [.. mw.AccountLeafs.Select((leaf) => leaf.Path)];
+                Leafs = [.. mw.AccountLeafsVault.Select((leaf) => leaf.Path)];
             }
 
             // Must be created before SecondFactorValue is assigned below, because the change
@@ -252,7 +252,7 @@ namespace TechClient
             if (!IsEditing)
             {
                 int? vaultId = null;
-                if (VaultSelected.SelectedItem is VaultData vault)
+                if (VaultSelected.SelectedItem is Telreria.Unencrypted.VaultData vault)
                 {
                     vaultId = vault.Vault.VaultId;
                 }
@@ -344,12 +344,12 @@ namespace TechClient
         /// </summary>
         private void ButtonSuggest_Click(object sender, RoutedEventArgs e)
         {
-            PasswordValue = PasswordGenerator.SuggestPassword(16);
+            PasswordValue = PasswordGenerator.SuggestRandomPassword(16);
         }
 
         private void ButtonPlus8_Click(object sender, RoutedEventArgs e)
         {
-            PasswordValue += PasswordGenerator.SuggestPassword(8);
+            PasswordValue += PasswordGenerator.SuggestRandomPassword(8);
         }
 
         /// <summary>
@@ -358,7 +358,7 @@ namespace TechClient
         /// </summary>
         void CopyOTP(object sender, RoutedEventArgs e)
         {
-            MainWindow.CentralHost.tech.PostVaultPasswordUsage(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.CopyOTP, MainWindow.Keys.RSAWrapper);
+            MainWindow.CentralHost.tech.PostVaultPasswordUsageSigned(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.CopyOTP, MainWindow.Keys.RSAWrapper);
             Clipboard.SetDataObject(EditedAccount?.OTPCode);
         }
 
@@ -368,14 +368,14 @@ namespace TechClient
             // suggested one is not reported.
             if (PasswordValue == OldPassword)
             {
-                MainWindow.CentralHost.tech.PostVaultPasswordUsage(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.CopyPass, MainWindow.Keys.RSAWrapper);
+                MainWindow.CentralHost.tech.PostVaultPasswordUsageSigned(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.CopyPass, MainWindow.Keys.RSAWrapper);
             }
             Clipboard.SetDataObject(PasswordValue);
         }
 
         void CopyOld(object sender, RoutedEventArgs e)
         {
-            MainWindow.CentralHost.tech.PostVaultPasswordUsage(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.CopyPass, MainWindow.Keys.RSAWrapper);
+            MainWindow.CentralHost.tech.PostVaultPasswordUsageSigned(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.CopyPass, MainWindow.Keys.RSAWrapper);
             Clipboard.SetDataObject(OldPassword);
         }
 
@@ -390,7 +390,7 @@ namespace TechClient
 
         private void ShowablePassword_PasswordViewed(object sender, EventArgs e)
         {
-            MainWindow.CentralHost.tech.PostVaultPasswordUsage(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.ViewPass, MainWindow.Keys.RSAWrapper);
+            MainWindow.CentralHost.tech.PostVaultPasswordUsageSigned(OriginalAccount.VaultPasswordId, Telreria.Consts.UsageType.ViewPass, MainWindow.Keys.RSAWrapper);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace TechClient
             var authResult = sender as AuthResult;
             // Unlocks only for an AuthResult that these keys accept; anything else is logged at
             // debug level.
-            if (authResult != null && TestKeys.CheckAuth(authResult))
+            if (authResult != null && KeysAES.CheckAuth(authResult))
             {
                 MainWindow.UnLockScreen();
             }

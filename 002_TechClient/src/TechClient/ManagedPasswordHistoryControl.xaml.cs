@@ -1,3 +1,4 @@
+using Telreria.TechClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +18,7 @@ namespace TechClient
 		/// Bound through a command binding so F5 reloads the history the same way the Refresh
 		/// button does.
 		/// </summary>
-		public static RoutedCommand Refresh = new RoutedCommand("Refresh", typeof(ManagedPasswordControl), new InputGestureCollection()
+		public static RoutedCommand Refresh = new RoutedCommand("Refresh", typeof(ManagedPasswordsControl), new InputGestureCollection()
 		{
 			new KeyGesture(Key.F5)
 		});
@@ -171,7 +172,7 @@ namespace TechClient
 				// the cancel check above recognises a second press.
 				tb.Text = cancelText;
 				// if sending credentials, update the last sent field
-				MainWindow.CentralHost.tech.PostAccountUsage(ManagedAccount.DomainId, sendWhat + "history", MainWindow.Keys.RSAWrapper);
+				MainWindow.CentralHost.tech.PostAccountUsageSigned(ManagedAccount.DomainId, sendWhat + "history", MainWindow.Keys.RSAWrapper);
 
 				// Usage is posted before the keys are queued, so every send is reported even if it
 				// is later cancelled.
@@ -196,9 +197,9 @@ namespace TechClient
 					keySender.CancelSend();
 					ResetAllButtonTexts();
 					// if sending credentials, update the last sent field
-					MainWindow.CentralHost.tech.PostAccountUsage(ManagedAccount.DomainId, sendWhat + "history", MainWindow.Keys.RSAWrapper);
+					MainWindow.CentralHost.tech.PostAccountUsageSigned(ManagedAccount.DomainId, sendWhat + "history", MainWindow.Keys.RSAWrapper);
 
-					clearingClipboard.SetClipboardWithAutoclear(String.Join("", account.GetCredential(getWhat)), getWhat == Telreria.Consts.GetWhat.Password);
+					clearingClipboard.SetClipboardWithAutoclear(String.Join("", account.GetCredential(getWhat)), getWhat == Telreria.Consts.GetWhat.Password ? Telreria.Consts.ClipboardClearSeconds : 0);
 					// OTP message example: "OTP Copied\n(Valid for 30s)" when OTPRemainingSeconds
 					// is 30.
 					if (getWhat == Telreria.Consts.GetWhat.OTP) msg += String.Format("\n(Valid for {0}s)", account.OTPRemainingSeconds);
@@ -215,15 +216,15 @@ namespace TechClient
 		/// Returns an empty list if the server call throws, and records the offline state in
 		/// IsOnline and InfoIsCached.
 		/// </summary>
-		private List<Telreria.RESTData.ArchiveAccountInfo> LoadPasswords(int passwordId)
+		private List<RESTData.ArchiveAccountInfo> LoadPasswords(int passwordId)
 		{
 			MainWindow.LogMessage($"Run: ManagedPasswordHistoryControl.LoadPasswords {DateTime.Now.ToLocalTime()}", BasicLogger.LogLevels.Unspecified);
-			List<Telreria.RESTData.ArchiveAccountInfo> result = new List<Telreria.RESTData.ArchiveAccountInfo>();
+			List<RESTData.ArchiveAccountInfo> result = new List<RESTData.ArchiveAccountInfo>();
 			try
 			{
 				MainWindow.LogMessage($"Refreshing Managed Password History for {passwordId} at {DateTime.Now.ToLocalTime()}", BasicLogger.LogLevels.Unspecified);
 				Telreria.RESTClient.connected = true;
-				result = this.MainWindow.CentralHost.tech.GetArchiveAccountInfoList(passwordId, MainWindow.Keys.PublicKey);
+				result = this.MainWindow.CentralHost.tech.GetArchiveManagedPasswordInfoList(passwordId, MainWindow.Keys.RSAWrapper);
 				IsOnline = true;
 				InfoIsCached = false;
 			}

@@ -1,3 +1,4 @@
+using Telreria.TechClient;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -36,11 +37,11 @@ namespace TechClient {
         public PasswordControlInterface() {
             MainWindow = Application.Current.MainWindow as MainWindow;
             keySender = new KeySender(this);
-            clearingClipboard = new ClearingClipboard(this);
+            clearingClipboard = new ClearingClipboard(this, SetMessage);
         }
 
-        protected readonly List<AccountInfoColumn<Unencrypted.UnencryptedAccount>> co;
-        protected readonly AccountInfoColumn<Unencrypted.UnencryptedAccount> cp;
+        protected readonly List<AccountInfoColumn<Telreria.Unencrypted.UnencryptedAccount>> co;
+        protected readonly AccountInfoColumn<Telreria.Unencrypted.UnencryptedAccount> cp;
         protected bool rendered = false;
         protected override void OnRender(DrawingContext drawingContext) {
             rendered = true;

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using TechClient.Unencrypted;
 using Telreria;
-using BasicLogger;
 
 namespace TechClient
 {

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
-using Telreria.RESTData;
-using Telreria.TelreriaUtilities;
-using Telreria.TelreriaWPF;
+using RESTData;
+using Telreria.TechClient;
 using System;
 using System.Diagnostics.Eventing.Reader;
 using System.IO;

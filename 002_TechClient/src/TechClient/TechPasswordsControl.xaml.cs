@@ -1,5 +1,5 @@
 using Telreria;
-using Telreria.RESTData;
+using RESTData;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -9,7 +9,8 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static TechClient.MainWindow;
+using static Telreria.TechClient.MainWindow;
+using Telreria.TechClient;
 
 namespace TechClient
 {
@@ -86,7 +87,7 @@ namespace TechClient
 
         protected override void LoadColumnIndexOption(DataGridColumn column, string name)
         {
-            PasswordControlInterface.LoadColumnIndexOption(this.DataGridUsernamesPasswords, column, name);
+            LoadColumnIndexOption(this.DataGridUsernamesPasswords, column, name);
         }
 
         protected override void LoadOptionsFromPreviousExit()
@@ -106,7 +107,7 @@ namespace TechClient
             {
                 MainWindow.LogMessage("User Passwords Refreshing", BasicLogger.LogLevels.Unspecified);
                 RESTClient.connected = true;//RESTClient is global signal to see if we are on-line
-                ret = this.MainWindow.CentralHost.GetTechPasswordList(this.MainWindow.Keys.PublicKey);
+                ret = this.MainWindow.CentralHost.GetTechPasswordList(this.MainWindow.Keys.PublicKey, this.MainWindow.Keys.RSAWrapper);
                 // The cache file is written only after a successful server fetch, so it always
                 // holds the last list the server returned.
                 this.SaveCacheList(Consts.PathForTechPasswordCacheFile, ret);
@@ -287,7 +288,7 @@ namespace TechClient
                 tb.Text = cancelText;
                 // Usage is reported to the server before the keys are queued, so every send is
                 // logged even if it is later cancelled.
-                this.MainWindow.CentralHost.tech.PostTechPasswordUsage(tech.TechPasswordId, sendWhat, this.MainWindow.Keys.RSAWrapper);
+                this.MainWindow.CentralHost.tech.PostTechPasswordUsageSigned(tech.TechPasswordId, sendWhat, this.MainWindow.Keys.RSAWrapper);
                 this.keySender.SetSendKeys(tech.GetCredential(getWhat));
                 // Minimizing hands focus back to the window that should receive the typed keys.
                 if (this.MainWindow.MinimizeOnSend)
@@ -305,10 +306,10 @@ namespace TechClient
                     // together.
                     this.keySender.CancelSend();
                     ResetAllButtonTexts();
-                    this.MainWindow.CentralHost.tech.PostTechPasswordUsage(tech.TechPasswordId, sendWhat, this.MainWindow.Keys.RSAWrapper);
+                    this.MainWindow.CentralHost.tech.PostTechPasswordUsageSigned(tech.TechPasswordId, sendWhat, this.MainWindow.Keys.RSAWrapper);
                     // Only passwords use the clipboard auto-clear. The credential parts are joined
                     // with no separator.
-                    this.clearingClipboard.SetClipboardWithAutoclear(string.Join("", tech.GetCredential(getWhat)), getWhat == "Password");
+                    this.clearingClipboard.SetClipboardWithAutoclear(string.Join("", tech.GetCredential(getWhat)), getWhat == "Password" ? Consts.ClipboardClearSeconds : 0);
                     if (getWhat == "OTP")//Special for OTP
                     {
                         // The clipboard cannot carry how long the code stays valid, so the seconds
@@ -343,7 +344,7 @@ namespace TechClient
                 // A "view" usage is posted each time a shown account is selected or the row state
                 // is refreshed.
                 if (ShowAccountDetails)
-                    this.MainWindow.CentralHost.tech.PostTechPasswordUsage(tech.TechPasswordId, "view", this.MainWindow.Keys.RSAWrapper);
+                    this.MainWindow.CentralHost.tech.PostTechPasswordUsageSigned(tech.TechPasswordId, "view", this.MainWindow.Keys.RSAWrapper);
                 this.HasSecondFactor = !string.IsNullOrEmpty(tech.SecondFactor);
             };
 
@@ -412,7 +413,7 @@ namespace TechClient
 
         private void OpenAccountHistory()
         {
-            this.MainWindow.ShowTechPasswordHistory(this.DataGridUsernamesPasswords.SelectedItem as Unencrypted.UnencryptedTechAccount);
+            this.MainWindow.ShowTechPasswordHistory(this.DataGridUsernamesPasswords.SelectedItem as Telreria.Unencrypted.UnencryptedTechAccount);
         }
 
         private void DeletePassword()
@@ -459,7 +460,7 @@ namespace TechClient
         }
         private void EditPassword(Unencrypted.UnencryptedTechAccount utp)
         {
-            EditTechPassword editTechPassword = new EditTechPassword(utp, true);
+            EditPassword editTechPassword = new EditPassword(utp);
             bool? value = editTechPassword.ShowDialog();
             // A null dialog result counts as cancelled.
             if ((!value.HasValue ? false : value.Value))
@@ -469,7 +470,7 @@ namespace TechClient
         //Need to create new account
         private void AddCredential()
         {
-            EditTechPassword editTechPassword = new EditTechPassword();
+            EditPassword editTechPassword = new EditPassword();
             var result = editTechPassword.ShowDialog();
             if (result.HasValue && result.Value)
             {

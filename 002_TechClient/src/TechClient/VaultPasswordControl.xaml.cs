@@ -1,5 +1,6 @@
+using Telreria.TechClient;
 using Telreria;
-using Telreria.RESTData;
+using RESTData;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
@@ -32,12 +33,12 @@ namespace TechClient
         private static object UnfilteredAccountInfoLock = new object();
         private List<UnencryptedVaultPassword> UnfilteredAccountInfo = new List<UnencryptedVaultPassword>();
         public List<UnencryptedVaultPassword> PollingAccounts { get; set; } = new List<UnencryptedVaultPassword>();
-        public VaultPasswordControlViewModel VM { get; set; }
+        public VaultRequestsControlViewModel VM { get; set; }
         private List<CheckBox> AccountTypeCheckBoxes;
         private Timer MessageClear;
         public VaultPasswordControl()
         {
-            VM = new VaultPasswordControlViewModel();
+            VM = new VaultRequestsControlViewModel();
             InitializeComponent();
             DefaultSortColumn = new AccountInfoColumn<UnencryptedVaultPassword>{
                 column = DataGridColumnName,
@@ -165,10 +166,10 @@ namespace TechClient
                 // The connected flag is set before the calls, so each server call is attempted
                 // even if an earlier refresh marked the client offline.
                 RESTClient.connected = true;
-                MainWindow.AccountLeafs = MainWindow.CentralHost.tech.GetLeafs();
+                MainWindow.AccountLeafsVault = MainWindow.CentralHost.tech.GetLeafsVaults(MainWindow.Keys.RSAWrapper);
                 // Each part is cached as soon as it loads, so a failure partway through leaves
                 // earlier parts freshly cached and later ones from the previous run.
-                SaveCacheList(Consts.PathForLeafCacheFile, MainWindow.AccountLeafs);
+                SaveCacheList(Consts.PathForLeafCacheFile, MainWindow.AccountLeafsVault);
                 MainWindow.VaultsData = MainWindow.CentralHost.RefreshVaults(MainWindow.Keys, MainWindow.VaultKeys);
                 SaveCacheList(Consts.PathForVaultCacheFile, MainWindow.VaultsData);
                 vpl = MainWindow.CentralHost.GetVaultPasswordList(MainWindow.Keys, MainWindow.VaultKeys);
@@ -183,8 +184,8 @@ namespace TechClient
                 // after the password list arrived keeps the live list.
                 if (vpl.Count == 0 && File.Exists(Consts.PathForVaultPasswordCacheFile))
                 { //we have failed to do an actual load already, and there's a cache available
-                    MainWindow.AccountLeafs = LoadCacheList<AccountLeaf>(Consts.PathForLeafCacheFile);
-                    MainWindow.VaultsData = LoadCacheList<VaultData>(Consts.PathForVaultCacheFile);
+                    MainWindow.AccountLeafsVault = LoadCacheList<AccountLeaf>(Consts.PathForLeafCacheFile);
+                    MainWindow.VaultsData = LoadCacheList<Telreria.Unencrypted.VaultData>(Consts.PathForVaultCacheFile);
                     vpl = LoadCacheList<VaultPassword>(Consts.PathForVaultPasswordCacheFile);
                     MainWindow.LogMessage("Run: VaultPasswordControl.LoadPasswords showing cached info");
                     InfoIsCached = true;
@@ -317,7 +318,7 @@ namespace TechClient
             {
                 list = VM.CredentialTree.First().FlattenExpanded().ToList();
             }
-            IEnumerable<string> enumerable = from leaf in MainWindow.AccountLeafs.Select((AccountLeaf leaf) => leaf.Path).Distinct()
+            IEnumerable<string> enumerable = from leaf in MainWindow.AccountLeafsVault.Select((AccountLeaf leaf) => leaf.Path).Distinct()
                                              where !string.IsNullOrEmpty(leaf)
                                              select leaf;
             RootNode root = new RootNode
@@ -456,7 +457,7 @@ namespace TechClient
                 tb.Text = cancelText;
                 // Usage is reported before the keys are queued, so a send is logged even if it is
                 // later cancelled.
-                MainWindow.CentralHost.tech.PostVaultPasswordUsage(uap.VaultPasswordId, sendWhat, MainWindow.Keys.RSAWrapper);
+                MainWindow.CentralHost.tech.PostVaultPasswordUsageSigned(uap.VaultPasswordId, sendWhat, MainWindow.Keys.RSAWrapper);
                 keySender.SetSendKeys(uap.GetCredential(getWhat));
                 if (MainWindow.MinimizeOnSend)
                 {
@@ -472,10 +473,10 @@ namespace TechClient
                 {
                     keySender.CancelSend();
                     ResetAllButtonTexts();
-                    MainWindow.CentralHost.tech.PostVaultPasswordUsage(uap.VaultPasswordId, sendWhat, MainWindow.Keys.RSAWrapper);
+                    MainWindow.CentralHost.tech.PostVaultPasswordUsageSigned(uap.VaultPasswordId, sendWhat, MainWindow.Keys.RSAWrapper);
                     // Only passwords are passed the autoclear flag; user names and codes stay on
                     // the clipboard.
-                    clearingClipboard.SetClipboardWithAutoclear(string.Join("", uap.GetCredential(getWhat)), getWhat == "Password");
+                    clearingClipboard.SetClipboardWithAutoclear(string.Join("", uap.GetCredential(getWhat)), getWhat == "Password" ? Consts.ClipboardClearSeconds : 0);
                     if (getWhat == "OTP")
                     {
                         // The remaining seconds are read at copy time, so the message does not
@@ -516,7 +517,7 @@ namespace TechClient
                 {
                     // Revealing is reported on each selection change while shown; non-shared
                     // entries are reported as an attempted view.
-                    MainWindow.CentralHost.tech.PostVaultPasswordUsage(uap.VaultPasswordId, uap.IsShared ? "view" : "tryview", MainWindow.Keys.RSAWrapper);
+                    MainWindow.CentralHost.tech.PostVaultPasswordUsageSigned(uap.VaultPasswordId, uap.IsShared ? "view" : "tryview", MainWindow.Keys.RSAWrapper);
                 }
             }
             ButtonSendBoth.IsEnabled = PasswordItemsEnabled;
@@ -582,7 +583,7 @@ namespace TechClient
         }
         private void OpenAccountHistory()
         {
-            MainWindow.ShowVaultPasswordHistory(DataGridUsernamesPasswords.SelectedItem as UnencryptedVaultPassword);
+            MainWindow.ShowVaultPasswordHistory(DataGridUsernamesPasswords.SelectedItem as Telreria.Unencrypted.UnencryptedVaultPassword);
         }
         private void AccountTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
@@ -724,7 +725,7 @@ namespace TechClient
         private void UploadPassword(UnencryptedVaultPassword utp)
         {
             MainWindow.CentralHost.ClearLastException();
-            MainWindow.CentralHost.vault.UpdateCredential(utp.ToRESTDataVaultPassword(), utp.VaultId, MainWindow.VaultKeys, MainWindow.Keys.RSAWrapper);
+            MainWindow.CentralHost.vault.UpdateCredential(utp.ToRESTDataVaultPassword(), utp.VaultId, MainWindow.Keys.RSAWrapper);
             // The host records failures instead of throwing, so the error is cleared first and
             // checked right after the call.
             if (MainWindow.CentralHost.HasLastException())
@@ -793,7 +794,7 @@ namespace TechClient
         {
             if (DataGridUsernamesPasswords.SelectedItem is UnencryptedVaultPassword vpw)
             {
-                clearingClipboard.SetClipboardWithAutoclear(TechClientURI.GenerateTCURI(TechClientURI.URIGuidTypes.Vault, vpw.VaultCredentialGuid), false);
+                clearingClipboard.SetClipboardWithAutoclear(TechClientURI.GenerateTCURI(TechClientURI.URIGuidTypes.Vault, vpw.VaultCredentialGuid), 0);
             }
         }
     }

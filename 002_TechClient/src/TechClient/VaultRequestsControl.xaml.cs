@@ -1,5 +1,6 @@
+using Telreria.TechClient;
 using Telreria;
-using Telreria.RESTData;
+using RESTData;
 using TechClient.Unencrypted;
 using System;
 using System.Collections.Generic;
@@ -100,8 +101,8 @@ namespace TechClient
             // OptionPrefix, so this tab's settings stay apart from other tabs.
             MainWindow.Options.SetOption($"{OptionPrefix}_SortDirection",
                 SortedDirection == ListSortDirection.Descending ? "Descending" : "Ascending",
-                save: true);
-            MainWindow.Options.SetOption($"{OptionPrefix}_SortColumn", SortedColumn.name, save: true);
+                persist: true);
+            MainWindow.Options.SetOption($"{OptionPrefix}_SortColumn", SortedColumn.name, persist: true);
         }
 
         #region pass-through function overrides
@@ -157,7 +158,7 @@ namespace TechClient
                 RESTClient.connected = true;
                 // On any exception the empty list is returned, so a failed load shows as zero
                 // requests and hides the tab.
-                rv = MainWindow.CentralHost.vault.GetShareRequestMessages();
+                rv = MainWindow.CentralHost.vault.GetShareRequestMessages(MainWindow.Keys.RSAWrapper);
             }
             catch (Exception exc)
             {

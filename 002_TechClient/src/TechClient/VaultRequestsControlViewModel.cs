@@ -1,3 +1,4 @@
+using Telreria.TechClient;
 using Telreria;
 using System.Collections.ObjectModel;
 

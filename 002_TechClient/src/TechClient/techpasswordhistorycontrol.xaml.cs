@@ -7,8 +7,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using TechClient.Unencrypted;
 using Telreria;
-using Telreria.RESTData;
-using TechClient.Logger;
+using RESTData;
+using Telreria.TechClient;
 
 namespace TechClient {
     /// Interaction logic for TechPasswordHistoryControl.xaml
@@ -20,7 +20,7 @@ namespace TechClient {
         /// <summary>
         /// F5 runs the same refresh as the Refresh button.
         /// </summary>
-        public static RoutedCommand Refresh = new RoutedCommand("Refresh", typeof(ManagedPasswordControl), new InputGestureCollection() { new KeyGesture(Key.F5) });
+        public static RoutedCommand Refresh = new RoutedCommand("Refresh", typeof(ManagedPasswordsControl), new InputGestureCollection() { new KeyGesture(Key.F5) });
         public static readonly DependencyProperty TechAccountProperty =
             DependencyProperty.Register("TechAccount", typeof(UnencryptedTechAccount), typeof(TechPasswordHistoryControl));
         public UnencryptedTechAccount TechAccount
@@ -134,7 +134,7 @@ namespace TechClient {
                 tb.Text = cancelText;
                 // The usage is reported before the keys are queued, with "history" appended to the
                 // usage type so the server can tell archived use from current use.
-                MainWindow.CentralHost.tech.PostTechPasswordUsage(TechAccount.TechPasswordId, sendWhat+"history", MainWindow.Keys.RSAWrapper);
+                MainWindow.CentralHost.tech.PostTechPasswordUsageSigned(TechAccount.TechPasswordId, sendWhat+"history", MainWindow.Keys.RSAWrapper);
                 keySender.SetSendKeys(archivePassword.GetCredential(getWhat));
                 if (MainWindow.MinimizeOnSend) { MainWindow.Minimize(); }
             }
@@ -146,10 +146,10 @@ namespace TechClient {
                 if (archivePassword != null) {
                     keySender.CancelSend();
                     ResetAllButtonTexts();
-                    MainWindow.CentralHost.tech.PostTechPasswordUsage(TechAccount.TechPasswordId, sendWhat+"history", MainWindow.Keys.RSAWrapper);
+                    MainWindow.CentralHost.tech.PostTechPasswordUsageSigned(TechAccount.TechPasswordId, sendWhat+"history", MainWindow.Keys.RSAWrapper);
                     // Only a password is copied with auto-clear on; the user name and OTP stay on
                     // the clipboard.
-                    clearingClipboard.SetClipboardWithAutoclear(string.Join("", archivePassword.GetCredential(getWhat)), getWhat == "Password");
+                    clearingClipboard.SetClipboardWithAutoclear(string.Join("", archivePassword.GetCredential(getWhat)), getWhat == "Password" ? Consts.ClipboardClearSeconds : 0);
                     // The OTP time left is read when the copy happens, so the message shows how
                     // long the copied code stays valid.
                     if (getWhat == "OTP") { msg += string.Format("\n(Valid for {0}s)", archivePassword.OTPRemainingSeconds); }
@@ -168,7 +168,7 @@ namespace TechClient {
                 // Set before the call, so each refresh tries the server again even after an
                 // earlier failure.
                 RESTClient.connected = true;
-                infoList = MainWindow.CentralHost.tech.GetArchiveTechPasswordInfoList(TechPasswordId, MainWindow.Keys.PublicKey);
+                infoList = MainWindow.CentralHost.tech.GetArchiveTechPasswordInfoList(TechPasswordId, MainWindow.Keys.RSAWrapper);
                 // Reached only if the fetch did not throw.
                 IsOnline = true; // if no exception there
                 InfoIsCached = false;

@@ -30,10 +30,14 @@ namespace TechClient.Classes
 				{
 					g.CopyFromScreen(left, top, 0, 0, b.Size);
 				}
-				BarcodeReader reader = new BarcodeReader();
+				// ZXing.Net reads raw pixels: 32 bits a pixel are blue, green, red, alpha in memory.
+				var data = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+				byte[] pixels = new byte[data.Stride * data.Height];
+				System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+				b.UnlockBits(data);
 				// Decode returns null when no barcode is found, which the null-conditional below
 				// handles.
-				Result qr = reader.Decode(b);
+				Result qr = new BarcodeReaderGeneric().Decode(new RGBLuminanceSource(pixels, data.Width, data.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
 				if (qr?.Text.StartsWith("otpauth://totp/") == true)
 				{
 					string[] bits = qr.Text.Substring("otpauth://totp/".Length).Split('?');
