@@ -464,6 +464,48 @@ namespace Telreria.TechClient
         {
             Directory.CreateDirectory(TelreriaSoftwarePath);
         }
+
+        /// <summary>
+        /// Where the phone keeps its random passphrase (its secure storage); the app sets both.
+        /// </summary>
+        public static Func<Task<string?>> ReadStoredPP { get; set; } = () => Task.FromResult<string?>(null);
+        public static Func<string, Task> WriteStoredPP { get; set; } = pp => Task.CompletedTask;
+
+        /// <summary>
+        /// The phone's sign-in: the stored passphrase opens the saved identity.
+        /// </summary>
+        public async Task<bool> GetPPAndLogin()
+        {
+            PP = await ReadStoredPP() ?? "";
+            try
+            {
+                return PP != "" && Load();
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The phone's pairing: a new random passphrase, a fresh ring holding only the shared key
+        /// (a ring saved under an older passphrase is not read), and the identity saved under it.
+        /// </summary>
+        public async Task<bool> SetRandomPPAndSave(UserData ud)
+        {
+            PP = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+            KeyStore = new List<KeyStorage>();
+            AddKey(new RSA() { PrivateKey = ud.PrivateKey, PublicKey = ud.PublicKey }, "Tech", "", false);
+            ClientGuid = ud.ClientGuid;
+            TechName = ud.TechName;
+            FirstName = ud.FirstName;
+            LastName = ud.LastName;
+            Email = ud.Email;
+            Phone = ud.Phone;
+            if (!Save(false)) return false;
+            await WriteStoredPP(PP);
+            return true;
+        }
         #endregion
 
         #region files
