@@ -57,7 +57,7 @@ public class AccountDetailsViewModel<AccountTypeClass> : ViewModelBase where Acc
 
     private async void OnCopy(string item)
     {
-        await Clipboard.SetTextAsync(item);
+        await App.Clipboard.SetTextAsync(item);
         PostUsage("copy mobile");
     }
 

@@ -99,6 +99,7 @@ public class AppViewModel : ViewModelBase, IQueryAttributable
         // The host is built from the current Keys' ClientGuid and PublicKey, so it has to be
         // rebuilt whenever the keys change.
         CentralHost = new CentralHost(Keys.ClientGuid, Keys.PublicKey, (message, logLevel) => App.LogMessage(message, logLevel) );
+        App.ShareKeys(this);
     }
 
     private string setupText = "Scan Setup QR Code";
@@ -229,6 +230,7 @@ public class AppViewModel : ViewModelBase, IQueryAttributable
     {
         if (query.TryGetValue("Login", out object value) && value is bool needsLogin)
         {
+            if (needsLogin) await TryLogin();
         }
     }
 
@@ -254,7 +256,7 @@ public class AppViewModel : ViewModelBase, IQueryAttributable
 
     public static async Task<bool> CheckCameraPermissions()
     {
-        if (!await CanUseCamera())
+        if (!await App.CanUseCamera())
         {
             await Shell.Current.DisplayAlert("Must have permission to use camera to scan QR Code", "", "OK");
             return false;
