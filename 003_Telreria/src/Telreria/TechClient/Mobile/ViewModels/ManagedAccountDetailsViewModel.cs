@@ -20,6 +20,7 @@ public class ManagedAccountDetailsViewModel : AccountDetailsViewModel<Unencrypte
             return;
         }
 
+        HasSecondFactor = !string.IsNullOrEmpty(Account.SecondFactor);
         PostUsage();
         RunTimer(true);
     }

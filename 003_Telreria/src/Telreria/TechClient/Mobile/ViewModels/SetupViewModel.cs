@@ -109,6 +109,10 @@ public class SetupViewModel : ViewModelBase
                     return;
                 }
 
+                // The scanned host is kept, so the host rebuilt from the keys talks to it again.
+                App.AppViewModel.Options.SetOptionString("CentralHostAddress", msrk.Host, true);
+                Consts.CentralHostAddress = msrk.Host;
+
                 // Runs only after the save succeeded, so the key state it refreshes reflects the
                 // new user data.
                 App.AppViewModel.CheckIfHasKeys();

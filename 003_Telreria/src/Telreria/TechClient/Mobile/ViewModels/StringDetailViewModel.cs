@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 namespace Telreria.TechClient.Mobile.ViewModels;
 
 [QueryProperty(nameof(Data), nameof(Data))]
+[QueryProperty(nameof(Title), nameof(Title))]
 public class StringDetailViewModel : ViewModelBase
 {
     private string title = string.Empty;

@@ -21,7 +21,7 @@ public class TechAccountDetailsViewModel : AccountDetailsViewModel<UnencryptedTe
 
         PostUsage();
 
-        RunTimer();
+        RunTimer(true);
     }
 
     protected override void UnloadItem()

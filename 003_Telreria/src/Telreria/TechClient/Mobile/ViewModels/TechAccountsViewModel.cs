@@ -13,8 +13,8 @@ public class TechAccountsViewModel : AccountsViewModel<UnencryptedTechAccount>
     public override async void RefreshItems()
     {
         // A server fetch happens when the list is empty or when LastUpdate plus RefreshMinutes is
-        // still in the future; otherwise only IsRefreshing is cleared.
-        if (AllItems.Count == 0 || LastUpdate.AddMinutes(Consts.RefreshMinutes) > DateTime.Now)
+        // already past; otherwise only IsRefreshing is cleared.
+        if (AllItems.Count == 0 || LastUpdate.AddMinutes(Consts.RefreshMinutes) < DateTime.Now)
         {
             List<RESTData.TechPassword> accounts = [];
             try

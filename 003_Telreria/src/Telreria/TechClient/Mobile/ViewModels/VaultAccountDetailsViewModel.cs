@@ -19,9 +19,12 @@ public class VaultAccountDetailsViewModel : AccountDetailsViewModel<UnencryptedV
         if (Account == null)
             return;
 
+        HasSecondFactor = !string.IsNullOrEmpty(Account.SecondFactor);
+        OnPropertyChanged(nameof(IsSFVisible));
+
         PostUsage();
 
-        RunTimer();
+        RunTimer(true);
     }
 
     protected override void UnloadItem()

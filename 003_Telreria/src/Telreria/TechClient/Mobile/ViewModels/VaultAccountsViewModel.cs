@@ -12,9 +12,9 @@ public class VaultAccountsViewModel : AccountsViewModel<UnencryptedVaultPassword
 
     public override async void RefreshItems()
     {
-        // Same refresh rule as the tech list: fetch when empty or while LastUpdate plus
-        // RefreshMinutes lies ahead of now.
-        if (AllItems.Count == 0 || LastUpdate.AddMinutes(Consts.RefreshMinutes) > DateTime.Now)
+        // Same refresh rule as the tech list: fetch when empty or once LastUpdate plus
+        // RefreshMinutes has passed.
+        if (AllItems.Count == 0 || LastUpdate.AddMinutes(Consts.RefreshMinutes) < DateTime.Now)
         {
             List<RESTData.VaultPassword> credentials = [];
             try

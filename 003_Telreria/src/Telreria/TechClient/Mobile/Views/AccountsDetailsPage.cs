@@ -26,5 +26,9 @@ public class AccountsDetailsPage<AccountDetailsViewModelClass, AccountTypeClass>
         // open once it has closed.
         Unfocus();
         base.OnDisappearing();
+        if (BindingContext is AccountDetailsViewModelClass viewModel)
+        {
+            viewModel.OnDisappearing();
+        }
     }
 }
