@@ -230,7 +230,7 @@ public class AppViewModel : ViewModelBase, IQueryAttributable
     {
         if (query.TryGetValue("Login", out object value) && value is bool needsLogin)
         {
-            if (needsLogin) await TryLogin();
+            if (needsLogin) AttemptLogin();
         }
     }
 

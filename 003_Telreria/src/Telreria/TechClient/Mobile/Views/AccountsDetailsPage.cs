@@ -26,7 +26,14 @@ public class AccountsDetailsPage<AccountDetailsViewModelClass, AccountTypeClass>
         // open once it has closed.
         Unfocus();
         base.OnDisappearing();
-        if (BindingContext is AccountDetailsViewModelClass viewModel)
+    }
+
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        // Unloads once the page has left the stack; under a page pushed over it (the large-text
+        // view) it keeps its item.
+        if (!Navigation.NavigationStack.Contains(this) && BindingContext is AccountDetailsViewModelClass viewModel)
         {
             viewModel.OnDisappearing();
         }
