@@ -108,9 +108,8 @@ public sealed class Phone
             var tabs = new StringBuilder("tabs:");
             foreach (var section in ((IShellItemController)shell.CurrentItem).GetItems())
             {
-                var content = section.Items[0];
                 var name = section == shell.CurrentItem.CurrentItem ? $"[{section.Title}]" : section.Title;
-                tabs.Append($" {Target(name, () => _ = shell.GoToAsync("///" + content.Route))}");
+                tabs.Append($" {Target(name, () => ((IShellItemController)shell.CurrentItem).ProposeSection(section))}");
             }
             sb.AppendLine(tabs.ToString());
             foreach (var item in page.ToolbarItems)
@@ -138,7 +137,7 @@ public sealed class Phone
         return $"({targets.Count}) {label}";
     }
 
-    private void Walk(Element element, StringBuilder sb, string indent)
+    private void Walk(Element element, StringBuilder sb, string indent, bool inRow = false)
     {
         if (element is VisualElement { IsVisible: false })
         {
@@ -169,20 +168,20 @@ public sealed class Phone
                     row.BindingContext = item;
                     row.Parent = list;
                     var texts = new StringBuilder();
-                    Walk(row, texts, "");
+                    Walk(row, texts, "", true);
                     var line = string.Join(" | ", texts.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()));
                     var tap = TapOf(row);
                     sb.AppendLine(indent + "- " + (tap != null ? Target(line, tap) : list.SelectionMode != SelectionMode.None ? Target(line, () => list.SelectedItem = item) : line));
                 }
                 return;
         }
-        if (element is View view && TapOf(view) is Action tapView)
+        if (!inRow && element is View view && TapOf(view) is Action tapView)
         {
             sb.AppendLine(indent + Target(">", tapView));
         }
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
         {
-            Walk(child, sb, indent);
+            Walk(child, sb, indent, inRow);
         }
     }
 
