@@ -29,7 +29,7 @@ public sealed class Phone
     public Phone(string dataFolder)
     {
         Directory.CreateDirectory(dataFolder);
-        Consts.TelreriaSoftwarePath = dataFolder;
+        Consts.TelreriaSoftwarePath = Path.GetFullPath(dataFolder);
         DispatcherProvider.SetCurrent(Ui);
         DependencyService.RegisterSingleton<IFontNamedSizeService>(new FontSizes());
         App.Clipboard = clipboard;
