@@ -189,6 +189,17 @@ public class CentralHostTests : IDisposable
     }
 
     [Fact]
+    public async Task AListFetchedWhileTheServerIsDownThrows()
+    {
+        var (host, keys) = Register("alice");
+        Assert.Empty(await host.tech.GetTechPasswordListAsync(keys.RSAWrapper));
+
+        await server.StopAsync();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => host.tech.GetTechPasswordListAsync(keys.RSAWrapper));
+    }
+
+    [Fact]
     public void ASignatureThatDoesNotVerifyIsRefused()
     {
         var (host, keys) = Register("alice");

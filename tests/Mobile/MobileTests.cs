@@ -195,6 +195,8 @@ public class MobileTests : IDisposable
         Assert.Equal(2, Rows(offline).Length);
         offline.Tap("Vaults");
         Assert.Contains("Core switch", offline.Screen());
+        offline.Select(1);
+        Assert.Contains("netadmin", offline.Screen());
     }
 
     [Fact]

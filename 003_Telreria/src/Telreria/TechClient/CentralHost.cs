@@ -452,9 +452,11 @@ public class CentralHost : RESTClient
   /// </summary>
   public async Task<string> AsyncGetAuthed(SimpleRSAWrapper keys, string address)
   {
+    ClearLastException();
     SignTheTime(address, keys);
     string ret = await AsyncGet(address);
     RemoveSignature();
+    ThrowIfLastException();
     return ret;
   }
 

@@ -44,6 +44,8 @@ public class VaultAccountsViewModel : AccountsViewModel<UnencryptedVaultPassword
                     App.AppViewModel.AccountLeafs = LoadCacheList<RESTData.AccountLeaf>(Consts.PathForLeafCacheFile);
 
                     App.AppViewModel.VaultsData = LoadCacheList<VaultData>(Consts.PathForVaultCacheFile);
+                    // The vault keys are rebuilt from the cached vaults, so the cached credentials open.
+                    App.AppViewModel.CentralHost.RefreshVaultKeysFromData(App.AppViewModel.VaultsData, App.AppViewModel.Keys, App.AppViewModel.VaultKeys);
 
                     credentials = LoadCacheList<RESTData.VaultPassword>(Consts.PathForVaultPasswordCacheFile);
 
