@@ -182,7 +182,7 @@ namespace Telreria.TechClient {
 							Keys.AddKey(new RSA() {
 								PrivateKey = setupWizard.PrivateKey,
 								PublicKey = setupWizard.PublicKey
-							}, "Tech", "");
+							}, "Tech", "", false);
 							Keys.CopyKeyStore(setupWizard.SetupKeys);
 
 							// This sets up CentralHost from the wizard's keys. The later call

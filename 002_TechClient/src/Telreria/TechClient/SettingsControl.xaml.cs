@@ -335,12 +335,10 @@ namespace Telreria.TechClient
                     return;
                 }
                 var changePassPhrase = new ChangePassPhrase();
-                if (true == changePassPhrase.ShowDialog())
+                // Every key file is re-written under the new passphrase at once; no upload is
+                // involved.
+                if (true == changePassPhrase.ShowDialog() && MainWindow.Keys.ChangePP(changePassPhrase.NewPassword ?? throw new Exception("Change Pass Phrase dialogue returned a null New Password."), true))
                 {
-                    // The new passphrase is saved to the settings file at once; no upload is
-                    // involved.
-                    MainWindow.Keys.PP = changePassPhrase.NewPassword ?? throw new Exception("Change Pass Phrase dialogue returned a null New Password.");
-                    MainWindow.Keys.Save(true);
                     MessageBox.Show("PassPhrase changed! Make sure to remember the new PassPhrase.");
                 }
             }

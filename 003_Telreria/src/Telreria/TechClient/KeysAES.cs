@@ -299,12 +299,13 @@ namespace Telreria.TechClient
 
         /// <summary>
         /// Appends the other instance's entries without a duplicate check. The list elements are
-        /// references, so both instances then share the same KeyStorage objects.
+        /// references, so both instances then share the same KeyStorage objects. A ring never
+        /// loaded (nothing imported) adds nothing.
         /// </summary>
         public void CopyKeyStore(KeysAES keys)
         {
             if (KeyStore == null) KeyStore = new List<KeyStorage>();
-            KeyStore.AddRange(keys.KeyStore);
+            if (keys.KeyStore != null) KeyStore.AddRange(keys.KeyStore);
         }
         #endregion
 
@@ -509,6 +510,25 @@ namespace Telreria.TechClient
                 + (RemovalCode != null && RemovalCode != "" ? "{" + RemovalCode + "}" : "") 
                 +totpsecret, "CompanyName");
             return true;
+        }
+
+        /// <summary>
+        /// Re-writes every ".pp" file under the new passphrase: the passphrase record keeps its
+        /// removal code and one-time code secret, and older separate key files stay readable.
+        /// </summary>
+        public bool ChangePP(string newPP, bool ShowMessages)
+        {
+            if (!CreateTempKeys(newPP, "").VerifyPPIsUsable(ShowMessages)) return false;
+            var files = Directory.GetFiles(TelreriaSoftwarePath, "TechIdentityClient.*.pp");
+            var values = files.Select(f => CryptoEngineAES256.Decrypt(File.ReadAllText(f), PP)).ToList();
+            var oldPP = PP;
+            PP = newPP;
+            for (int i = 0; i < files.Length; i++)
+            {
+                var name = Path.GetFileName(files[i])["TechIdentityClient.".Length..^".pp".Length];
+                SaveValue(name == "CompanyName" ? newPP + values[i].Substring(oldPP.Length) : values[i], name);
+            }
+            return Save(ShowMessages);
         }
 
         public bool Save(bool ShowMessages)
@@ -778,7 +798,7 @@ namespace Telreria.TechClient
         /// Splitting on "\n" and "\r" with empty entries removed handles both line-ending styles.
         /// It also drops blank lines, so each label must be followed by a non-empty value or the
         /// next label is read as its value. With allowOldHash a file from an older version,
-        /// encrypted with CryptoEngine, is read too.
+        /// encrypted with CryptoEngine, is read too. The keys stay in memory until Save.
         /// </summary>
         public bool Import(string path, string password, bool allowOldHash = false)
         {
@@ -847,7 +867,7 @@ namespace Telreria.TechClient
                     PrivateKey = pri,
                     PublicKey = pub
                 }, "Tech", ""
-                           , true);
+                           , false);
             }
             catch (Exception )
             {
@@ -858,7 +878,7 @@ namespace Telreria.TechClient
         }
         /// <summary>
         /// Reads the unencrypted export format. It returns true if at least one label was found,
-        /// and only then adds the Tech pair.
+        /// and only then adds the Tech pair, in memory.
         /// </summary>
         public bool Import_old(string path)
         {
@@ -915,7 +935,7 @@ namespace Telreria.TechClient
                         PrivateKey = pri,
                         PublicKey = pub
                     }, "Tech", ""
-                   , true);
+                   , false);
                     return ret;
                 }
             }
