@@ -38,11 +38,15 @@ namespace Telreria.TechClient
             SaveOptions();
         }
 
+        /// <summary>
+        /// Names match without regard to case ("bannerPath" is "BannerPath"); reading options.json
+        /// fills these same dictionaries.
+        /// </summary>
         class OptionsAll
         {
-            public Dictionary<string , string> OptionString = new Dictionary<string, string>();
-            public Dictionary<string, int> OptionInt = new Dictionary<string, int>();
-            public Dictionary<string, double> OptionDouble = new Dictionary<string, double>();
+            public Dictionary<string , string> OptionString = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            public Dictionary<string, int> OptionInt = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            public Dictionary<string, double> OptionDouble = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         }
 
         OptionsAll All = null;
