@@ -217,6 +217,10 @@ namespace Telreria.TechClient {
 					}
 				}
 
+				// The shared account classes decrypt, encrypt and post usage with these.
+				Telreria.Unencrypted.UnencryptedAccount.MainKeys = Keys;
+				Telreria.Unencrypted.UnencryptedAccount.VaultKeys = VaultKeys;
+				Telreria.Unencrypted.UnencryptedAccount.AlertUser = ShowMessageBox;
 				CreateCentralHost(Keys.ClientGuid, Keys.PublicKey);
 				// The code indexes these four keys directly, so the dictionary must contain them
 				// or a KeyNotFoundException reaches the catch below.
@@ -292,6 +296,7 @@ namespace Telreria.TechClient {
 			}
 
 			CentralHost = new CentralHost(clientGuid, techPublicKey, LogMessage);
+			Telreria.Unencrypted.UnencryptedAccount.CentralHost = CentralHost;
 			// A resolved BaseAddress is persisted so that later starts use the same server.
 			if (CentralHost.BaseAddress != null) {
 				Consts.CentralHostAddress = CentralHost.BaseAddress.ToString();
