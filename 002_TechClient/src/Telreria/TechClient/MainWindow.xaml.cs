@@ -460,7 +460,8 @@ namespace Telreria.TechClient {
 		}
 
 		public void RefreshVaultShareRequests() {
-			VaultRequests.RefreshAccountInfo();
+			// The requests tab is hidden until requests are pending, so the list loads while hidden.
+			VaultRequests.RefreshAccountInfo(true);
 		}
 		public void ShowVaultRequestsTab(bool vaultRequestsPending = false) {
 			VaultRequestsPending = vaultRequestsPending;
@@ -698,6 +699,13 @@ namespace Telreria.TechClient {
 			if (VaultHistoryTab.Visibility == Visibility.Visible && VaultHistoryTab.IsSelected == false) {
 				this.VaultCredentialHistory.ClearHistory();
 				VaultHistoryTab.Visibility = Visibility.Collapsed;
+			}
+			// The lists load only while visible, so each loads when its tab is shown (at startup
+			// RefreshAll loads the one shown first).
+			if (IsLoaded && e != null) {
+				if (e.AddedItems.Contains(ManagedPasswordTab)) { ManagedPasswords.RefreshAccountInfo(true); }
+				if (e.AddedItems.Contains(UserPasswordTab)) { TechPasswords.RefreshAccountInfo(true); }
+				if (e.AddedItems.Contains(VaultPasswordTab)) { VaultPasswords.RefreshAccountInfo(true); }
 			}
 			if (MobileSetupTab.Visibility == Visibility.Visible && MobileSetupTab.IsSelected == true) {
 				// user has gone to mobile tab
