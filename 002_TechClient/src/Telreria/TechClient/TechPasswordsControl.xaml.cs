@@ -318,6 +318,8 @@ namespace Telreria.TechClient
             VM.UserNameItemsEnabled = false;
             VM.PasswordItemsEnabled = false;
             var chosen = DataGridUsernamesPasswords.SelectedItem as Unencrypted.UnencryptedTechAccount;
+            // Edit, delete and history need a selected row.
+            VM.ShowChangePassword = chosen != null;
             if (chosen != null)
             {
                 // Moving to another row re-hides the password of the previously selected account,

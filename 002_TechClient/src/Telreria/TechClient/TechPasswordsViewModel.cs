@@ -6,7 +6,8 @@ namespace Telreria.TechClient {
     public class TechPasswordsViewModel : PasswordsViewModel<Unencrypted.UnencryptedTechAccount> {
 
         public TechPasswordsViewModel() {
-            
+            // A tech can always add a password of their own.
+            ShowAddCredential = true;
         }
 
     }
