@@ -54,6 +54,10 @@ namespace Telreria.TechClient
         public string ErrorText { get { return (string)GetValue(ErrorTextProperty); } set { SetValue(ErrorTextProperty, value); } }
 
         public event EventHandler? PrimaryEntryPasswordChanged;
+        /// <summary>
+        /// Raised when either entry reveals the password.
+        /// </summary>
+        public event EventHandler? PasswordViewed;
 
         /// <summary>
         /// Password is updated only when both entries agree, so a binding never receives a
@@ -91,6 +95,11 @@ namespace Telreria.TechClient
         public void EntryPrimary_PasswordChanged(object sender, EventArgs e)
         {
             PrimaryEntryPasswordChanged?.Invoke(this,e);
+        }
+
+        private void Entry_PasswordViewed(object? sender, EventArgs e)
+        {
+            PasswordViewed?.Invoke(this, e);
         }
     }
 }

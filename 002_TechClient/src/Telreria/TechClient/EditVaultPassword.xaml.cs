@@ -240,8 +240,10 @@ public partial class EditVaultPassword : Window
     private void SecondFactorChanged(string newValue, string oldValue)
     {
         // Every change to the secret, including one typed or captured by QR, is mirrored into
-        // EditedAccount so OTPCode for "Copy new code" follows the field.
-        this.EditedAccount.SecondFactor = this.SecondFactorValue;
+        // EditedAccount so OTPCode for "Copy new code" follows the field. A new entry has no vault
+        // key to encrypt with until OK sets its vault, which then stores the field.
+        if (this.EditedAccount.VaultId != 0)
+            this.EditedAccount.SecondFactor = this.SecondFactorValue;
         this.CheckOTPCopyable();
         this.CheckNewOTPCopyable();
     }
