@@ -136,6 +136,7 @@ namespace Telreria.TechClient
             // Runs before InitializeComponent, so the change callback updates EditedAccount before
             // any bindings exist.
             SecondFactorValue = OriginalAccount.SecondFactor;
+            UserNameValue = OriginalAccount.UserName;
             CheckOTPCopyable();
             CheckNewOTPCopyable();
             // OTPField and SuggestButton only exist after this call, so they are used below it.
