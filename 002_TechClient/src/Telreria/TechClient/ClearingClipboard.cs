@@ -31,8 +31,8 @@ namespace Telreria.TechClient {
         }
 
         public void CancelTimer() {
-            // A zero due time fires the callback at once, but ClearAtTime is unchanged, so the
-            // countdown simply continues.
+            // Ends the countdown now: the callback fires at once and clears the clipboard.
+            ClearAtTime = DateTime.MinValue;
             ClipboardClear?.Change(0, -1);
         }
 
