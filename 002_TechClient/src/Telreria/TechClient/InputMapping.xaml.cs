@@ -152,14 +152,13 @@ namespace Telreria.TechClient
         {
             //Tell the thread to stop
             run = false;
-            //Tell the thread to abort if it doesn't close quickly enough
+            //Give the thread a moment to stop; it checks run before each key (threads cannot be aborted)
             if (keySenderThread != null)
             {
-                // Gives the thread half a second to see run == false before aborting it.
+                // Gives the thread up to a second to see run == false.
                 keySenderThread.Join(500);
                 if (keySenderThread.ThreadState != ThreadState.Stopped)
                 {
-                    keySenderThread.Abort();
                     keySenderThread.Join(500);
                 }
                 keySenderThread = null;
@@ -415,13 +414,12 @@ namespace Telreria.TechClient
         {
             //Tell the thread to stop
             run = false;
-            //Tell the thread to abort if it doesn't close quickly enough
+            //Give the thread a moment to stop; it checks run before each key (threads cannot be aborted)
             if (keySenderThread != null)
             {
                 keySenderThread.Join(500);
                 if (keySenderThread.ThreadState != ThreadState.Stopped)
                 {
-                    keySenderThread.Abort();
                     keySenderThread.Join(500);
                 }
                 keySenderThread = null;
