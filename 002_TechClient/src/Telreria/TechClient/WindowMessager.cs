@@ -41,9 +41,8 @@ namespace Telreria.TechClient {
         public static IntPtr ReceiveMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) {
             if(msg == WM_COPYDATA) {
                 var recvData = (COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(COPYDATASTRUCT));
-                // The data is read as ANSI with cbData as the length, while the sender encodes
-                // UTF-8, so only ASCII messages come through unchanged.
-                var dataAsString = Marshal.PtrToStringAnsi(recvData.lpData, recvData.cbData);
+                // The sender encodes UTF-8 and sends the byte count in cbData.
+                var dataAsString = Marshal.PtrToStringUTF8(recvData.lpData, recvData.cbData);
                 var mainWindow = Application.Current.MainWindow as MainWindow;
                 mainWindow.OnMessageReceived(dataAsString);
                 handled = true;
