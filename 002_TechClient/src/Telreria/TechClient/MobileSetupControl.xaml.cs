@@ -30,9 +30,25 @@ namespace Telreria.TechClient
             QRCodeLabel.Visibility = Visibility.Collapsed;
             NextButton.Visibility = Visibility.Collapsed;
         }
+        /// <summary>
+        /// Leaves the keys for the phone on the central host and shows the one QR code the mobile
+        /// app scans to fetch them.
+        /// </summary>
         public void Showing()
         {
             QrCode.Source = null;
+            QRCodeLabel.Visibility = Visibility.Collapsed;
+            NextButton.Visibility = Visibility.Collapsed;
+            RESTData.MobileShareRequestKey? msrk = MainWindow.CentralHost.PutMobileShare(MainWindow.Keys);
+            if (msrk == null)
+            {
+                DirectionsLabel.Content = "The central host did not take the keys for the phone. Try again later.";
+                return;
+            }
+            DirectionsLabel.Content = "In the mobile app, tap \"Scan Setup QR Code\" and scan this code.";
+            ShowQRCode(JSON.Serialize(msrk));
+            QrCode.ToolTip = null;
+            QrCode.Visibility = Visibility.Visible;
         }
         //Click events
 
@@ -90,6 +106,17 @@ namespace Telreria.TechClient
             if (CurrentIndex + 1 < KeyParts.Count)
                 key += tbc;
 
+            ShowQRCode(key);
+            QrCode.ToolTip = key;
+
+            QRCodeLabel.Visibility = Visibility.Visible;
+            QrCode.Visibility = Visibility.Visible;
+            NextButton.Visibility = Visibility.Visible;
+            return;
+        }
+
+        void ShowQRCode(string key)
+        {
             // ECC level Q trades capacity for error correction; larger parts could exceed it.
             using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(key, QRCodeGenerator.ECCLevel.Q))
             using (QRCode qrCode = new QRCode(qrCodeData))
@@ -113,12 +140,6 @@ namespace Telreria.TechClient
                     QrCode.Source = bitmapImage;
                 }
             }
-            QrCode.ToolTip = key;
-
-            QRCodeLabel.Visibility = Visibility.Visible;
-            QrCode.Visibility = Visibility.Visible;
-            NextButton.Visibility = Visibility.Visible;
-            return;
         }
         //Private
 

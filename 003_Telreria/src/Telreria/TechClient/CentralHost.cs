@@ -368,6 +368,20 @@ public class CentralHost : RESTClient
     return vaultCreds;
   }
 
+  /// <summary>
+  /// The desktop's part of pairing a phone: the tech's keys, as UserData encrypted under a new
+  /// random MobileShareKey, are left here under a new name. The phone scans the returned request
+  /// key (one QR code) and fetches them by that name; null when the host refused them.
+  /// </summary>
+  public MobileShareRequestKey? PutMobileShare(KeysAES keys)
+  {
+    var msrk = new MobileShareRequestKey { ClientGuid = Guid.Parse(keys.ClientGuid), Host = Consts.CentralHostAddress,
+      Name = Guid.NewGuid().ToString(), MobileShareKey = PasswordGenerator.SuggestRandomPassword(32) };
+    var ud = new UserData { ClientGuid = keys.ClientGuid, Host = msrk.Host, TechName = keys.TechName, FirstName = keys.FirstName,
+      LastName = keys.LastName, Email = keys.Email, Phone = keys.Phone, PrivateKey = keys.PrivateKey, PublicKey = keys.PublicKey };
+    var msr = new MobileShareResponse { Name = msrk.Name, UserData = CryptoEngineAES256.Encrypt(JSON.Serialize(ud), msrk.MobileShareKey) };
+    return tech.PutMobileShareResponse(msr, keys.RSAWrapper).Success ? msrk : null;
+  }
 
   /// <summary>
   /// Throws when the server can't be reached. Without force, a client already known to be
