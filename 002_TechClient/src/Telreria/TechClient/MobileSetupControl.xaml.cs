@@ -39,7 +39,15 @@ namespace Telreria.TechClient
             QrCode.Source = null;
             QRCodeLabel.Visibility = Visibility.Collapsed;
             NextButton.Visibility = Visibility.Collapsed;
-            RESTData.MobileShareRequestKey? msrk = MainWindow.CentralHost.PutMobileShare(MainWindow.Keys);
+            RESTData.MobileShareRequestKey? msrk = null;
+            try
+            {
+                msrk = MainWindow.CentralHost.PutMobileShare(MainWindow.Keys);
+            }
+            catch (Exception ex)
+            {
+                MainWindow.LogMessage("Leaving the keys for the phone failed: " + ex.Message);
+            }
             if (msrk == null)
             {
                 DirectionsLabel.Content = "The central host did not take the keys for the phone. Try again later.";

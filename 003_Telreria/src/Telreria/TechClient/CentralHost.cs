@@ -371,7 +371,8 @@ public class CentralHost : RESTClient
   /// <summary>
   /// The desktop's part of pairing a phone: the tech's keys, as UserData encrypted under a new
   /// random MobileShareKey, are left here under a new name. The phone scans the returned request
-  /// key (one QR code) and fetches them by that name; null when the host refused them.
+  /// key (one QR code) and fetches them by that name. Like the other signed calls it throws when
+  /// the host can't be reached or refuses the signature; null when it answers without success.
   /// </summary>
   public MobileShareRequestKey? PutMobileShare(KeysAES keys)
   {
