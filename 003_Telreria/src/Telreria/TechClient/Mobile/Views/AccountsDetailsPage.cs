@@ -27,4 +27,15 @@ public class AccountsDetailsPage<AccountDetailsViewModelClass, AccountTypeClass>
         Unfocus();
         base.OnDisappearing();
     }
+
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        // Unloads once the page has left the stack; under a page pushed over it (the large-text
+        // view) it keeps its item.
+        if (!Navigation.NavigationStack.Contains(this) && BindingContext is AccountDetailsViewModelClass viewModel)
+        {
+            viewModel.OnDisappearing();
+        }
+    }
 }
