@@ -1,8 +1,10 @@
 using Microsoft.AspNetCore.Builder;
+using MobileHost;
 using OtpNet;
 using RESTData;
 using Telreria;
 using Telreria.TechClient;
+using Telreria.TechClient.Mobile.Views;
 using Telreria.Unencrypted;
 using Tests.Core;
 using Host = Telreria.TechClient.CentralHost;
@@ -141,5 +143,24 @@ public class DesktopJobsTests : IDisposable
         Assert.True(reloaded.HasOption("BannerHash"));
         reloaded.DeleteOption("BannerPath");
         Assert.False(reloaded.HasOption("bannerPath"));
+    }
+
+    [Fact]
+    public void ThePairingQrCodeSetsUpThePhone()
+    {
+        StartServer();
+        KeysAES keys = WizardKeys("alice", NewKey());
+        var host = new Host(Company, keys.PublicKey);
+        Assert.ThrowsAny<Exception>(() => host.PutMobileShare(keys));
+        Assert.True(host.tech.PostKeyInfo(keys.PublicKey, "alice", "Ann", "Lee", "", "").Success);
+
+        MobileShareRequestKey msrk = host.PutMobileShare(keys)!;
+        Assert.Equal(Consts.CentralHostAddress, msrk.Host);
+
+        var phone = new Phone(Path.Combine(folder.Path, "phone"));
+        phone.Tap("Scan Setup QR Code");
+        phone.Scan(JSON.Serialize(msrk));
+        Assert.True(phone.WaitFor(() => phone.Page is ManagedAccountsPage), phone.Screen());
+        Assert.Equal(keys.PublicKey, Telreria.TechClient.Mobile.App.AppViewModel.Keys.PublicKey);
     }
 }
