@@ -182,7 +182,7 @@ namespace Telreria.TechClient {
 							Keys.AddKey(new RSA() {
 								PrivateKey = setupWizard.PrivateKey,
 								PublicKey = setupWizard.PublicKey
-							}, "Tech", "");
+							}, "Tech", "", false);
 							Keys.CopyKeyStore(setupWizard.SetupKeys);
 
 							// This sets up CentralHost from the wizard's keys. The later call
@@ -217,6 +217,10 @@ namespace Telreria.TechClient {
 					}
 				}
 
+				// The shared account classes decrypt, encrypt and post usage with these.
+				Telreria.Unencrypted.UnencryptedAccount.MainKeys = Keys;
+				Telreria.Unencrypted.UnencryptedAccount.VaultKeys = VaultKeys;
+				Telreria.Unencrypted.UnencryptedAccount.AlertUser = ShowMessageBox;
 				CreateCentralHost(Keys.ClientGuid, Keys.PublicKey);
 				// The code indexes these four keys directly, so the dictionary must contain them
 				// or a KeyNotFoundException reaches the catch below.
@@ -292,6 +296,7 @@ namespace Telreria.TechClient {
 			}
 
 			CentralHost = new CentralHost(clientGuid, techPublicKey, LogMessage);
+			Telreria.Unencrypted.UnencryptedAccount.CentralHost = CentralHost;
 			// A resolved BaseAddress is persisted so that later starts use the same server.
 			if (CentralHost.BaseAddress != null) {
 				Consts.CentralHostAddress = CentralHost.BaseAddress.ToString();
@@ -455,7 +460,8 @@ namespace Telreria.TechClient {
 		}
 
 		public void RefreshVaultShareRequests() {
-			VaultRequests.RefreshAccountInfo();
+			// The requests tab is hidden until requests are pending, so the list loads while hidden.
+			VaultRequests.RefreshAccountInfo(true);
 		}
 		public void ShowVaultRequestsTab(bool vaultRequestsPending = false) {
 			VaultRequestsPending = vaultRequestsPending;
@@ -693,6 +699,13 @@ namespace Telreria.TechClient {
 			if (VaultHistoryTab.Visibility == Visibility.Visible && VaultHistoryTab.IsSelected == false) {
 				this.VaultCredentialHistory.ClearHistory();
 				VaultHistoryTab.Visibility = Visibility.Collapsed;
+			}
+			// The lists load only while visible, so each loads when its tab is shown (at startup
+			// RefreshAll loads the one shown first).
+			if (IsLoaded && e != null) {
+				if (e.AddedItems.Contains(ManagedPasswordTab)) { ManagedPasswords.RefreshAccountInfo(true); }
+				if (e.AddedItems.Contains(UserPasswordTab)) { TechPasswords.RefreshAccountInfo(true); }
+				if (e.AddedItems.Contains(VaultPasswordTab)) { VaultPasswords.RefreshAccountInfo(true); }
 			}
 			if (MobileSetupTab.Visibility == Visibility.Visible && MobileSetupTab.IsSelected == true) {
 				// user has gone to mobile tab
