@@ -18,15 +18,13 @@ if (!registered.Success)
     Console.Error.WriteLine($"Registering {name} failed: {registered.Message}");
     return 1;
 }
-var ud = new UserData { ClientGuid = clientGuid, Host = host, TechName = name, FirstName = "First", LastName = "Last",
-    Email = name + "@example.com", PrivateKey = rsa.PrivateKey, PublicKey = rsa.PublicKey };
-var key = new MobileShareRequestKey { ClientGuid = Guid.Parse(clientGuid), Host = host, Name = Guid.NewGuid().ToString(), MobileShareKey = PasswordGenerator.SuggestRandomPassword(32) };
-var keys = new KeysAES { IsVault = true };
+var keys = new KeysAES { IsVault = true, ClientGuid = clientGuid, TechName = name, FirstName = "First", LastName = "Last", Email = name + "@example.com" };
 keys.AddKey(rsa, "Tech", "");
-var put = ch.tech.PutMobileShareResponse(new MobileShareResponse { Name = key.Name, UserData = CryptoEngineAES256.Encrypt(JSON.Serialize(ud), key.MobileShareKey) }, keys.RSAWrapper);
-if (!put.Success)
+// The desktop's own producer, as its mobile setup screen calls it.
+MobileShareRequestKey? key = ch.PutMobileShare(keys);
+if (key == null)
 {
-    Console.Error.WriteLine($"Leaving the keys failed: {put.Message}");
+    Console.Error.WriteLine("Leaving the keys failed.");
     return 1;
 }
 Console.WriteLine(JSON.Serialize(key));

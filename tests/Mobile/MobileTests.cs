@@ -52,18 +52,16 @@ public class MobileTests : IDisposable
     /// <summary>
     /// The desktop's part: a registered tech's keys left for the phone; the text of the QR code.
     /// </summary>
-    private (string Qr, KeysAES Keys, Host Host) Desktop(string name, string shareName = "phone")
+    private (string Qr, KeysAES Keys, Host Host) Desktop(string name)
     {
         Consts.CentralHostAddress = address;
         var rsa = new RSA();
         rsa.CreateKey(2048);
-        var keys = new KeysAES { IsVault = true };
+        var keys = new KeysAES { IsVault = true, ClientGuid = Company, TechName = name, FirstName = "First", LastName = "Last" };
         keys.AddKey(rsa, "Tech", "");
         var host = new Host(Company, keys.PublicKey);
         Assert.True(host.tech.PostKeyInfo(keys.PublicKey, name, "First", "Last", "", "").Success);
-        var ud = new UserData { ClientGuid = Company, Host = address, TechName = name, FirstName = "First", LastName = "Last", PrivateKey = rsa.PrivateKey, PublicKey = rsa.PublicKey };
-        var key = new MobileShareRequestKey { ClientGuid = Guid.Parse(Company), Host = address, Name = shareName, MobileShareKey = "share-key-" + name };
-        Assert.True(host.tech.PutMobileShareResponse(new MobileShareResponse { Name = key.Name, UserData = CryptoEngineAES256.Encrypt(JSON.Serialize(ud), key.MobileShareKey) }, keys.RSAWrapper).Success);
+        MobileShareRequestKey key = host.PutMobileShare(keys)!;
         Consts.CentralHostAddress = "http://127.0.0.1:9/";
         return (JSON.Serialize(key), keys, host);
     }
@@ -206,7 +204,7 @@ public class MobileTests : IDisposable
         phone.Activate(false);
         phone.Tap("Scan Setup QR Code");
         phone.Tap("Yes");
-        phone.Scan(Desktop("bob", "second").Qr);
+        phone.Scan(Desktop("bob").Qr);
         Assert.True(phone.WaitFor(() => phone.Page is ManagedAccountsPage), phone.Screen());
 
         var restarted = new Phone(folder.Path);
