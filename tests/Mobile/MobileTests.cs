@@ -3,6 +3,7 @@ using MobileHost;
 using RESTData;
 using Telreria;
 using Telreria.TechClient;
+using Telreria.TechClient.Mobile;
 using Telreria.TechClient.Mobile.Views;
 using Tests.Core;
 using Host = Telreria.TechClient.CentralHost;
@@ -70,7 +71,7 @@ public class MobileTests : IDisposable
     {
         phone.Tap("Scan Setup QR Code");
         phone.Scan(qr);
-        Assert.True(phone.WaitFor(() => phone.Page is ManagedAccountsPage), phone.Screen());
+        Assert.True(phone.WaitFor(() => phone.Page is ManagedAccountsPage && Rows(phone).Length > 0), phone.Screen());
         return phone;
     }
 
@@ -139,6 +140,11 @@ public class MobileTests : IDisposable
         Assert.Contains("Requested", phone.Screen());
         Assert.True(phone.WaitFor(() => phone.Screen().Contains("Enabled"), 30000));
         Assert.Contains("[Disable]", phone.Screen());
+
+        phone.Tap("Disable");
+        phone.Back();
+        Thread.Sleep(16000);
+        Assert.True(phone.Page is ManagedAccountsPage, phone.Screen());
     }
 
     [Fact]
@@ -191,6 +197,9 @@ public class MobileTests : IDisposable
         var offline = new Phone(folder.Path);
         Assert.True(offline.WaitFor(() => offline.Page is ManagedAccountsPage), offline.Screen());
         Assert.Equal(2, Rows(offline).Length);
+        offline.Select(Array.FindIndex(Rows(offline), r => r.Contains("Front desk")) + 1);
+        Assert.True(offline.WaitFor(() => offline.Screen().Contains(OTPAuth.TryCreateAuth(Otp)!.ComputeCode())), offline.Screen());
+        offline.Back();
         offline.Tap("Vaults");
         Assert.Contains("Core switch", offline.Screen());
         offline.Select(1);
@@ -204,11 +213,13 @@ public class MobileTests : IDisposable
         phone.Activate(false);
         phone.Tap("Scan Setup QR Code");
         phone.Tap("Yes");
-        phone.Scan(Desktop("bob").Qr);
+        var (qr, bobsKeys, _) = Desktop("bob");
+        phone.Scan(qr);
         Assert.True(phone.WaitFor(() => phone.Page is ManagedAccountsPage), phone.Screen());
 
         var restarted = new Phone(folder.Path);
         Assert.True(restarted.WaitFor(() => restarted.Page is ManagedAccountsPage), restarted.Screen());
+        Assert.Equal(bobsKeys.PublicKey, App.AppViewModel.Keys.PublicKey);
     }
 
     [Fact]

@@ -185,9 +185,10 @@ namespace Telreria.TechClient {
 							}, "Tech", "", false);
 							Keys.CopyKeyStore(setupWizard.SetupKeys);
 
-							// This sets up CentralHost from the wizard's keys. The later call
-							// after setup only fills an empty public key and does not replace the
-							// host.
+							// This sets up CentralHost from the wizard's keys, anew for each
+							// attempt, so a corrected ClientGuid is used. The later call after
+							// setup only fills an empty public key and does not replace the host.
+							CentralHost = null!;
 							CreateCentralHost(Keys.ClientGuid, Keys.PublicKey);
 							if (CentralHost.HasLastException()) {
 								CentralHost.GetLastException(out Exception? ex, out _, out _);
@@ -269,8 +270,13 @@ namespace Telreria.TechClient {
 		public static bool IsMFAResetApproved(string clientGuid, KeysAES tempKeys) {
 			MainWindow mw = (MainWindow)Application.Current.MainWindow;
 			mw.CreateCentralHost(clientGuid, tempKeys.PublicKey);
-			RESTData.SimpleReturn sr = mw.CentralHost.tech.GetAllowMFAReset(tempKeys.RSAWrapper);
-			return sr.Success && sr.Data == "true";
+			try {
+				RESTData.SimpleReturn sr = mw.CentralHost.tech.GetAllowMFAReset(tempKeys.RSAWrapper);
+				return sr.Success && sr.Data == "true";
+			} catch (Exception) {
+				// A host that can't be asked has approved no reset.
+				return false;
+			}
 		}
 		public static void SetupCentralHost(string clientGuid, string techPublicKey) {
 			MainWindow m = (MainWindow)Application.Current.MainWindow;

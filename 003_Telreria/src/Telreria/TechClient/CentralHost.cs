@@ -462,8 +462,7 @@ public class CentralHost : RESTClient
   }
 
   /// <summary>
-  /// Unlike GetAuthed, this does not clear or throw the recorded exception. Callers get whatever
-  /// the deserializer makes of the response.
+  /// Like GetAuthed, this clears the recorded exception first and throws one recorded by this call.
   /// </summary>
   public async Task<string> AsyncGetAuthed(SimpleRSAWrapper keys, string address)
   {
@@ -595,26 +594,41 @@ public class CentralHost : RESTClient
     /// </summary>
     public SimpleReturn PostAccountUsageSigned(int DomainId, string how, SimpleRSAWrapper keys)
     {
-      SimpleReturn result = centralHost.PutAuthedObject(keys, String.Format("/tech/account/{0}/used/{1}", DomainId, how), (string?)null,
-        new SimpleDefault("PostAccountUsage request failed to get a response."));
-
-      return result;
+      try
+      {
+        return centralHost.PutAuthedObject(keys, String.Format("/tech/account/{0}/used/{1}", DomainId, how), (string?)null,
+          new SimpleDefault("PostAccountUsage request failed to get a response."));
+      }
+      catch (Exception ex)
+      {
+        return new SimpleDefault(ex.Message);
+      }
     }
 
     public SimpleReturn PostTechPasswordUsageSigned(int TechPasswordId, string how,  SimpleRSAWrapper keys)
     {
-      SimpleReturn result = centralHost.PutAuthedObject(keys, $"/tech/techpassword/{TechPasswordId}/used/{how}", (string?)null,
-        new SimpleDefault("PostTechPasswordUsageSigned request failed to get a response."));
-
-      return result;
+      try
+      {
+        return centralHost.PutAuthedObject(keys, $"/tech/techpassword/{TechPasswordId}/used/{how}", (string?)null,
+          new SimpleDefault("PostTechPasswordUsageSigned request failed to get a response."));
+      }
+      catch (Exception ex)
+      {
+        return new SimpleDefault(ex.Message);
+      }
     }
 
     public SimpleReturn PostVaultPasswordUsageSigned(int VaultPasswordId, string how, SimpleRSAWrapper keys)
     {
-      SimpleReturn result = centralHost.PutAuthedObject(keys, $"/tech/vault/{VaultPasswordId}/used/{how}", (string?)null,
-        new SimpleDefault("PostVaultPasswordUsage request failed to get a response."));
-
-      return result;
+      try
+      {
+        return centralHost.PutAuthedObject(keys, $"/tech/vault/{VaultPasswordId}/used/{how}", (string?)null,
+          new SimpleDefault("PostVaultPasswordUsage request failed to get a response."));
+      }
+      catch (Exception ex)
+      {
+        return new SimpleDefault(ex.Message);
+      }
     }
 
     public SimpleReturn PostAccountInfoSecondFactor(int DomainId, string EncryptedSecondFactor, SimpleRSAWrapper keys)
@@ -694,6 +708,11 @@ public class CentralHost : RESTClient
       HttpContent content = new StringContent(JSON.Serialize(t), Encoding.UTF8, "application/json");
       string response = centralHost.Put("/tech/info2/holding", content);
       TechKeyHolding keyHolding = centralHost.Deserialize(response, new TechKeyHolding());
+      // A refusal holds no challenge; its answer, with the host's reason, is given back.
+      if (String.IsNullOrEmpty(keyHolding.EncryptedTechChallenge))
+      {
+        return centralHost.Deserialize(response, new SimpleDefault("PostKeyInfo2 failed to get a response."));
+      }
 
       //*** Decrypt the challenge
       content = new StringContent(JSON.Serialize(new TechKeyAnswer()

@@ -63,6 +63,12 @@ public class ManagedAccountDetailsViewModel : AccountDetailsViewModel<Unencrypte
     private async void UpdateStatus()
     {
         await Task.Delay(TimeSpan.FromSeconds(15));
+        // Leaving the page clears Account, which ends the poll.
+        if (Account == null)
+        {
+            updateAttempts = 0;
+            return;
+        }
         updateAttempts++;
         string oldStatus = Account.Status;
         // gets update status if it changed...
