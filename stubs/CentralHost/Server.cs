@@ -131,7 +131,8 @@ public class Routes(WebApplication app, Seed seed)
         Map("PUT", "/tech/info", c =>
         {
             Tech t = c.Read<Tech>();
-            if (c.Company.Tech(t.Name) != null) return Fail("name already in use");
+            // The same name with its own key comes from keys imported on a second computer.
+            if (c.Company.Tech(t.Name) is TechAccount taken) return taken.PublicKey == t.PublicKey ? Ok() : Fail("name already in use");
             c.Company.Techs.Add(Seed.Copy<TechAccount>(t));
             return Ok();
         }, signed: false);

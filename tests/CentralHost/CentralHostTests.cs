@@ -56,10 +56,11 @@ public class CentralHostTests : IDisposable
     {
         var (host, keys) = Register("alice");
         Assert.StartsWith("name already in use", host.tech.PostKeyInfo(NewKeys().PublicKey, "Alice", "", "", "", "").Message);
+        Assert.True(host.tech.PostKeyInfo(keys.PublicKey, "Alice", "", "", "", "").Success);
 
         var (bobsHost, _) = Register("bob");
         KeysAES bobsNewKeys = NewKeys();
-        Assert.ThrowsAny<Exception>(() => bobsHost.tech.PostKeyInfo2(bobsNewKeys.RSAWrapper, bobsNewKeys.PublicKey, "bob", "", "", "", ""));
+        Assert.Equal("key change not allowed", bobsHost.tech.PostKeyInfo2(bobsNewKeys.RSAWrapper, bobsNewKeys.PublicKey, "bob", "", "", "", "").Message);
 
         KeysAES newKeys = NewKeys();
         Assert.True(host.tech.PostKeyInfo2(newKeys.RSAWrapper, newKeys.PublicKey, "alice", "First", "Last", "alice@example.com", "").Success);
