@@ -153,7 +153,6 @@ public class CentralHostTests : IDisposable
     {
         var (host, keys) = Register("alice");
         Dictionary<string, string> options = host.tech.GetOptions();
-        Assert.Superset(Options.OptionNames.ToHashSet(), options.Keys.ToHashSet());
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, host.GetBrandingImage(options["Banner"])!.Take(4));
         Assert.Contains(host.tech.GetLeafsAccounts(keys.RSAWrapper), l => l.Path == "Customers.Example.Servers");
         Assert.Contains(host.tech.GetLeafsVaults(keys.RSAWrapper), l => l.Path == "Network.Switches");

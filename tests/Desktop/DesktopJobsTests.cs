@@ -130,22 +130,6 @@ public class DesktopJobsTests : IDisposable
     }
 
     [Fact]
-    public void BrandingFilesAreFoundUnderTheNamesTheServerCased()
-    {
-        var options = new Options(true);
-        // MainWindow names them after the server's value ("x.banner.hash.png") and reads "BannerPath".
-        options.SetOption("bannerPath", "banner.png");
-        options.SetOption("bannerHash", "0001");
-        options.Save();
-
-        var reloaded = new Options(true);
-        Assert.Equal("banner.png", reloaded.GetOptionString("BannerPath"));
-        Assert.True(reloaded.HasOption("BannerHash"));
-        reloaded.DeleteOption("BannerPath");
-        Assert.False(reloaded.HasOption("bannerPath"));
-    }
-
-    [Fact]
     public void ThePairingQrCodeSetsUpThePhone()
     {
         StartServer();

@@ -217,7 +217,18 @@ namespace Telreria.TechClient
                     TOTPRequired = true;
                     // The secret and removal code are saved only after a code has verified, so a
                     // failed scan never leaves a secret that no device holds.
-                    MainWindow.Keys.SavePP(true, TOTPSecret, TOTPRemovalCode);
+                    if (MainWindow.Keys.SavePP(true, TOTPSecret, TOTPRemovalCode))
+                    {
+                        // The new code uses up a manager's approved reset, so the next login asks
+                        // for it. A host that can't be reached keeps the approval.
+                        try
+                        {
+                            MainWindow.CentralHost.tech.PostMFASet(MainWindow.Keys.RSAWrapper);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
                     ShowCode = false;
                     ShowEnable = false;
                     ShowDisable = true;

@@ -826,9 +826,9 @@ namespace Telreria.Unencrypted
 
         public override void PostUsage(string usageType)
         {
-            // This is reported through the account-usage call with a TechPasswordId, not the
-            // tech-password call used by the live entry.
-            CentralHost.tech.PostAccountUsageSigned(TechPasswordId, usageType + "history", MainKeys.RSAWrapper);
+            // Reported through the tech-password call, as the live entry is, with the suffix
+            // "history".
+            CentralHost.tech.PostTechPasswordUsageSigned(TechPasswordId, usageType + "history", MainKeys.RSAWrapper);
         }
     }
 }
