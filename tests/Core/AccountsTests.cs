@@ -43,7 +43,8 @@ public class AccountsTests : IDisposable
         var info = new AccountInfo
         {
             DomainId = 4, MachineName = "PC1", AccountType = Consts.AccountType.LocalMachine, AgentType = Consts.AgentType.JIT,
-            Status = Consts.AccountStatus.jit_enabling, EncryptedUserName = techKeys.EncryptS("admin"), EncryptedPassword = techKeys.EncryptS("pw")
+            Status = Consts.AccountStatus.jit_enabling, EncryptedUserName = techKeys.EncryptS("admin"), EncryptedPassword = techKeys.EncryptS("pw"),
+            EncryptedSecondFactor = techKeys.EncryptS("otpauth://totp/x?secret=GEZDGNBVGY3TQOJQ")
         };
 
         var account = UnencryptedManagedAccount.FromRestData(new[] { info }).Single();
@@ -54,6 +55,15 @@ public class AccountsTests : IDisposable
         Assert.Equal("Requested", account.JITStatus);
         Assert.Equal("PL-J", account.AccountShortDescription);
         Assert.Equal("dom\\admin", UnencryptedManagedAccount.NormalizeAccountInfoUsername("dom\\admin", Consts.AccountType.LocalMachine, "PC1"));
+        Assert.NotNull(account.OTPAuth);
+
+        // A refresh from the server brings a renamed login and another second factor.
+        const string otp = "otpauth://totp/x?secret=JBSWY3DPEHPK3PXP";
+        info.EncryptedUserName = techKeys.EncryptS("root");
+        info.EncryptedSecondFactor = techKeys.EncryptS(otp);
+        account.UpdateData(info);
+        Assert.Equal("PC1\\root", account.GetCredential(Consts.GetWhat.UserName)[0]);
+        Assert.Equal(OTPAuth.TryCreateAuth(otp)!.ComputeCode(), account.OTPCode);
     }
 
     [Fact]

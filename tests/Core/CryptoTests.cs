@@ -45,6 +45,9 @@ public class CryptoTests
         Assert.Equal("user data", CryptoEngineAES256.Decrypt(encrypted, "mobile share key"));
         Assert.ThrowsAny<Exception>(() => CryptoEngineAES256.Decrypt(encrypted, "other key"));
         Assert.Equal("old file", CryptoEngine.Decrypt(CryptoEngine.Encrypt("old file", "old password"), "old password"));
+        // Eight characters repeat into three equal DES keys; "ä" and "ö" take two bytes each.
+        Assert.Equal("old file", CryptoEngine.Decrypt(CryptoEngine.Encrypt("old file", "8 chars!"), "8 chars!"));
+        Assert.Equal("old file", CryptoEngine.Decrypt(CryptoEngine.Encrypt("old file", "pässwört-1"), "pässwört-1"));
     }
 
     [Fact]

@@ -66,9 +66,9 @@ public class BasicLogger {
         if(String.IsNullOrWhiteSpace(newPath)) {newPath = path;}
         // The output is newPath plus ".gz", so the default compresses "x.log" to "x.log.gz" next
         // to it.
-        var originalLog = File.OpenRead(path);
-        var writeStream = File.OpenWrite(newPath + ".gz");
-        var outStream = new System.IO.Compression.GZipStream(writeStream, System.IO.Compression.CompressionMode.Compress);
+        using var originalLog = File.OpenRead(path);
+        using var writeStream = File.OpenWrite(newPath + ".gz");
+        using var outStream = new System.IO.Compression.GZipStream(writeStream, System.IO.Compression.CompressionMode.Compress);
         originalLog.CopyTo(outStream);
         outStream.Close();
         writeStream.Close();

@@ -46,6 +46,17 @@ namespace Telreria
             return finalKey.Substring(0, size);
         }
 
+        /// <summary>
+        /// The key's first 24 bytes, as a character can take more than one. TripleDES refuses a key
+        /// whose parts repeat (a password whose length divides 8, say) as weak, so such a key is
+        /// replaced by its SHA-256 hash; no older file can have been written with it.
+        /// </summary>
+        static byte[] KeyBytes(string key)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(key)[..24];
+            return TripleDES.IsWeakKey(bytes) ? SHA256.HashData(bytes)[..24] : bytes;
+        }
+
         public static string Encrypt(string input, string _key)
         {
             //made use of static method "MakeKeyTheRightSize" to get a key of the right size
@@ -59,7 +70,7 @@ namespace Telreria
             TripleDESCryptoServiceProvider tripleDES = new TripleDESCryptoServiceProvider()
             {
                 //converted the key into a byte format
-                Key = Encoding.UTF8.GetBytes(encryptionKey),
+                Key = KeyBytes(encryptionKey),
                 //initialized cipher mode
                 Mode = CipherMode.ECB,
                 //padding scheme from PKCS: Public-key Cryptography Standards
@@ -88,7 +99,7 @@ namespace Telreria
             TripleDESCryptoServiceProvider tripleDES = new TripleDESCryptoServiceProvider()
             {
                 //converted the string input key into a byte array
-                Key = Encoding.UTF8.GetBytes(decryptionKey),
+                Key = KeyBytes(decryptionKey),
                 //for this condition we are using ECB Mode "electronic codebook"
                 Mode = CipherMode.ECB,
                 //is the padding maintainted during the crypto operation for algorithm blocks

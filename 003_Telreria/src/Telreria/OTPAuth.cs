@@ -119,10 +119,9 @@ namespace Telreria
             var tother = uriType[1].Split('?');
             var label = tother[0];
 
-            // The whole query is lowercased before splitting, so keys and values are matched in
-            // lower case and the stored secret and issuer come out lower case. A pair without '='
+            // Keys are matched in lower case; values keep their case. A pair without '='
             // throws on s[1], and a repeated key makes ToDictionary throw.
-            var parsed_query = tother[1].ToLower().Split('&').Select(str => str.Split('=')).ToDictionary(s => s[0], s => s[1]);
+            var parsed_query = tother[1].Split('&').Select(str => str.Split('=')).ToDictionary(s => s[0].ToLower(), s => s[1]);
 
             if (!parsed_query.ContainsKey("secret"))
             {
@@ -139,7 +138,7 @@ namespace Telreria
 
             if (parsed_query.ContainsKey("algorithm"))
             {
-                switch (parsed_query["algorithm"])
+                switch (parsed_query["algorithm"].ToLower())
                 {
                     case "sha1":
                         ret.Algorithm = OTPAlg.SHA1;

@@ -416,11 +416,13 @@ public class CentralHost : RESTClient
     }
     else
     {
-      SignData(jsonContent, keys, content);
       content = new StringContent(jsonContent, Encoding.UTF8, "application/json");
+      SignData(jsonContent, keys, content);
     }
 
-    return SendConnected(address, content, null,  method);
+    string ret = SendConnected(address, content, null,  method);
+    RemoveSignature();
+    return ret;
   }
 
   public T GetAuthedObject<T>(SimpleRSAWrapper keys, string address, T defaultValue)
@@ -936,10 +938,14 @@ public class CentralHost : RESTClient
     public MobileShareResponse GetMobileShareResponse(string MSRName)
     {
       centralHost.nvc.Add("MSRName", MSRName);
-      MobileShareResponse result = centralHost.GetObjectUnsigned($"/tech/mobileshareresponse", new MobileShareResponse());
-      centralHost.nvc.Remove("MSRName");
-
-      return result;
+      try
+      {
+        return centralHost.GetObjectUnsigned($"/tech/mobileshareresponse", new MobileShareResponse());
+      }
+      finally
+      {
+        centralHost.nvc.Remove("MSRName");
+      }
     }
 
     public SimpleReturn GetAllowMFAReset(SimpleRSAWrapper keys)

@@ -581,7 +581,7 @@ namespace Telreria.TechClient
             SaveValue(TechName, "TechName");
             SaveValue(FirstName, "FirstName");
             SaveValue(LastName, "LastName");
-            SaveValue(LastName, "Host");
+            SaveValue(Consts.CentralHostAddress, "Host");
             SaveValue(Email, "Email");
             SaveValue(Phone, "Phone");
 
@@ -616,7 +616,7 @@ namespace Telreria.TechClient
                 return "";
             }
 
-            StreamReader sr = new StreamReader(full_path);
+            using StreamReader sr = new StreamReader(full_path);
             var Value = CryptoEngineAES256.Decrypt(sr.ReadToEnd(), PP);
             sr.Close();
             return Value;

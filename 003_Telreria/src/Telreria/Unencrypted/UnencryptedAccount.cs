@@ -9,9 +9,9 @@ namespace Telreria.Unencrypted
     /// </summary>
     public abstract class UnencryptedAccount : DataRow
     {
-        public string EncryptedUserName { get; set; } = "";
+        public string EncryptedUserName { get; set { field = value; _UserName = null; } } = "";
         public string EncryptedPassword { get; set; } = "";
-        public string EncryptedSecondFactor { get; set; } = "";
+        public string EncryptedSecondFactor { get; set { field = value; otpAuth = null; } } = "";
         private string? _UserName = null;
         private OTPAuth? otpAuth = null;
         private List<string>? searchHash = null;
@@ -96,8 +96,7 @@ namespace Telreria.Unencrypted
             {
                 EncryptedSecondFactor = TryEncrypt(value);
                 // Drops the cached OTPAuth so the next OTPAuth read rebuilds it from the new
-                // secret. Assigning EncryptedSecondFactor directly skips this, so a stale OTPAuth
-                // can survive an UpdateData call.
+                // secret, as assigning EncryptedSecondFactor does.
                 otpAuth = null;
             }
         }
@@ -230,8 +229,8 @@ namespace Telreria.Unencrypted
 
         private string? normalizedUserName = null;
         /// <summary>
-        /// Cached on first read and never reset. If UserName, AccountType or MachineName change
-        /// afterwards, this keeps the old value.
+        /// Cached on first read; UpdateData resets it, as UserName, AccountType or MachineName may
+        /// change there.
         /// </summary>
         public string NormalizedUserName {
             get {
@@ -310,6 +309,7 @@ namespace Telreria.Unencrypted
             this.AgentGuid = src.DomainGuid;
             this.ForcePasswordRotationRequest = src.ForcePasswordRotationRequest;
             this.CanForcePasswordRotationRequest = src.CanForcePasswordRotationRequest;
+            normalizedUserName = null;
         }
         /// <summary>
         /// DomainId and IsHidden are set only here and in the copy constructor, because UpdateData

@@ -142,14 +142,14 @@ public class AccountDetailsViewModel<AccountTypeClass> : ViewModelBase where Acc
         {
             if (CheckOTPExpiryTimer == null)
             {
-                // A due time of -1 creates the timer disabled. It starts only through Change(0,
-                // 1000).
+                // A due time of -1 creates the timer disabled. It starts only through Change(1000,
+                // 1000), a second after the code computed here, so the two don't run at once.
                 CheckOTPExpiryTimer = new System.Threading.Timer(CheckOTPExpiry, null, -1, 1000);
             }
 
             if (doRun)
             {
-                CheckOTPExpiryTimer.Change(0, 1000);
+                CheckOTPExpiryTimer.Change(1000, 1000);
                 UpdateOTPCode();
             }
             else
