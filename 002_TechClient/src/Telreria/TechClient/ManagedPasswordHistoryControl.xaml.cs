@@ -91,10 +91,11 @@ namespace Telreria.TechClient
         public void ClearHistory()
         {
             HistoryPassword = null;
-            // The list is emptied in place, then reassigned as ItemsSource so the grid drops the
-            // rows it showed.
+            // The list is emptied in place and reassigned as ItemsSource; it gives no change
+            // notice, so the grid is refreshed to drop the rows it showed.
             UnfilteredAccountInfo.Clear();
             DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
+            DataGridUsernamesPasswords.Items.Refresh();
         }
 
         /// <summary>
@@ -217,7 +218,7 @@ namespace Telreria.TechClient
                 // ran.
                 if (VM.InfoIsCached)
                 {
-                    LabelRemainingSeconds.Text = "cached account" + Environment.NewLine + "data shown";
+                    LabelRemainingSeconds.Text = "history could not" + Environment.NewLine + "be loaded";
                 }
                 else
                 {
@@ -249,17 +250,18 @@ namespace Telreria.TechClient
         /// </summary>
         private void UpdateSelectedRowDependents()
         {
-            // Both flags start false so that, with no row selected, the send and copy buttons are
-            // disabled.
+            // The flags start false so that, with no row selected, the send, copy and OTP buttons
+            // are disabled.
             VM.PasswordItemsEnabled = false;
             VM.UserNameItemsEnabled = false;
+            VM.HasSecondFactor      = false;
 
             if (DataGridUsernamesPasswords.SelectedItem is UnencryptedArchiveAccountInfo selected)
             {
                 VM.PasswordItemsEnabled = !string.IsNullOrEmpty(selected.Password);
                 VM.UserNameItemsEnabled = !string.IsNullOrEmpty(selected.UserName);
-                // HasSecondFactor is only set when a row is selected. With no selection it keeps
-                // its last value, so the OTP group can stay enabled.
+                // HasSecondFactor is only set when a row is selected. With no selection it stays
+                // false from above, so the OTP group is disabled.
                 VM.HasSecondFactor      = !string.IsNullOrEmpty(selected.SecondFactor);
             }
         }

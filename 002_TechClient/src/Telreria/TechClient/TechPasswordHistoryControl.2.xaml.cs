@@ -40,13 +40,15 @@ namespace Telreria.TechClient
 		}
 
 		/// <summary>
-		/// Empties the existing list and rebinds it so the grid shows no rows.
+		/// Empties the existing list and rebinds it; the list gives no change notice, so the grid
+		/// is refreshed to show no rows.
 		/// </summary>
 		public void ClearHistory()
 		{
 			TechAccount = null;
 			UnfilteredAccountInfo.Clear();
 			DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
+			DataGridUsernamesPasswords.Items.Refresh();
 		}
 
 		public override void SaveSpecialOptions()
@@ -147,7 +149,7 @@ namespace Telreria.TechClient
 				// Setup the message label
 				if (VM.InfoIsCached)
 				{
-					LabelRemainingSeconds.Text = "cached account" + System.Environment.NewLine + "data shown";
+					LabelRemainingSeconds.Text = "history could not" + System.Environment.NewLine + "be loaded";
 				}
 				else
 				{
@@ -174,6 +176,7 @@ namespace Telreria.TechClient
 		{
 			this.VM.PasswordItemsEnabled = false;
 			this.VM.UserNameItemsEnabled = false;
+			this.VM.HasSecondFactor = false;
 
 			var selectedPassword = DataGridUsernamesPasswords.SelectedItem as UnencryptedArchiveTechPassword;
 			if (selectedPassword != null)
@@ -182,8 +185,8 @@ namespace Telreria.TechClient
 				// field; the context menu and buttons bind to these flags.
 				this.VM.PasswordItemsEnabled = !String.IsNullOrEmpty(selectedPassword.Password);
 				this.VM.UserNameItemsEnabled = !String.IsNullOrEmpty(selectedPassword.UserName);
-				// HasSecondFactor is not reset when the selection is null, so it keeps its last
-				// value.
+				// HasSecondFactor is reset above as well, so with the selection null it keeps no
+				// stale value.
 				this.VM.HasSecondFactor = !String.IsNullOrEmpty(selectedPassword.SecondFactor);
 			}
 		}

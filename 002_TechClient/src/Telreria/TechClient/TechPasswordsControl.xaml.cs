@@ -186,6 +186,7 @@ namespace Telreria.TechClient
             {
                 MainWindow.LogMessage("TechPasswordsControl: not refreshing because tab is hidden by management.",
                 BasicLogger.LogLevels.Debug);
+                return;
             }
             // The selection is remembered by TechPasswordId because the refresh replaces every
             // account object. Only positive ids are kept, and -1 means nothing is to be
@@ -310,13 +311,14 @@ namespace Telreria.TechClient
         /// </summary>
         Unencrypted.UnencryptedTechAccount WasSelected;
         /// <summary>
-        /// Both enable flags are cleared first, so with no row selected every user-name and
-        /// password action stays disabled.
+        /// The enable flags are cleared first, so with no row selected every user-name, password
+        /// and OTP action stays disabled.
         /// </summary>
         void UpdateSelectedRowDependents()
         {
             VM.UserNameItemsEnabled = false;
             VM.PasswordItemsEnabled = false;
+            VM.HasSecondFactor = false;
             var chosen = DataGridUsernamesPasswords.SelectedItem as Unencrypted.UnencryptedTechAccount;
             // Edit, delete and history need a selected row.
             VM.ShowChangePassword = chosen != null;

@@ -55,8 +55,9 @@ namespace Telreria.TechClient
             VaultAccount = null;
             UnfilteredAccountInfo.Clear();
             // Reassigning the same cleared list does not refresh the grid, because List<T> raises
-            // no change notifications.
+            // no change notifications, so the grid is refreshed.
             DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
+            DataGridUsernamesPasswords.Items.Refresh();
         }
 
         #endregion
@@ -168,8 +169,9 @@ namespace Telreria.TechClient
                 if (VM.InfoIsCached)
                 {
                     // Cached mode and SetMessage both write to LabelRemainingSeconds, so a later
-                    // SetMessage call replaces this notice.
-                    LabelRemainingSeconds.Text = "cached account" + Environment.NewLine + "data shown";
+                    // SetMessage call replaces this notice. No history is cached, so it says none
+                    // could be loaded.
+                    LabelRemainingSeconds.Text = "history could not" + Environment.NewLine + "be loaded";
                 }
                 else
                 {
@@ -196,11 +198,11 @@ namespace Telreria.TechClient
 
         private void UpdateSelectedRowDependents()
         {
-            // Both flags are cleared first so an empty selection disables every send and copy
-            // button. HasSecondFactor is not reset here, so with no row selected the OTP group
-            // keeps the visibility of the last selected row.
+            // The flags are cleared first so an empty selection disables every send and copy
+            // button and the OTP group.
             VM.PasswordItemsEnabled = false;
             VM.UserNameItemsEnabled = false;
+            VM.HasSecondFactor = false;
 
             UnencryptedArchiveVaultPassword currentItem = DataGridUsernamesPasswords.SelectedItem as UnencryptedArchiveVaultPassword;
             if (currentItem != null)

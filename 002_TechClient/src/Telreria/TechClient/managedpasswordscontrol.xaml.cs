@@ -219,10 +219,13 @@ namespace Telreria.TechClient
 
 			try
 			{
-				// A hidden control skips the reload unless alwaysRefresh is set, but selection and
-				// search are still restored below.
+				// A hidden control skips the reload unless alwaysRefresh is set; the return skips the
+				// restore below, so the search text is put back first.
 				if (!alwaysRefresh && !this.IsVisible)
+				{
+					this.VM.TreeSearchText = oldSearchText;
 					return;
+				}
 
 				LogMessage("Refreshing Managed Passwords at " + DateTime.Now.ToLocalTime());
 
@@ -531,7 +534,12 @@ namespace Telreria.TechClient
 			this.EndRefreshPolling();
 
 			var UpdatedAccounts = new List<AccountInfo>();
-			foreach (var uai in this.PollingAccounts)
+			// The UI thread adds and replaces poll entries, so this pass works on a copy taken
+			// under the lock.
+			List<UnencryptedManagedAccount> polled;
+			lock (UnfilteredAccountInfoLock)
+				polled = this.PollingAccounts.ToList();
+			foreach (var uai in polled)
 			{
 				uai.TimesPolled++;
 
@@ -544,7 +552,9 @@ namespace Telreria.TechClient
 					if (uai.TimesPolled > 120)
 						uai.IsPolling = false;
 
-					var ai = this.MainWindow.CentralHost.tech.GetAccountInfo(uai.DomainId, this.MainWindow.Keys.RSAWrapper).FirstOrDefault();
+					// A failed call counts as no change yet, so the account is polled again.
+					AccountInfo? ai = null;
+					try { ai = this.MainWindow.CentralHost.tech.GetAccountInfo(uai.DomainId, this.MainWindow.Keys.RSAWrapper).FirstOrDefault(); } catch (Exception) { }
 					if (ai != null)
 					{
 						// A change is a newer creation time than the local LastChanged, or a
@@ -560,12 +570,15 @@ namespace Telreria.TechClient
 				}
 			}
 
-			this.PollingAccounts.RemoveAll(uai => !uai.IsPolling);
+			lock (UnfilteredAccountInfoLock)
+			{
+				this.PollingAccounts.RemoveAll(uai => !uai.IsPolling);
 
-			if (this.PollingAccounts.Count == 0)
-				this.EndRefreshPolling();
-			else
-				this.BeginRefreshPolling();
+				if (this.PollingAccounts.Count == 0)
+					this.EndRefreshPolling();
+				else
+					this.BeginRefreshPolling();
+			}
 
 			// This runs on a timer thread, so the list and grid updates are sent to the UI thread.
 			CallDispatched(this.Dispatcher, delegate () { this.UpdateSomeAccounts(UpdatedAccounts); });
@@ -574,16 +587,19 @@ namespace Telreria.TechClient
 		private void AddItemToPoll(UnencryptedManagedAccount? credential, bool pollnow = false)
 		{
 			// Accounts already polled by DomainId are not added twice, but the timer is restarted
-			// in either case.
-			if (credential != null && !this.PollingAccounts.Any(uai => uai.DomainId == credential.DomainId))
+			// in either case. The poll list is shared with the timer thread, hence the lock.
+			lock (UnfilteredAccountInfoLock)
 			{
-				// JIT accounts are shown as enabling until a poll sees the server status change.
-				if (credential.AgentType == Consts.AgentType.JIT)
-					credential.Status = Consts.AccountStatus.jit_enabling;
-				credential.IsPolling = true;
-				this.PollingAccounts.Add(credential);
+				if (credential != null && !this.PollingAccounts.Any(uai => uai.DomainId == credential.DomainId))
+				{
+					// JIT accounts are shown as enabling until a poll sees the server status change.
+					if (credential.AgentType == Consts.AgentType.JIT)
+						credential.Status = Consts.AccountStatus.jit_enabling;
+					credential.IsPolling = true;
+					this.PollingAccounts.Add(credential);
+				}
+				this.BeginRefreshPolling(pollnow);
 			}
-			this.BeginRefreshPolling(pollnow);
 		}
 
 		private void EnableJIT()

@@ -187,6 +187,7 @@ namespace Telreria.TechClient
             if (!MainWindow.ShowVaultPasswordTab)
             {
                 MainWindow.LogMessage("VaultPasswordsControl: not refreshing because tab is hidden by management.", BasicLogger.LogLevels.Debug);
+                return;
             }
 
             // The tree search text is cleared before the tree is rebuilt and restored afterwards,
@@ -199,10 +200,10 @@ namespace Telreria.TechClient
             SelectedBeforeRefresh = VM.SelectedAccount?.VaultPasswordId ?? -1;
             try
             {
-                // Returning here still runs the selection and search restore below, since they
-                // come after the try block.
+                // Returning here skips the restore below, so the search text is put back first.
                 if (!alwaysRefresh && !IsVisible)
                 {
+                    VM.TreeSearchText = keepSearchText;
                     return;
                 }
                 MainWindow.LogMessage($"Refreshing Vault Passwords at {DateTime.Now.ToLocalTime()}", BasicLogger.LogLevels.Unspecified);
