@@ -241,11 +241,12 @@ namespace Telreria.TechClient
 
                         if (TestKeys.PPHasTOTP(PasswordEntry.Password))
                         {
-                            // An approved reset completes sign-in with the removal code, but
-                            // execution continues and also switches to code entry.
+                            // An approved reset completes sign-in with the removal code, so the
+                            // control stays reset at the passphrase stage.
                             if (CheckResetMFA && MainWindow.IsMFAResetApproved(TestKeys.ClientGuid, TestKeys))
                             {
                                 AuthComplete(PasswordEntry.Password, TestKeys.TOTPRemovalCode, true);
+                                return;
                             }
                             ShowSecondFactorEntry = true;
                             SetFocus();

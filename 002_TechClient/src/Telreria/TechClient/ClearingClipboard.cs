@@ -53,10 +53,13 @@ namespace Telreria.TechClient {
 
             var waitTime = ClearAtTime.Subtract(DateTime.Now);
             SetMessage((CopiedWhat == Telreria.Consts.GetWhat.OTP ? "OTP" : "Password") + " Copied\n(Cleared in " + waitTime.TotalSeconds.ToString("0") + "s)");
-            if(ClipboardClear == null) {
-                ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
-            } else {
-                ClipboardClear.Change(1000, -1);
+            // The UI thread swaps the timer under this lock, so a disposed one is never re-armed.
+            lock(this) {
+                if(ClipboardClear == null) {
+                    ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
+                } else {
+                    ClipboardClear.Change(1000, -1);
+                }
             }
         }
 
@@ -64,18 +67,20 @@ namespace Telreria.TechClient {
         /// Seconds of 0 or less leave the text on the clipboard.
         /// </summary>
         public void SetClipboardWithAutoclear(string newContents, int seconds = 0, Telreria.Consts.GetWhat what = Telreria.Consts.GetWhat.Password) {
-            if(ClipboardClear != null) {
-                ClipboardClear.Change(-1, -1);
-                ClipboardClear.Dispose();
-                ClipboardClear = null;
-                // A pending earlier copy is cleared straight away before the new contents replace
-                // it.
-                Clipboard.Clear();
-            }
-            if(seconds > 0) {
-                CopiedWhat = what;
-                ClearAtTime = DateTime.Now.AddSeconds(seconds);
-                ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
+            lock(this) {
+                if(ClipboardClear != null) {
+                    ClipboardClear.Change(-1, -1);
+                    ClipboardClear.Dispose();
+                    ClipboardClear = null;
+                    // A pending earlier copy is cleared straight away before the new contents replace
+                    // it.
+                    Clipboard.Clear();
+                }
+                if(seconds > 0) {
+                    CopiedWhat = what;
+                    ClearAtTime = DateTime.Now.AddSeconds(seconds);
+                    ClipboardClear = new Timer(ClearClipboardWithAccess, newContents, 1000, -1);
+                }
             }
             // The timer starts before the text is set, so its first tick comes after the copy.
             Clipboard.SetDataObject(newContents);

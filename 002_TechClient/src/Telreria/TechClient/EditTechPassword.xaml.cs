@@ -150,7 +150,7 @@ namespace Telreria.TechClient
 
         private void CheckOTPCopyable()
         {
-            IsOTPCopyable = OTPAuth.ValidateOTPUri(EditedAccount?.SecondFactor);
+            IsOTPCopyable = OTPAuth.ValidateOTPUri(OriginalAccount?.SecondFactor);
         }
 
         private void CheckNewOTPCopyable()
@@ -217,8 +217,8 @@ namespace Telreria.TechClient
         }
 
         /// <summary>
-        /// EditedAccount.SecondFactor follows the field on every change, so the old-OTP flag is
-        /// checked against EditedAccount's secret and the new-OTP flag against the field itself.
+        /// EditedAccount.SecondFactor follows the field on every change; the old-OTP flag is
+        /// checked against OriginalAccount's secret and the new-OTP flag against the field itself.
         /// </summary>
         private void SecondFactorChanged(string newValue, string oldValue)
         {

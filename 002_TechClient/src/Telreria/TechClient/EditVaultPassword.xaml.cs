@@ -124,11 +124,11 @@ public partial class EditVaultPassword : Window
     }
     
     /// <summary>
-    /// Determines whether OTP can be copied based on EditedAccount.SecondFactor
+    /// Determines whether OTP can be copied based on OriginalAccount.SecondFactor
     /// </summary>
     void CheckOTPCopyable()
     {
-        IsOTPCopyable = OTPAuth.ValidateOTPUri(EditedAccount?.SecondFactor);
+        IsOTPCopyable = OTPAuth.ValidateOTPUri(OriginalAccount?.SecondFactor);
     }
 
     /// <summary>

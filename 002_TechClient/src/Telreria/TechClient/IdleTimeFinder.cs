@@ -5,7 +5,7 @@ namespace Telreria.TechClient
 {
     public class IdleTimeFinder
     {
-        [DllImport("User32.dll", EntryPoint = "GetLastInputInfo")]
+        [DllImport("User32.dll", EntryPoint = "GetLastInputInfo", SetLastError = true)]
         static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
 
         [DllImport("Kernel32.dll", EntryPoint = "GetLastError")]
@@ -36,7 +36,7 @@ namespace Telreria.TechClient
             lastTickInputInfo.cbSize = (uint)Marshal.SizeOf(lastTickInputInfo);
             if (!GetLastInputInfo(ref lastTickInputInfo))
             {
-                throw new Exception(GetLastError().ToString());
+                throw new Exception(Marshal.GetLastWin32Error().ToString());
             }
             return lastTickInputInfo.dwTime;
         }

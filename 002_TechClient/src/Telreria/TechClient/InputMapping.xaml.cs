@@ -114,8 +114,10 @@ namespace Telreria.TechClient
         {
             //Set the Max of the progress bar (always+-)
             ProgressBarKeys.Maximum = keycodes.Count * 2 + 10;
-            // Resets the shared counter too, so a second run starts the bar at zero.
+            // Resets the shared counter too, so a second run starts the bar at zero; a run
+            // stopped before is allowed to type again.
             ProgressBarKeys.Value = current = 0;
+            run = true;
             // Keys are sent off the UI thread so the dialog keeps pumping messages and the TextBox
             // can receive the simulated keystrokes.
             keySenderThread = new Thread(KeySender);
@@ -209,7 +211,7 @@ namespace Telreria.TechClient
 
         /// <summary>
         /// Runs on the worker thread. Each step clears the box, types, waits, then saves; the
-        /// delays let the posted dispatcher calls finish before text is read.
+        /// save waits on the dispatcher, so text is read only after it ran.
         /// </summary>
         public void KeySender()
         {
@@ -234,7 +236,7 @@ namespace Telreria.TechClient
                 InputSimulatorHelper.KeyBoardDelay(input_sim);
                 InputSimulatorHelper.SendKey(input_sim, keycode);
                 InputSimulatorHelper.KeyBoardDelay(input_sim);
-                Dispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.Invoke(new Action(() =>
                 {
                     SaveText();
                 }));
@@ -256,7 +258,7 @@ namespace Telreria.TechClient
                 // Shifted pass of the same key, recorded with the shift flag set.
                 InputSimulatorHelper.SendShiftKey(input_sim, keycode);
                 InputSimulatorHelper.KeyBoardDelay(input_sim);
-                Dispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.Invoke(new Action(() =>
                 {
                     SaveText();
                 }));
@@ -316,8 +318,8 @@ namespace Telreria.TechClient
         /// </summary>
         public void CheckForCharAs(InputSimulator input_sim, VirtualKeyCode keycode, bool shift, bool ctrl, bool alt, bool altgr, bool space, string character, bool debug_stop = false)
         {
-            //Don't do anything if focus changed
-            if (Cached_Active == false)
+            //Don't do anything if focus changed or the run was stopped
+            if (Cached_Active == false || run == false)
                 return;
 
             VirtualKeyCode found_vk;
@@ -387,7 +389,7 @@ namespace Telreria.TechClient
                     InputSimulatorHelper.KeyBoardDelay(input_sim);
                 }
 
-                Dispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.Invoke(new Action(() =>
                 {
                     SaveText();
                 }));

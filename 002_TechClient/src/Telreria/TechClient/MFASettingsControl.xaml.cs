@@ -147,7 +147,7 @@ namespace Telreria.TechClient
             using (QRCoder.QRCode qrCode = new QRCoder.QRCode(qrCodeData))
             {
                 // Get the bitmap
-                Bitmap qrBitmap = qrCode.GetGraphic(20); // 20 pixels per module
+                using Bitmap qrBitmap = qrCode.GetGraphic(20); // 20 pixels per module
                                                          // Convert to BitmapSource for WPF Image
                                                          // Save Bitmap to memory stream
                 using (var ms = new MemoryStream())

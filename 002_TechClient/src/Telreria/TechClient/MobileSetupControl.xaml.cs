@@ -130,7 +130,7 @@ namespace Telreria.TechClient
             using (QRCode qrCode = new QRCode(qrCodeData))
             {
                 // Generate a QR Code as a Bitmap
-                Bitmap qrCodeImage = qrCode.GetGraphic(20);
+                using Bitmap qrCodeImage = qrCode.GetGraphic(20);
 
                 // Convert the Bitmap to BitmapImage for WPF
                 using (MemoryStream memory = new MemoryStream())

@@ -262,8 +262,9 @@ namespace Telreria.TechClient
 
     protected void ClearMessage(object? newContents)
     {
-      this.MessageClear?.Dispose();
-      this.MessageClear = null;
+      // newContents is the timer that fired; one already replaced by a newer message does nothing.
+      if (Interlocked.CompareExchange(ref this.MessageClear, null, newContents as System.Threading.Timer) != newContents) return;
+      (newContents as System.Threading.Timer)?.Dispose();
       this.SetMessage("");
     }
 
@@ -278,7 +279,8 @@ namespace Telreria.TechClient
       }
       SetMessage(message);
       // An empty message needs nothing cleared later, so no timer is started.
-      if (message != string.Empty) MessageClear = new System.Threading.Timer(this.ClearMessage, "", Consts.MessageClearTimeout, Timeout.Infinite);
+      System.Threading.Timer? timer = null;
+      if (message != string.Empty) MessageClear = timer = new System.Threading.Timer(_ => this.ClearMessage(timer), "", Consts.MessageClearTimeout, Timeout.Infinite);
     }
 
     protected void SearchWindows()

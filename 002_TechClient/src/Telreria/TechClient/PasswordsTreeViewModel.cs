@@ -115,14 +115,15 @@ namespace Telreria.TechClient
     public string MarkLeaf(string path = "")
     {
 
-      // Clears the previous highlight and closes any node that was opened automatically rather
-      // than by the user.
+      // Clears the previous highlight and closes it and its ancestors where they were opened
+      // automatically rather than by the user.
       var tuple = PathToLeaf.Where(l => l.Value.IsCorresponding);
       foreach (var l in tuple)
       {
         l.Value.IsCorresponding = false;
-        if (l.Value.IsExpanded && !l.Value.UserExpanded)
-          l.Value.IsExpanded = false;
+        for (var node = l.Value; node != null; node = GetLeafNode(node.ParentPath))
+          if (node.IsExpanded && !node.UserExpanded)
+            node.IsExpanded = false;
       }
 
       string firstParentPath = "";
