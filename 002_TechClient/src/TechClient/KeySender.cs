@@ -101,7 +101,7 @@ namespace TechClient {
                 CurrentSecondsRemaining = -1;
                 // Abort interrupts a sleep or typing in progress; the join waits at most 250 ms.
                 KeySenderThread.Abort();
-                KeySenderThread.Join(new TimeSpan(0, 0, 0, 250));
+                KeySenderThread.Join(new TimeSpan(0, 0, 0, 0, 250));
                 KeySenderThread = null;
                 SetMessage("");
             }

@@ -313,7 +313,7 @@ namespace TechClient
                 return "";
             }
 
-            StreamReader sr = new StreamReader(PrivateKeyPath);
+            using StreamReader sr = new StreamReader(PrivateKeyPath);
 
             String PrivateKey = CryptoEngine.Decrypt(sr.ReadToEnd(), PP);
 

@@ -52,10 +52,10 @@ namespace TechClient
 
 		public void ClearHistory()
 		{
-			// The grid is pointed back at the emptied list so no stale rows from the previous
-			// account remain.
+			// The grid is pointed at a new empty list, so it rebinds and no stale rows from the
+			// previous account remain.
 			ManagedAccount = null;
-			UnfilteredAccountInfo.Clear();
+			UnfilteredAccountInfo = new List<Unencrypted.UnencryptedArchiveAccountInfo>();
 			DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
 		}
 
@@ -89,13 +89,18 @@ namespace TechClient
 		}
 
 		/// <summary>
-		/// Runs on a timer thread; SetMessage dispatches the label update to the UI thread.
+		/// Runs on a timer thread with the timer as its state; the work is dispatched to the UI
+		/// thread, where only the timer of the message still shown clears it.
 		/// </summary>
 		private void ClearMessage(object newContents)
 		{
-			MessageClear?.Dispose();
-			MessageClear = null;
-			SetMessage("");
+			PasswordControlInterface.CallDispatched(Dispatcher, delegate
+			{
+				if (MessageClear != newContents) return;
+				MessageClear?.Dispose();
+				MessageClear = null;
+				SetMessage("");
+			});
 		}
 
 		private void SetMessageWithClear(string message)
@@ -114,7 +119,8 @@ namespace TechClient
 			if (message != String.Empty) // don't bother clearing empty messages, that wipes the timer out if password and username are copied to clipboard
 			{
 				// One-shot timer: fires once after MessageClearTimeout and never repeats.
-				MessageClear = new Timer(ClearMessage, "", Telreria.Consts.MessageClearTimeout, System.Threading.Timeout.Infinite);
+				MessageClear = new Timer(ClearMessage);
+				MessageClear.Change(Telreria.Consts.MessageClearTimeout, System.Threading.Timeout.Infinite);
 			}
 		}
 
@@ -292,6 +298,7 @@ namespace TechClient
 		{
 			PasswordItemsEnabled = false;
 			UserNameItemsEnabled = false;
+			HasSecondFactor = false;
 
 			Unencrypted.UnencryptedArchiveAccountInfo account = DataGridUsernamesPasswords.SelectedItem as Unencrypted.UnencryptedArchiveAccountInfo;
 			if (account != null)

@@ -11,11 +11,11 @@ namespace TechClient
     public partial class PasswordsControlFrame : UserControl
     {
         /// <summary>
-        /// The default DataGrid is created once, when the property is registered. Every frame that
-        /// never sets MainGrid shows that same instance.
+        /// Each frame gets its own default DataGrid in the constructor, so a frame that never sets
+        /// MainGrid shows a grid of its own.
         /// </summary>
         public static readonly DependencyProperty MainGridProperty =
-            DependencyProperty.Register(nameof(MainGrid), typeof(DataGrid), typeof(PasswordsControlFrame), new PropertyMetadata(new DataGrid()));
+            DependencyProperty.Register(nameof(MainGrid), typeof(DataGrid), typeof(PasswordsControlFrame), new PropertyMetadata(defaultValue: null));
         public DataGrid MainGrid
         {
             get { return (DataGrid)GetValue(MainGridProperty); }
@@ -23,8 +23,8 @@ namespace TechClient
         }
 
         /// <summary>
-        /// Like MainGrid, this default list is one object shared by all frames, so buttons added to
-        /// it appear in every frame that relies on the default.
+        /// Like MainGrid, each frame gets its own default list in the constructor, so buttons added
+        /// to it appear only in that frame.
         /// </summary>
         public static readonly DependencyProperty SideButtonsOnTopProperty =
             DependencyProperty.Register(nameof(SideButtonsOnTop), typeof(List<Button>), typeof(PasswordsControlFrame),
@@ -87,6 +87,9 @@ namespace TechClient
         public PasswordsControlFrame()
         {
             InitializeComponent();
+            SetCurrentValue(MainGridProperty, new DataGrid());
+            SetCurrentValue(SideButtonsOnTopProperty, new List<Button>());
+            SetCurrentValue(SideButtonsOnBottomProperty, new List<Button>());
         }
 
         /// <summary>

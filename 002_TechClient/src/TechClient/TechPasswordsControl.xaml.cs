@@ -35,7 +35,7 @@ namespace TechClient
             // Null names sort before non-null ones, so accounts without a name never make the
             // comparison throw. The other columns' comparators have no such guard, and
             // SortDataLikeColumns catches what they throw.
-            this.DefaultSortColumn = new AccountInfoColumn<Unencrypted.UnencryptedTechAccount> { column = this.DataGridColumnName, name = "Name", comparator = (x, y) => (x.Name == null || y.Name == null) ? ((x.Name != null) ? ((y.Name != null) ? 0 : 1) : -1) : x.Name.CompareTo(y.Name) };
+            this.DefaultSortColumn = new AccountInfoColumn<Unencrypted.UnencryptedTechAccount> { column = this.DataGridColumnName, name = "Name", comparator = (x, y) => (x.Name == null || y.Name == null) ? ((x.Name != null) ? 1 : ((y.Name != null) ? -1 : 0)) : x.Name.CompareTo(y.Name) };
             this.SortedColumn = this.DefaultSortColumn;
             this.AccountInfoColumns = new List<AccountInfoColumn<Unencrypted.UnencryptedTechAccount>> { this.DefaultSortColumn,
                                                                                                  new AccountInfoColumn<Unencrypted.UnencryptedTechAccount> { column = this.DataGridColumnSite, name = "Site", comparator = (x, y) => (x.Site.CompareTo(y.Site))},
@@ -214,9 +214,15 @@ namespace TechClient
 
         private void ClearMessage(Object newContents)
         {
-            MessageClear?.Dispose();
-            MessageClear = null;
-            SetMessage("");
+            // Runs on a timer thread with the timer as its state; the work is dispatched to the UI
+            // thread, where only the timer of the message still shown clears it.
+            PasswordControlInterface.CallDispatched(this.Dispatcher, () =>
+            {
+                if (MessageClear != newContents) return;
+                MessageClear?.Dispose();
+                MessageClear = null;
+                SetMessage("");
+            });
         }
 
         private void SetMessageWithClear(string message)
@@ -236,7 +242,8 @@ namespace TechClient
             {
                 // A one-shot timer: the period is Infinite, so it fires once after
                 // Consts.MessageClearTimeout.
-                MessageClear = new Timer(ClearMessage, "", Consts.MessageClearTimeout, Timeout.Infinite);//Sets this timer to clear message text
+                MessageClear = new Timer(ClearMessage);//Sets this timer to clear message text
+                MessageClear.Change(Consts.MessageClearTimeout, Timeout.Infinite);
             }
         }
 
@@ -327,6 +334,7 @@ namespace TechClient
             // Start from disabled, so that with no selection every dependent control ends up off.
             this.UserNameItemsEnabled = false;
             this.PasswordItemsEnabled = false;
+            this.HasSecondFactor = false;
             if (DataGridUsernamesPasswords.SelectedItem is Unencrypted.UnencryptedTechAccount tech)
             {
                 this.UserNameItemsEnabled = true;

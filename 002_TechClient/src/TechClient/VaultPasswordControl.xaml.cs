@@ -221,9 +221,8 @@ namespace TechClient
                 if (this.InfoIsCached)
                 {
                     LabelRemainingSeconds.Text = "cached account" + Environment.NewLine + "data shown";
-                    // Max throws on an empty list; that lands in the catch below and shows an
-                    // error box.
-                    if (UnfilteredAccountInfo.Max((UnencryptedVaultPassword uai) => uai.LastChanged) < DateTime.Now.AddHours(-24.0))
+                    // Max throws on an empty list, so an empty cache skips the age check.
+                    if (UnfilteredAccountInfo.Count > 0 && UnfilteredAccountInfo.Max((UnencryptedVaultPassword uai) => uai.LastChanged) < DateTime.Now.AddHours(-24.0))
                     {
                         MainWindow.LogMessage("Refreshing: data shown is old");
                         this.LabelRemainingSeconds.Text = this.LabelRemainingSeconds.Text + Environment.NewLine + "Data is over 24 hours old";
@@ -288,9 +287,9 @@ namespace TechClient
             }
             if (!string.IsNullOrEmpty(leaf))
             {
-                // Matching is by string prefix, so a selected path "A.B" also matches a leaf
-                // "A.BC" as well as "A.B.C".
-                return leaf.StartsWith(selectedPath);
+                // Matching is by whole folder names, so a selected path "A.B" matches a leaf "A.B"
+                // or "A.B.C" but not "A.BC".
+                return leaf == selectedPath || leaf.StartsWith(selectedPath + ".");
             }
             // With a folder selected, accounts that have no leaf are never shown.
             return false;
@@ -390,9 +389,15 @@ namespace TechClient
         }
         private void ClearMessage(object newContents)
         {
-            MessageClear?.Dispose();
-            MessageClear = null;
-            SetMessage();
+            // Runs on a timer thread with the timer as its state; the work is dispatched to the UI
+            // thread, where only the timer of the message still shown clears it.
+            CallDispatched(Dispatcher, delegate
+            {
+                if (MessageClear != newContents) return;
+                MessageClear?.Dispose();
+                MessageClear = null;
+                SetMessage();
+            });
         }
         private void SetMessageWithClear(string message)
         {
@@ -408,9 +413,10 @@ namespace TechClient
             // An empty message starts no timer; the label just stays empty.
             if (message != string.Empty)
             {
-                // The timer fires once on a pool thread; SetMessage dispatches to the UI thread,
-                // which makes that call safe to use here.
-                MessageClear = new Timer(ClearMessage, "", Consts.MessageClearTimeout, Timeout.Infinite);
+                // The timer fires once on a pool thread and passes itself to ClearMessage, which
+                // dispatches to the UI thread.
+                MessageClear = new Timer(ClearMessage);
+                MessageClear.Change(Consts.MessageClearTimeout, Timeout.Infinite);
             }
         }
         public override void SetMessage(string message = "")

@@ -44,11 +44,11 @@ namespace TechClient {
         }
 
         /// <summary>
-        /// Clears the list and rebinds it so no old credentials stay visible.
+        /// Binds a new empty list, so the grid rebinds and no old credentials stay visible.
         /// </summary>
         public void ClearHistory() {
             this.TechAccount = null;
-            UnfilteredAccountInfo.Clear();
+            UnfilteredAccountInfo = new List<UnencryptedArchiveTechPassword>();
             DataGridUsernamesPasswords.ItemsSource = UnfilteredAccountInfo;
         }
 
@@ -71,12 +71,16 @@ namespace TechClient {
         }
 
         /// <summary>
-        /// Runs on a timer thread; SetMessage dispatches the write back to the UI thread.
+        /// Runs on a timer thread with the timer as its state; the work is dispatched to the UI
+        /// thread, where only the timer of the message still shown clears it.
         /// </summary>
         private void ClearMessage(Object newContents) {
-            MessageClear?.Dispose();
-            MessageClear = null;
-            SetMessage("");
+            CallDispatched(Dispatcher, () => {
+                if (MessageClear != newContents) return;
+                MessageClear?.Dispose();
+                MessageClear = null;
+                SetMessage("");
+            });
         }
 
         /// <summary>
@@ -92,13 +96,13 @@ namespace TechClient {
             SetMessage(message);
             // An empty message starts no timer, as there is nothing to clear.
             if (message != string.Empty) {
-                MessageClear = new Timer(ClearMessage, "", Consts.MessageClearTimeout, Timeout.Infinite);
+                MessageClear = new Timer(ClearMessage);
+                MessageClear.Change(Consts.MessageClearTimeout, Timeout.Infinite);
             }
         }
 
         public override void SetMessage(String message = "") {
-            // Marshalled through the dispatcher because timer callbacks reach here off the UI
-            // thread.
+            // Marshalled through the dispatcher, so it is safe to call from any thread.
             CallDispatched(Dispatcher, () => { LabelRemainingSeconds.Text = message; });
         }
 
@@ -222,10 +226,11 @@ namespace TechClient {
         }
 
         void UpdateSelectedRowDependents() {
-            // Both flags start false, so with no selected row the name and password actions are
-            // disabled.
+            // All flags start false, so with no selected row the name, password and OTP actions
+            // are disabled.
             PasswordItemsEnabled = false;
             UserNameItemsEnabled = false;
+            HasSecondFactor = false;
             UnencryptedArchiveTechPassword credential = DataGridUsernamesPasswords.SelectedItem as UnencryptedArchiveTechPassword;
             if (credential != null) {
                 // An empty password or user name disables its actions; an OTP needs a second

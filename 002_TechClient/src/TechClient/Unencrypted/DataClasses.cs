@@ -32,14 +32,14 @@ namespace TechClient.Unencrypted
         public string AgentType { get; set; }
         public string AccountLeaf {get;set;}
         public Guid AgentGuid { get; set; }
-        private string normalizedUserName = null;
+        private string? normalizedUserName = null;
         public string NormalizedUserName 
         {
             get
             {
                 // Computed once on first read and then cached; changing UserName, AccountType or
                 // MachineName afterwards does not refresh it, so later GetCredential results keep
-                // the first value.
+                // the first value until UpdateData clears it on a refresh from the server.
                 if (normalizedUserName == null)
                 {
                     normalizedUserName = NormalizeAccountInfoUsername(UserName, AccountType, MachineName);
@@ -157,6 +157,7 @@ namespace TechClient.Unencrypted
             // AgentGuid is filled from the source's DomainGuid; no AgentGuid is read from
             // AccountInfo.
             AgentGuid = src.DomainGuid;
+            normalizedUserName = null;
         }
 
         /// <summary>
@@ -277,8 +278,8 @@ namespace TechClient.Unencrypted
         public bool Changed;
 
         /// <summary>
-        /// Null means the value is not yet computed. The cached result is not reset when Site
-        /// changes, so set IsSiteURI explicitly after editing Site.
+        /// Null means the value is not yet computed. UpdateData resets it, but editing Site does
+        /// not, so set IsSiteURI explicitly after editing Site.
         /// </summary>
         private bool? isSiteURI = null;
         public bool IsSiteURI
@@ -346,6 +347,7 @@ namespace TechClient.Unencrypted
             Name = tp.Name;
             Description = tp.Description;
             Site = tp.Site;
+            isSiteURI = null;
         }
 
         /// <summary>
