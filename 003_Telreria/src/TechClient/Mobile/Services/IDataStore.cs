@@ -9,7 +9,7 @@ namespace TechClient.Mobile.Services
 
     /// <summary>
     /// Base class for the stores: the item methods throw unless overridden, and it also persists
-    /// connection settings as text files in the app data folder.
+    /// connection settings as text files in the app data folder, the private key in secure storage.
     /// </summary>
     public class IDataStore<T>
     {
@@ -46,8 +46,9 @@ namespace TechClient.Mobile.Services
 
         private string _PrivateKey = "";
         /// <summary>
-        /// Read lazily from file and kept in memory; an empty string means not yet loaded, so a
-        /// file holding an empty value is read again on every access.
+        /// Read lazily from secure storage and kept in memory; an empty string means not yet
+        /// loaded, so an empty stored value is read again on every access. A key left in the plain
+        /// file by an older version is moved into secure storage on first read.
         /// </summary>
         public string PrivateKey
         {
@@ -57,15 +58,17 @@ namespace TechClient.Mobile.Services
                 {
                     if (File.Exists(PrivateKeyPath))
                     {
-                        _PrivateKey = File.ReadAllText(PrivateKeyPath);
+                        PrivateKey = File.ReadAllText(PrivateKeyPath);
                     }
+                    _PrivateKey = SecureStorage.GetAsync("prk").GetAwaiter().GetResult() ?? "";
                 }
                 return _PrivateKey;
             }
             set
             {
                 _PrivateKey = value;
-                File.WriteAllText(PrivateKeyPath, _PrivateKey);
+                SecureStorage.SetAsync("prk", _PrivateKey).GetAwaiter().GetResult();
+                File.Delete(PrivateKeyPath);
 
                 // Changing any connection setting resets lastUpdate so the next fetch skips the
                 // cache and uses the new value.

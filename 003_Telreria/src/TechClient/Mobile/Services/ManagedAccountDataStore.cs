@@ -170,7 +170,11 @@ namespace TechClient.Mobile.Services
 
         public override async Task<ManagedAccount> GetItemAsync(string managedAccountId, bool forceRefresh = false)
         {
-            if ((items.Count == 0) || (forceRefresh))
+            if (items.Count == 0)
+            {
+                await GetItemsAsync();
+            }
+            else if (forceRefresh)
             {
                 await ReloadFromCentralHost(managedAccountId);
             }

@@ -28,9 +28,8 @@ namespace TechClient.Mobile.Services
             {
                 if (lastUpdate < DateTime.Now.AddMinutes(-30))
                 {
-                    // Stamped before the fetch, but on failure the old list is restored and the
-                    // timestamp stays recent, so no retry happens for thirty minutes unless a
-                    // forced reload resets it.
+                    // Stamped before the fetch; on failure the old list is restored and the
+                    // timestamp cleared again, so the next call retries.
                     lastUpdate = DateTime.Now;
                     items.Clear();
                     if (Host != "")
@@ -68,6 +67,7 @@ namespace TechClient.Mobile.Services
             {
                 items.Clear();
                 items.AddRange(old_items);
+                lastUpdate = DateTime.MinValue;
             }
 
             return true;
@@ -89,13 +89,14 @@ namespace TechClient.Mobile.Services
         }
 
         /// <summary>
-        /// Reloads only when the cache is empty or refresh is forced; even then the thirty-minute
-        /// check may skip the fetch, and an unknown id gives null.
+        /// Reloads only when the cache is empty or refresh is forced, ignoring the thirty-minute
+        /// check; an unknown id gives null.
         /// </summary>
         public override async Task<TechAccount> GetItemAsync(string techAccountId, bool forceRefresh = false)
         {
             if ((items.Count == 0) || (forceRefresh))
             {
+                lastUpdate = DateTime.MinValue;
                 await ReloadFromCentralHost();
             }
 

@@ -33,7 +33,7 @@ namespace TechClient.Mobile.ViewModels
             set
             {
                 SetProperty(ref managedAccountId, value);
-                LoadItemId(managedAccountId);
+                _ = LoadItemId(managedAccountId);
             }
         }
 
@@ -47,7 +47,8 @@ namespace TechClient.Mobile.ViewModels
             set => SetProperty(ref managedAccount, value);
         }
 
-        public string Title { get; set; } = "";
+        private string title = "";
+        public string Title { get => title; set => SetProperty(ref title, value); }
 
         public Command<string> PasswordTapped { get; }
         public Command<string> UserNameTapped { get; }
@@ -67,7 +68,7 @@ namespace TechClient.Mobile.ViewModels
         /// postusage false keeps status polling from reporting views. Errors are swallowed, so
         /// ManagedAccount keeps its previous value.
         /// </summary>
-        public async void LoadItemId(string managedAccountId, bool postusage = true, bool forceUpdate = false)
+        public async Task LoadItemId(string managedAccountId, bool postusage = true, bool forceUpdate = false)
         {
             try
             {
@@ -88,12 +89,15 @@ namespace TechClient.Mobile.ViewModels
             HasTOTP = !string.IsNullOrEmpty(ManagedAccount.SecondFactor);
 
             OnPropertyChanged("ManagedAccount");
+            OnPropertyChanged(nameof(JITEnableStatus));
 
             RunTimer( true );
         }
 
         async void OnCopy(string item)
         {
+            if (ManagedAccount == null)
+                return;
             await Clipboard.SetTextAsync(item);
             PostUsage(ManagedAccount.DomainId, "copy mobile");
         }
@@ -162,10 +166,10 @@ namespace TechClient.Mobile.ViewModels
         {
             TOTPValidSeconds = TOTP?.RemainingSeconds() ?? 0;
 
-            // A new code is computed only near a window edge. With Otp.NET's default 30-second
-            // step, ticks showing 29 or 30 seconds left catch a freshly started window, and 1 left
-            // catches its end.
-            if (TOTPValidSeconds > 28 || TOTPValidSeconds < 2)
+            // A new code is computed when none is shown yet, or near a window edge. With Otp.NET's
+            // default 30-second step, ticks showing 29 or 30 seconds left catch a freshly started
+            // window, and 1 left catches its end.
+            if (string.IsNullOrEmpty(TOTPCode) || TOTPValidSeconds > 28 || TOTPValidSeconds < 2)
             {
                 TOTPCode = TOTP?.ComputeTotp();
             }
@@ -222,7 +226,7 @@ namespace TechClient.Mobile.ViewModels
             updateAttempts++;
 
             var lastStatus = ManagedAccount.Status;
-            LoadItemId( ManagedAccountId, false, true );
+            await LoadItemId( ManagedAccountId, false, true );
 
             if (updateAttempts < 10 && lastStatus == ManagedAccount.Status)
             {
@@ -245,6 +249,7 @@ namespace TechClient.Mobile.ViewModels
             // checks for the real change.
             ManagedAccount.Status = doStatus;
             OnPropertyChanged("ManagedAccount");
+            OnPropertyChanged(nameof(JITEnableStatus));
 
             ScheduleUpdate();
         }

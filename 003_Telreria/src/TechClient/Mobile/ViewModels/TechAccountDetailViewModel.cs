@@ -27,7 +27,8 @@ namespace TechClient.Mobile.ViewModels {
             }
         }
 
-        public string Title { get; set; } = "";
+        private string title = "";
+        public string Title { get => title; set => SetProperty(ref title, value); }
 
         public TechAccountDataStore DataStore => DependencyService.Get<TechAccountDataStore>();
         public TechAccount TechAccount {
@@ -65,6 +66,8 @@ namespace TechClient.Mobile.ViewModels {
         }
 
         private async void OnCopy(string item) {
+            if (TechAccount is null)
+                return;
             // Every copy is reported to the central service as "copy mobile".
             await Clipboard.SetTextAsync(item);
             PostUsage(TechAccount.TechPasswordId, "copy mobile");
