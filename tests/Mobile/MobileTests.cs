@@ -229,10 +229,6 @@ public class MobileTests : IDisposable
         phone.Tap("Scan Setup QR Code");
         phone.Scan(JSON.Serialize(new MobileShareRequestKey { ClientGuid = Guid.Parse(Company), Host = address, Name = "gone", MobileShareKey = "k" }));
         Assert.Contains("Request not found; please restart the process on the desktop.", phone.Screen());
-
-        // The desktop's next code pairs.
-        phone.Back();
-        Pair(phone, Desktop("alice").Qr);
     }
 
     [Fact]

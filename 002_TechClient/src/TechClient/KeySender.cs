@@ -90,8 +90,8 @@ namespace TechClient {
                 SetMessage("");
                 ResetAllButtonTexts();
             } catch(Exception e) {
-                // Aborting the thread raises ThreadAbortException here, which is logged at Debug
-                // level.
+                // Interrupting the thread raises ThreadInterruptedException here, which is logged at
+                // Debug level.
                 MainWindow.LogMessage("KeySenderFunction encountered an exception: '" + e.Message + "'.", BasicLogger.LogLevels.Debug);
             }
         }
@@ -99,8 +99,9 @@ namespace TechClient {
         void ResetSendKeys() {
             if(KeySenderThread != null) {
                 CurrentSecondsRemaining = -1;
-                // Abort interrupts a sleep or typing in progress; the join waits at most 250 ms.
-                KeySenderThread.Abort();
+                // Interrupt wakes a sleep, and typing in progress stops at its next check of the
+                // counter; the join waits at most 250 ms.
+                KeySenderThread.Interrupt();
                 KeySenderThread.Join(new TimeSpan(0, 0, 0, 0, 250));
                 KeySenderThread = null;
                 SetMessage("");
