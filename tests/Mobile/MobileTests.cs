@@ -84,6 +84,12 @@ public class MobileTests : IDisposable
     private static string[] Rows(Phone phone) =>
         phone.Screen().Split(Environment.NewLine).Where(l => l.StartsWith("- ")).ToArray();
 
+    /// <summary>
+    /// Rows of the same age come in no fixed order, so a row is picked by its text.
+    /// </summary>
+    private static void Select(Phone phone, string row) =>
+        phone.Select(Array.FindIndex(Rows(phone), r => r.Contains(row)) + 1);
+
     [Fact]
     public void PairingFromAQrTextKeepsKeysAndHostAndLogsInAgainAfterARestart()
     {
@@ -116,7 +122,7 @@ public class MobileTests : IDisposable
         phone.Type("");
         Assert.Equal(2, Rows(phone).Length);
 
-        phone.Select(1);
+        Select(phone, "Front desk");
         TapAfter(phone, "Password:", "[icon_copy_black]");
         Assert.Equal("Battery-Staple-9", phone.Clipboard);
         Assert.True(phone.WaitFor(() => phone.Screen().Contains(OTPAuth.TryCreateAuth(Otp)!.ComputeCode())));
@@ -135,7 +141,7 @@ public class MobileTests : IDisposable
     public void JitToggleAsksTheServerAndShowsTheNewStatus()
     {
         Phone phone = Pair(new Phone(folder.Path), Desktop("alice").Qr);
-        phone.Select(2);
+        Select(phone, "Domain admin");
         phone.Tap("Enable");
         Assert.Contains("Requested", phone.Screen());
         Assert.True(phone.WaitFor(() => phone.Screen().Contains("Enabled"), 30000));
@@ -154,11 +160,11 @@ public class MobileTests : IDisposable
         Assert.True(host.tech.PostTechPassword(new TechPassword { Name = "Mail", Site = "mail.example.com", EncryptedUserName = keys.EncryptS("me"), EncryptedPassword = keys.EncryptS("Mail-Pass-1"), EncryptedSecondFactor = keys.EncryptS(Otp) }, keys.RSAWrapper).Success);
         Phone phone = Pair(new Phone(folder.Path), qr);
         phone.Tap("User Passwords");
-        Assert.Single(Rows(phone));
+        Assert.True(phone.WaitFor(() => Rows(phone).Length == 1), phone.Screen());
 
         Assert.True(host.tech.PostTechPassword(new TechPassword { Name = "Bank", EncryptedPassword = keys.EncryptS("Bank-Pass-2") }, keys.RSAWrapper).Success);
         phone.Tap("Refresh");
-        Assert.Equal(2, Rows(phone).Length);
+        Assert.True(phone.WaitFor(() => Rows(phone).Length == 2), phone.Screen());
         phone.Type("mail");
         Assert.Single(Rows(phone));
 
@@ -197,7 +203,7 @@ public class MobileTests : IDisposable
         var offline = new Phone(folder.Path);
         Assert.True(offline.WaitFor(() => offline.Page is ManagedAccountsPage), offline.Screen());
         Assert.Equal(2, Rows(offline).Length);
-        offline.Select(Array.FindIndex(Rows(offline), r => r.Contains("Front desk")) + 1);
+        Select(offline, "Front desk");
         Assert.True(offline.WaitFor(() => offline.Screen().Contains(OTPAuth.TryCreateAuth(Otp)!.ComputeCode())), offline.Screen());
         offline.Back();
         offline.Tap("Vaults");
