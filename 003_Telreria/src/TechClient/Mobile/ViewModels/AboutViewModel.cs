@@ -77,7 +77,7 @@ namespace TechClient.Mobile.ViewModels
         {
             if (!(await checkCameraPermissions()))
             {
-                await ((Page)Shell.Current).DisplayAlert("Camera permission denied.", "Cannot scan QR codes.", "OK", "Cancel");
+                await Shell.Current.DisplayAlert("Camera permission denied.", "Cannot scan QR codes.", "OK", "Cancel");
                 return;
             }
 
@@ -98,7 +98,7 @@ namespace TechClient.Mobile.ViewModels
         {
             if (!(await canUseCamera()))
             {
-                await ((Page)Shell.Current).DisplayAlert("Must have permission to use camera to scan QR Code", "", "OK");
+                await Shell.Current.DisplayAlert("Must have permission to use camera to scan QR Code", "", "OK");
                 return false;
             }
 

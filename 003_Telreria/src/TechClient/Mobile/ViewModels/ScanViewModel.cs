@@ -124,9 +124,9 @@ namespace TechClient.Mobile.ViewModels
                 var success = LoadQRData();
 
                 Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => {
-                    await ((Page)Shell.Current).DisplayAlert(success ? "Success" : "Error", 
-                                                             success ? "Key read successfully." : "Key is not valid.", 
-                                                             "OK");
+                    await Shell.Current.DisplayAlert(success ? "Success" : "Error", 
+                                                     success ? "Key read successfully." : "Key is not valid.", 
+                                                     "OK");
                     // Clearing afterwards lets a new key be scanned from scratch next time.
                     ScannedQRs.Clear();
                     await Shell.Current.Navigation.PopAsync();
