@@ -150,14 +150,14 @@ namespace TechClient.Mobile.ViewModels {
                 return;
             }
             if (CheckTOTPExpiryTimer == null) {
-                // Created with a due time of -1 so it stays idle until Change starts it.
-                CheckTOTPExpiryTimer = new System.Threading.Timer(CheckTOTPExpiry, null, -1, 1000);
+                // Created with an infinite due time so it stays idle until Change starts it.
+                CheckTOTPExpiryTimer = new System.Threading.Timer(CheckTOTPExpiry, null, System.Threading.Timeout.Infinite, 1000);
             }
             if (doRun) {
                 CheckTOTPExpiryTimer.Change(0, 1000);
             }
             else {
-                CheckTOTPExpiryTimer.Change(-1, -1);
+                CheckTOTPExpiryTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             }
         }
     }
