@@ -36,9 +36,7 @@ namespace TechClient.Mobile.Views
         void EditorTextChanged(object sender, TextChangedEventArgs e)
         {
 
-            string newvalue = e.NewTextValue;
-
-            _viewModel.Search = newvalue;
+            _viewModel.Search = e.NewTextValue;
 
 
         }
