@@ -416,20 +416,20 @@ namespace TechClient
         {
             // Both delay boxes share this handler, so both are re-read on every change.
             // Unparseable text keeps the previously stored value.
-            var text = TypingDelayTextBox.Text;
-            int val = 50;
-            if (Int32.TryParse(text, out val))
+            var typingDelayText = TypingDelayTextBox.Text;
+            int typingDelay = 50;
+            if (Int32.TryParse(typingDelayText, out typingDelay))
             {
-                MainWindow.Options.SetOptionInt("KeyboardDelay", val);
-                    InputSimulatorHelper.keyboard_delay = val;
+                MainWindow.Options.SetOptionInt("KeyboardDelay", typingDelay);
+                    InputSimulatorHelper.keyboard_delay = typingDelay;
             }
 
-            var text2 = TabDelayTextBox.Text;
-            int val2 = 50;
-            if (Int32.TryParse(text2, out val2))
+            var tabDelayText = TabDelayTextBox.Text;
+            int tabDelay = 50;
+            if (Int32.TryParse(tabDelayText, out tabDelay))
             {
-                MainWindow.Options.SetOptionInt("KeyboardTabDelay", val2);
-                InputSimulatorHelper.keyboard_tab_delay = val2;
+                MainWindow.Options.SetOptionInt("KeyboardTabDelay", tabDelay);
+                InputSimulatorHelper.keyboard_tab_delay = tabDelay;
             }
             // The warning uses the stored options, not the box text, so it reflects what typing
             // will actually use.
