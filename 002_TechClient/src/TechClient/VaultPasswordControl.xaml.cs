@@ -310,29 +310,28 @@ namespace TechClient
         }
         private void ComputeTree()
         {
-            List<string> list = new List<string>();
+            List<string> expandedPaths = new List<string>();
             // Paths of the currently expanded nodes are gathered before the tree is rebuilt, so
             // folders the user had open stay open after a refresh.
             if (VM.CredentialTree.Count > 0 && VM.CredentialTree.First().Children.Count > 0)
             {
-                list = VM.CredentialTree.First().FlattenExpanded().ToList();
+                expandedPaths = VM.CredentialTree.First().FlattenExpanded().ToList();
             }
-            IEnumerable<string> enumerable = from leaf in MainWindow.AccountLeafsVault.Select((AccountLeaf leaf) => leaf.Path).Distinct()
-                                             where !string.IsNullOrEmpty(leaf)
-                                             select leaf;
+            IEnumerable<string> leafPaths = from leaf in MainWindow.AccountLeafsVault.Select((AccountLeaf leaf) => leaf.Path).Distinct()
+                                            where !string.IsNullOrEmpty(leaf)
+                                            select leaf;
             RootNode root = new RootNode
             {
                 Name = "All",
                 Path = "",
                 IsExpanded = true
             };
-            foreach (string item2 in enumerable)
+            foreach (string leafPath in leafPaths)
             {
                 AccountNode current = root;
                 // Leaf paths are dot-separated, so "A.B.C" becomes the nested nodes A, B and C,
                 // and later paths that share the "A.B" prefix reuse those nodes.
-                string[] array = item2.Split('.');
-                foreach (string split in array)
+                foreach (string split in leafPath.Split('.'))
                 {
                     AccountNode existingChild = current.Children.FirstOrDefault((AccountNode child) => child.Name == split);
                     if (existingChild != null)
@@ -348,10 +347,9 @@ namespace TechClient
                     };
                     // A node is expanded again only if a node with the same dotted path was
                     // expanded before the rebuild; renamed or new folders start collapsed.
-                    accountNode.IsExpanded = list.Contains(accountNode.Path);
-                    AccountNode item = accountNode;
-                    current.Children.Add(item);
-                    current = item;
+                    accountNode.IsExpanded = expandedPaths.Contains(accountNode.Path);
+                    current.Children.Add(accountNode);
+                    current = accountNode;
                 }
             }
             VM.IsTreeEmpty = root.Children.Count == 0;
