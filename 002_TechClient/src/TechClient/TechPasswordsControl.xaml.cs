@@ -196,7 +196,7 @@ namespace TechClient
 
             // This pushes the stored direction back onto the grid column, so the header arrow
             // matches the order after a reload.
-            this.SortedColumn.column.SortDirection = new ListSortDirection?(this.SortedDirection);
+            this.SortedColumn.column.SortDirection = this.SortedDirection;
 
             try
             {

@@ -26,7 +26,7 @@ namespace TechClient.Classes
 
 			using (Bitmap b = new Bitmap(width, height))
 			{
-				using (Graphics g = Graphics.FromImage((Image)b))
+				using (Graphics g = Graphics.FromImage(b))
 				{
 					g.CopyFromScreen(left, top, 0, 0, b.Size);
 				}
