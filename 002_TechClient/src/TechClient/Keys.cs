@@ -199,7 +199,7 @@ namespace TechClient
             return result;
         }
 
-        public Boolean TOPTRequired
+        public Boolean TOTPRequired
         {
             get
             {
@@ -295,7 +295,7 @@ namespace TechClient
         /// </summary>
         public String LoadValue(String Name, Boolean ShowMessages)
         {
-            String PrivateKeyPath = TelreriaSoftwarePath + "/TechIdentityClient." + Name + ".pp";
+            String FilePath = TelreriaSoftwarePath + "/TechIdentityClient." + Name + ".pp";
             if (!Directory.Exists(TelreriaSoftwarePath))
             {
                 if (ShowMessages)
@@ -304,21 +304,21 @@ namespace TechClient
                 }
                 return "";
             }
-            if (!File.Exists(PrivateKeyPath))
+            if (!File.Exists(FilePath))
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show(Name + " file missing : " + PrivateKeyPath);
+                    MessageBox.Show(Name + " file missing : " + FilePath);
                 }
                 return "";
             }
 
-            using StreamReader sr = new StreamReader(PrivateKeyPath);
+            using StreamReader sr = new StreamReader(FilePath);
 
-            String PrivateKey = CryptoEngine.Decrypt(sr.ReadToEnd(), PP);
+            String Value = CryptoEngine.Decrypt(sr.ReadToEnd(), PP);
 
             sr.Close();
-            return PrivateKey;
+            return Value;
         }
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace TechClient
         /// </summary>
         public String LoadOldValue(String Name, Boolean ShowMessages)
         {
-            String PrivateKeyPath = TelreriaSoftwarePath + "/TechIdentityClient." + Name;
+            String FilePath = TelreriaSoftwarePath + "/TechIdentityClient." + Name;
             if (!Directory.Exists(TelreriaSoftwarePath))
             {
                 if (ShowMessages)
@@ -336,21 +336,21 @@ namespace TechClient
                 }
                 return "";
             }
-            if (!File.Exists(PrivateKeyPath))
+            if (!File.Exists(FilePath))
             {
                 if (ShowMessages)
                 {
-                    MessageBox.Show(Name + " file missing : " + PrivateKeyPath);
+                    MessageBox.Show(Name + " file missing : " + FilePath);
                 }
                 return "";
             }
 
-            StreamReader sr = new StreamReader(PrivateKeyPath);
+            StreamReader sr = new StreamReader(FilePath);
 
-            String PrivateKey = sr.ReadToEnd();
+            String Value = sr.ReadToEnd();
 
             sr.Close();
-            return PrivateKey;
+            return Value;
         }
 
 
@@ -359,14 +359,14 @@ namespace TechClient
         /// </summary>
         public void SaveValue(String Value, String Name)
         {
-            String PrivateKeyPath = TelreriaSoftwarePath + "/TechIdentityClient." + Name + ".pp";
+            String FilePath = TelreriaSoftwarePath + "/TechIdentityClient." + Name + ".pp";
             if (!Directory.Exists(TelreriaSoftwarePath))
             {
                 Directory.CreateDirectory(TelreriaSoftwarePath);
             }
 
 
-            StreamWriter sw = new StreamWriter(PrivateKeyPath, false);
+            StreamWriter sw = new StreamWriter(FilePath, false);
             sw.Write(CryptoEngine.Encrypt(Value, PP));
             sw.Flush();
             sw.Close();
