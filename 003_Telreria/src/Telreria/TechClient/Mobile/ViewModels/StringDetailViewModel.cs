@@ -28,22 +28,22 @@ public class StringDetailViewModel : ViewModelBase
 
             Parts.Clear();
 
-            var s = data;
+            var remainingString = data;
 
             // With a chunk size of 5, "abcdefghijk" gives "abcde", "fghij", "k". Output is capped
             // at 1000 chunks, so anything past 5000 characters is dropped.
             for (var i = 0; i < 1000; i++) // 1000 is a safety measure
             {
                 // The last chunk takes whatever is left, so it may be shorter than ChunkSize.
-                var g = ChunkSize < s.Length ? ChunkSize : s.Length;
+                var partLength = ChunkSize < remainingString.Length ? ChunkSize : remainingString.Length;
 
-                var p = s.Substring(0, g);
+                var nextPart = remainingString.Substring(0, partLength);
 
-                s = s.Substring(g);
+                remainingString = remainingString.Substring(partLength);
 
-                Parts.Add(p);
+                Parts.Add(nextPart);
 
-                if (s.Length == 0)
+                if (remainingString.Length == 0)
                     break;
             }
         }
