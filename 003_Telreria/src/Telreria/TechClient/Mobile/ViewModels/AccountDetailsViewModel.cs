@@ -99,12 +99,12 @@ public class AccountDetailsViewModel<AccountTypeClass> : ViewModelBase where Acc
             // returns null, otpAuth stays null and creation is tried again on every read.
             if (otpAuth == null)
             {
-                if (!string.IsNullOrEmpty((Account as UnencryptedAccount)?.SecondFactor))
+                if (!string.IsNullOrEmpty(Account?.SecondFactor))
                 {
-                    var o = OTPAuth.TryCreateAuth(Account.SecondFactor);
-                    if (o != null)
+                    var auth = OTPAuth.TryCreateAuth(Account.SecondFactor);
+                    if (auth != null)
                     {
-                        OTPAuth = o;
+                        OTPAuth = auth;
                     }
                 }
             }
