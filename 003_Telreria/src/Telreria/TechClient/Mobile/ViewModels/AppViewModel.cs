@@ -83,10 +83,10 @@ public class AppViewModel : ViewModelBase, IQueryAttributable
 
         Options.Load();
         // A stored CentralHostAddress replaces the default before SetupCH builds the host from it.
-        var o = Options.GetOptionString("CentralHostAddress");
-        if (!string.IsNullOrEmpty(o))
+        var host = Options.GetOptionString("CentralHostAddress");
+        if (!string.IsNullOrEmpty(host))
         {
-            Consts.CentralHostAddress = o;
+            Consts.CentralHostAddress = host;
         }
 
         SetupCH();
