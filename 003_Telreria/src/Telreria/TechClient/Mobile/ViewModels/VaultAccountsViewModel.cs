@@ -27,8 +27,8 @@ public class VaultAccountsViewModel : AccountsViewModel<UnencryptedVaultPassword
                 App.AppViewModel.VaultsData = await App.AppViewModel.CentralHost.RefreshVaultsAsync(App.AppViewModel.Keys.RSAWrapper);
                 SaveCacheList(Consts.PathForVaultCacheFile, App.AppViewModel.VaultsData);
 
-                var c = await App.AppViewModel.CentralHost.GetVaultPasswordListAsync(App.AppViewModel.Keys.RSAWrapper);
-                credentials = c.OrderByDescending(a => a.CreatedDateTime).ToList();
+                var passwords = await App.AppViewModel.CentralHost.GetVaultPasswordListAsync(App.AppViewModel.Keys.RSAWrapper);
+                credentials = passwords.OrderByDescending(a => a.CreatedDateTime).ToList();
                 SaveCacheList(Consts.PathForVaultPasswordCacheFile, credentials);
 
                 InfoIsCached = false;
