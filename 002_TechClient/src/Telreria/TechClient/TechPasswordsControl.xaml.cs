@@ -79,8 +79,8 @@ namespace Telreria.TechClient
             // The one-time share option is on when the option string is "yes" or empty. An option
             // that was never set therefore allows sharing, and any other value hides the menu
             // item.
-            string dissallow = MainWindow.Options.GetOptionString("CentralHost.AllowOneTimeShare");
-            VM.ShowOneTimeShare = dissallow == "yes" || dissallow == "";
+            string allowOneTimeShare = MainWindow.Options.GetOptionString("CentralHost.AllowOneTimeShare");
+            VM.ShowOneTimeShare = allowOneTimeShare == "yes" || allowOneTimeShare == "";
 
             this.CommandBindings.Add(new CommandBinding(Refresh, ButtonRefresh_Click));
             SetMessage("");

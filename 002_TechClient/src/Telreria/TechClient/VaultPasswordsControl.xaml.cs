@@ -70,10 +70,10 @@ namespace Telreria.TechClient
                 }
             };
 
-            var s = this.MainWindow.Options.GetOptionString("CentralHost.AllowOneTimeShare");
+            var allowOneTimeShare = this.MainWindow.Options.GetOptionString("CentralHost.AllowOneTimeShare");
             // The one-time share is shown when the option is "yes" or not set (empty), and hidden
             // for any other value.
-            VM.ShowOneTimeShare = s == "yes" || s == "";
+            VM.ShowOneTimeShare = allowOneTimeShare == "yes" || allowOneTimeShare == "";
 
             CommandBindings.Add(new CommandBinding(Refresh, ButtonRefresh_Click));
 
