@@ -218,14 +218,13 @@ namespace Telreria.TechClient
 
       if (credential != null)
       {
-        T account = credential;
         ResetAllButtonTexts();
         keySender.ResetSend();
         if (MainWindow.CheckInputMapping())
           specialMessage.Text = Consts.NonDefaultLanguageWithoutMappingUsedWarning;
         buttonLabel.Text = buttonMessage;
-        account.PostUsage(usageType);
-        keySender.SetSendKeys(account.GetCredential(getWhat));
+        credential.PostUsage(usageType);
+        keySender.SetSendKeys(credential.GetCredential(getWhat));
         if (MainWindow.MinimizeOnSend)
           MainWindow.Minimize();
       }
@@ -240,16 +239,15 @@ namespace Telreria.TechClient
       {
         if (credential != null)
         {
-          T account = credential;
           keySender.CancelSend();
           ResetAllButtonTexts();
-          account.PostUsage(usageType);
+          credential.PostUsage(usageType);
           clearingClipboard.SetClipboardWithAutoclear(
-            string.Join("", account.GetCredential(getWhat)),
-            (getWhat == Consts.GetWhat.OTP) ? account.OTPRemainingSeconds : ((getWhat == Consts.GetWhat.Password) ? Consts.ClipboardClearSeconds : 0),
+            string.Join("", credential.GetCredential(getWhat)),
+            (getWhat == Consts.GetWhat.OTP) ? credential.OTPRemainingSeconds : ((getWhat == Consts.GetWhat.Password) ? Consts.ClipboardClearSeconds : 0),
             getWhat);
           if (getWhat == Consts.GetWhat.OTP)
-            message += $"\n(Valid for {account.OTPRemainingSeconds}s)";
+            message += $"\n(Valid for {credential.OTPRemainingSeconds}s)";
           SetMessageWithClear(message);
         }
       }
