@@ -85,7 +85,7 @@ public partial class SetupWizard : Window
 			// object.
 			if (!SetupKeys.VerifyPPIsUsable(ShowMessages: true))
 			{
-				ErrorText.Text = $"Bad PassPhrase. Try something else. (Minimum length: {8})";
+				ErrorText.Text = $"Bad PassPhrase. Try something else. (Minimum length: {CryptoEngineAES256.MinimumKeyLength})";
 				return false;
 			}
 			break;
@@ -352,7 +352,7 @@ public partial class SetupWizard : Window
 		// This sits outside the success branch, but step only passes 10 after SaveKeys saved and
 		// step moved past it. The SetupScreen call just before it matches no case, so the screen
 		// is left unchanged.
-		if ((int)step > 10)
+		if (step > Step.SaveKeys)
 		{
 			base.DialogResult = true;
 		}
