@@ -46,7 +46,7 @@ namespace Telreria.TechClient
         /// </summary>
         static void PasswordPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
-            if ((sender as ChangePassPhrase) is ChangePassPhrase w)
+            if (sender is ChangePassPhrase w)
             {
                 w.CheckPassword((string)args.NewValue);
             }
