@@ -471,7 +471,7 @@ namespace TechClient
             EditPassword editTechPassword = new EditPassword(utp);
             bool? value = editTechPassword.ShowDialog();
             // A null dialog result counts as cancelled.
-            if ((!value.HasValue ? false : value.Value))
+            if (value == true)
                 this.UploadPassword(editTechPassword.EditedAccount);
         }
 

@@ -271,7 +271,7 @@ namespace Telreria.TechClient
             // An account is shown only if it passes every filter in turn: hidden state, tree
             // branch, search text, then window titles. An empty search text or an empty title list
             // lets everything through.
-            if ((!uai.IsHidden || VM.ShowHiddenAccounts))
+            if (!uai.IsHidden || VM.ShowHiddenAccounts)
             {
                 if (AccountIsOnBranch((AccountTree.SelectedItem as AccountNode)?.Path ?? string.Empty, uai.AccountLeaf))
                 {
