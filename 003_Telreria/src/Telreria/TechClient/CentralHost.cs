@@ -266,9 +266,9 @@ public class CentralHost : RESTClient
   {
     TechPublicKey = techKeys.PublicKey;
     ClearLastException();
-    List<RESTData.Vault> vlTemp = vault.GetVaultListAll(techKeys.RSAWrapper);
+    List<RESTData.Vault> vaultList = vault.GetVaultListAll(techKeys.RSAWrapper);
     ThrowIfLastException();
-    List<VaultData> vaults = vlTemp.Select
+    List<VaultData> vaults = vaultList.Select
       ( v=> new VaultData(){Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(techKeys, v.EncryptedPrivateKey) }  ).ToList();
     RefreshVaultKeysFromData(vaults, techKeys, vaultKeys);
     return vaults;
@@ -322,9 +322,9 @@ public class CentralHost : RESTClient
   public async Task<List<VaultData>> RefreshVaultsAsync(SimpleRSAWrapper keys)
   {
     ClearLastException();
-    List<RESTData.Vault> temp = await vault.GetVaultListAllAsync(keys);
+    List<RESTData.Vault> vaultList = await vault.GetVaultListAllAsync(keys);
     ThrowIfLastException();
-    List<VaultData> vaults = temp.Select
+    List<VaultData> vaults = vaultList.Select
       (v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(UnencryptedAccount.MainKeys, v.EncryptedPrivateKey) }).ToList();
 
     UnencryptedAccount.VaultKeys.ClearKeyRing();
@@ -494,8 +494,8 @@ public class CentralHost : RESTClient
   public T PutAuthedObject<T>(SimpleRSAWrapper keys, string address, object objContent, T defaultValue)
   {
     string json = JSON.Serialize(objContent);
-    string str =  PutAuthed(keys, address, json);
-    return JSON.TryDeserialize(str, defaultValue);
+    string response =  PutAuthed(keys, address, json);
+    return JSON.TryDeserialize(response, defaultValue);
   }
 
   public T PutAuthedObject<T>(SimpleRSAWrapper keys, string address, string jsonContent, T defaultValue)
@@ -530,8 +530,8 @@ public class CentralHost : RESTClient
   public T PostAuthedObject<T>(SimpleRSAWrapper keys, string address, object objContent, T defaultValue)
   {
     string json = JSON.Serialize(objContent);
-    string str =  PostAuthed(keys, address, json);
-    return JSON.TryDeserialize(str, defaultValue);
+    string response =  PostAuthed(keys, address, json);
+    return JSON.TryDeserialize(response, defaultValue);
   }
 
   public T PostAuthedObject<T>(SimpleRSAWrapper keys, string address, string jsonContent, T defaultValue)
@@ -805,19 +805,19 @@ public class CentralHost : RESTClient
 
     public SimpleReturn PostTechPassword(TechPassword t, SimpleRSAWrapper keys)
     {
-      SimpleReturn tPassword = centralHost.PutAuthedObject(keys, $"/tech/techpassword/{t.TechPasswordId}", t,
+      SimpleReturn result = centralHost.PutAuthedObject(keys, $"/tech/techpassword/{t.TechPasswordId}", t,
         new SimpleDefault("PostTechPassword failed to get a response."));
 
-      return tPassword;
+      return result;
     }
 
     public SimpleReturn DeleteTechPassword(int TechPasswordId, SimpleRSAWrapper keys)
     {
-      SimpleReturn tPassword = centralHost.PutAuthedObject(keys, $"/tech/techpassword/delete/{TechPasswordId}",
+      SimpleReturn result = centralHost.PutAuthedObject(keys, $"/tech/techpassword/delete/{TechPasswordId}",
         new TechPassword { TechPasswordId = TechPasswordId, CreatedDateTime = DateTime.Now },
         new SimpleDefault("DeleteTechPassword failed to get a response."));
 
-      return tPassword;
+      return result;
     }
 
     public SimpleReturn PostAccountRequest(int DomainId, string Status, SimpleRSAWrapper keys)
