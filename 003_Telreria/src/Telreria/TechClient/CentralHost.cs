@@ -77,7 +77,7 @@ public class CentralHost : RESTClient
   {
     if (loggingFunction != null)
     {
-      LoggingFunction = (loggingFunction);
+      LoggingFunction = loggingFunction;
     }
     string hostname = GetHostAddress(clientGuid, "");
     Setup(hostname, 10d);
@@ -410,7 +410,7 @@ public class CentralHost : RESTClient
   public string Send(SimpleRSAWrapper keys, string address, string jsonContent, HttpMethod? method = null)
   {
     HttpContent? content = null;
-    if (String.IsNullOrEmpty((jsonContent)))
+    if (String.IsNullOrEmpty(jsonContent))
     {
       SignTheTime(address, keys);
     }
@@ -510,7 +510,7 @@ public class CentralHost : RESTClient
   {
     ClearLastException();
     HttpContent? content = null;
-    if (String.IsNullOrEmpty((jsonContent)))
+    if (String.IsNullOrEmpty(jsonContent))
     {
       SignTheTime(address, keys);
     }
@@ -543,7 +543,7 @@ public class CentralHost : RESTClient
   {
     ClearLastException();
     HttpContent? content = null;
-    if (String.IsNullOrEmpty((jsonContent)))
+    if (String.IsNullOrEmpty(jsonContent))
     {
       SignTheTime(address, keys);
     }
@@ -761,7 +761,7 @@ public class CentralHost : RESTClient
           if (!clientOptionsResult.ContainsKey(option))
           {
             clientOptionsResult.Add(option, string.Empty);
-            Telreria.TechClient.CentralHost.LoggingFunction?.Invoke("CentralHost did not return the option '" + option + "'.", BasicLogger.LogLevels.Debug);
+            LoggingFunction?.Invoke("CentralHost did not return the option '" + option + "'.", BasicLogger.LogLevels.Debug);
           }
         }
 

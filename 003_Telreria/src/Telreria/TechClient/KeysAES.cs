@@ -678,7 +678,7 @@ namespace Telreria.TechClient
                 return false;
             }
             // A round trip proves the public and private halves belong together.
-            var test = ("This is a key test");
+            var test = "This is a key test";
             var encTest = keys.EncryptS(test);
 
             if (keys.DecryptS(encTest, false ) != test)

@@ -247,7 +247,7 @@ namespace Telreria.Unencrypted
         public override void UpdateSearchHash()
         {
             var parts = new List<string>() { DomainName, FriendlyName, MachineName, RmmName }.Where(part => part != string.Empty && part != null);
-            SearchHash = parts.Select(part => (part).Trim().ToLower()).ToList();
+            SearchHash = parts.Select(part => part.Trim().ToLower()).ToList();
         }
         public override string[] GetCredential(Consts.GetWhat getWhat)
         {
@@ -468,7 +468,7 @@ namespace Telreria.Unencrypted
         public override void UpdateSearchHash()
         {
             var parts = new List<string>() { Name, Site, Description }.Where(part => part != string.Empty && part != null);
-            SearchHash = parts.Select(part => (part).Trim().ToLower()).ToList();
+            SearchHash = parts.Select(part => part.Trim().ToLower()).ToList();
         }
         public override string[] GetCredential(Consts.GetWhat getWhat)
         {
@@ -609,7 +609,7 @@ namespace Telreria.Unencrypted
         public override void UpdateSearchHash()
         {
             var parts = new List<string>() { Name, Site, Description }.Where(part => part != string.Empty && part != null);
-            SearchHash = parts.Select(part => (part).Trim().ToLower()).ToList();
+            SearchHash = parts.Select(part => part.Trim().ToLower()).ToList();
         }
 
         public override string[] GetCredential(Consts.GetWhat getWhat)
@@ -821,7 +821,7 @@ namespace Telreria.Unencrypted
         public override void UpdateSearchHash()
         {
             var parts = new List<string>() { Name, Site, Description }.Where(part => part != string.Empty && part != null);
-            SearchHash = parts.Select(part => (part).Trim().ToLower()).ToList();
+            SearchHash = parts.Select(part => part.Trim().ToLower()).ToList();
         }
 
         public override void PostUsage(string usageType)
