@@ -104,8 +104,8 @@ namespace Telreria.TechClient
         {
             get
             {
-                string tmp;
-                return GetTOTPSecret(out tmp);
+                string removalCode;
+                return GetTOTPSecret(out removalCode);
             }
         }
         public string TOTPRemovalCode
@@ -177,9 +177,9 @@ namespace Telreria.TechClient
             // An empty private key is never stored. A null private key would not be caught here.
             if (key.PrivateKey == "") return;//nothing to add.
 
-            foreach (var RSA in KeyStore)
+            foreach (var rsa in KeyStore)
             {
-                if (RSA.Name == Name && RSA.Id == Id && RSA.Key.PrivateKey == key.PrivateKey)
+                if (rsa.Name == Name && rsa.Id == Id && rsa.Key.PrivateKey == key.PrivateKey)
                 {
                     return;//key pair already exists.
                 }
