@@ -430,9 +430,9 @@ namespace Telreria.Unencrypted
         {
             get
             {
-                if (System.Guid.TryParse(Guid, out Guid foo))
+                if (System.Guid.TryParse(Guid, out Guid parsed))
                 {
-                    return foo;
+                    return parsed;
                 }
                 return System.Guid.Empty;
             }
