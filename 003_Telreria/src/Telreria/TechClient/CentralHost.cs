@@ -77,7 +77,7 @@ public class CentralHost : RESTClient
   {
     if (loggingFunction != null)
     {
-      LoggingFunction = (loggingFunction);
+      LoggingFunction = loggingFunction;
     }
     string hostname = GetHostAddress(clientGuid, "");
     Setup(hostname, 10d);
@@ -266,9 +266,9 @@ public class CentralHost : RESTClient
   {
     TechPublicKey = techKeys.PublicKey;
     ClearLastException();
-    List<RESTData.Vault> vlTemp = vault.GetVaultListAll(techKeys.RSAWrapper);
+    List<RESTData.Vault> vaultList = vault.GetVaultListAll(techKeys.RSAWrapper);
     ThrowIfLastException();
-    List<VaultData> vaults = vlTemp.Select
+    List<VaultData> vaults = vaultList.Select
       ( v=> new VaultData(){Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(techKeys, v.EncryptedPrivateKey) }  ).ToList();
     RefreshVaultKeysFromData(vaults, techKeys, vaultKeys);
     return vaults;
@@ -322,9 +322,9 @@ public class CentralHost : RESTClient
   public async Task<List<VaultData>> RefreshVaultsAsync(SimpleRSAWrapper keys)
   {
     ClearLastException();
-    List<RESTData.Vault> temp = await vault.GetVaultListAllAsync(keys);
+    List<RESTData.Vault> vaultList = await vault.GetVaultListAllAsync(keys);
     ThrowIfLastException();
-    List<VaultData> vaults = temp.Select
+    List<VaultData> vaults = vaultList.Select
       (v => new VaultData() { Vault = v, IsKeyDecryptable = VaultData.TestDecryptable(UnencryptedAccount.MainKeys, v.EncryptedPrivateKey) }).ToList();
 
     UnencryptedAccount.VaultKeys.ClearKeyRing();
@@ -410,7 +410,7 @@ public class CentralHost : RESTClient
   public string Send(SimpleRSAWrapper keys, string address, string jsonContent, HttpMethod? method = null)
   {
     HttpContent? content = null;
-    if (String.IsNullOrEmpty((jsonContent)))
+    if (String.IsNullOrEmpty(jsonContent))
     {
       SignTheTime(address, keys);
     }
@@ -494,8 +494,8 @@ public class CentralHost : RESTClient
   public T PutAuthedObject<T>(SimpleRSAWrapper keys, string address, object objContent, T defaultValue)
   {
     string json = JSON.Serialize(objContent);
-    string str =  PutAuthed(keys, address, json);
-    return JSON.TryDeserialize(str, defaultValue);
+    string response =  PutAuthed(keys, address, json);
+    return JSON.TryDeserialize(response, defaultValue);
   }
 
   public T PutAuthedObject<T>(SimpleRSAWrapper keys, string address, string jsonContent, T defaultValue)
@@ -510,7 +510,7 @@ public class CentralHost : RESTClient
   {
     ClearLastException();
     HttpContent? content = null;
-    if (String.IsNullOrEmpty((jsonContent)))
+    if (String.IsNullOrEmpty(jsonContent))
     {
       SignTheTime(address, keys);
     }
@@ -530,8 +530,8 @@ public class CentralHost : RESTClient
   public T PostAuthedObject<T>(SimpleRSAWrapper keys, string address, object objContent, T defaultValue)
   {
     string json = JSON.Serialize(objContent);
-    string str =  PostAuthed(keys, address, json);
-    return JSON.TryDeserialize(str, defaultValue);
+    string response =  PostAuthed(keys, address, json);
+    return JSON.TryDeserialize(response, defaultValue);
   }
 
   public T PostAuthedObject<T>(SimpleRSAWrapper keys, string address, string jsonContent, T defaultValue)
@@ -543,7 +543,7 @@ public class CentralHost : RESTClient
   {
     ClearLastException();
     HttpContent? content = null;
-    if (String.IsNullOrEmpty((jsonContent)))
+    if (String.IsNullOrEmpty(jsonContent))
     {
       SignTheTime(address, keys);
     }
@@ -761,7 +761,7 @@ public class CentralHost : RESTClient
           if (!clientOptionsResult.ContainsKey(option))
           {
             clientOptionsResult.Add(option, string.Empty);
-            Telreria.TechClient.CentralHost.LoggingFunction?.Invoke("CentralHost did not return the option '" + option + "'.", BasicLogger.LogLevels.Debug);
+            LoggingFunction?.Invoke("CentralHost did not return the option '" + option + "'.", BasicLogger.LogLevels.Debug);
           }
         }
 
@@ -805,19 +805,19 @@ public class CentralHost : RESTClient
 
     public SimpleReturn PostTechPassword(TechPassword t, SimpleRSAWrapper keys)
     {
-      SimpleReturn tPassword = centralHost.PutAuthedObject(keys, $"/tech/techpassword/{t.TechPasswordId}", t,
+      SimpleReturn result = centralHost.PutAuthedObject(keys, $"/tech/techpassword/{t.TechPasswordId}", t,
         new SimpleDefault("PostTechPassword failed to get a response."));
 
-      return tPassword;
+      return result;
     }
 
     public SimpleReturn DeleteTechPassword(int TechPasswordId, SimpleRSAWrapper keys)
     {
-      SimpleReturn tPassword = centralHost.PutAuthedObject(keys, $"/tech/techpassword/delete/{TechPasswordId}",
+      SimpleReturn result = centralHost.PutAuthedObject(keys, $"/tech/techpassword/delete/{TechPasswordId}",
         new TechPassword { TechPasswordId = TechPasswordId, CreatedDateTime = DateTime.Now },
         new SimpleDefault("DeleteTechPassword failed to get a response."));
 
-      return tPassword;
+      return result;
     }
 
     public SimpleReturn PostAccountRequest(int DomainId, string Status, SimpleRSAWrapper keys)
